@@ -128,10 +128,12 @@ namespace Mirror.Weaver
                 InMemory = true,
                 ReadSymbols = true,
             };
+            byte[] originalPdb = null;
             if (pdbFile)
             {
+                originalPdb = File.ReadAllBytes(pdbPath);
                 readerParameters.SymbolReaderProvider = new PortablePdbReaderProvider();
-                readerParameters.SymbolStream = new MemoryStream(File.ReadAllBytes(pdbPath), writable: false);
+                readerParameters.SymbolStream = new MemoryStream(originalPdb, writable: false);
             }
             else
             {
@@ -158,24 +160,44 @@ namespace Mirror.Weaver
                 return 0;
             }
 
+            // The assembly goes to memory first. A PDB file is written straight to its own path, because Cecil records
+            // the name of the PDB's FileStream in the assembly's CodeView entry (as the compiler did); should writing
+            // fail, the original PDB is put back and the assembly is left untouched.
             var assemblyOut = new MemoryStream();
-            MemoryStream pdbOut = null;
             var writerParameters = new WriterParameters();
-            if (module.HasSymbols && module.SymbolReader != null)
+            FileStream pdbOut = null;
+            try
             {
-                writerParameters.WriteSymbols = true;
-                writerParameters.SymbolWriterProvider = module.SymbolReader.GetWriterProvider();
-                if (pdbFile)
+                if (module.HasSymbols && module.SymbolReader != null)
                 {
-                    pdbOut = new MemoryStream();
-                    writerParameters.SymbolWriterProvider = new PortablePdbWriterProvider();
-                    writerParameters.SymbolStream = pdbOut;
+                    writerParameters.WriteSymbols = true;
+                    writerParameters.SymbolWriterProvider = module.SymbolReader.GetWriterProvider();
+                    if (pdbFile)
+                    {
+                        pdbOut = new FileStream(pdbPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
+                        writerParameters.SymbolWriterProvider = new PortablePdbWriterProvider();
+                        writerParameters.SymbolStream = pdbOut;
+                    }
                 }
+                module.Write(assemblyOut, writerParameters);
+                pdbOut?.Flush();
             }
-            module.Write(assemblyOut, writerParameters);
+            catch
+            {
+                if (pdbOut != null)
+                {
+                    pdbOut.Dispose();
+                    pdbOut = null;
+                    File.WriteAllBytes(pdbPath, originalPdb);
+                }
+                throw;
+            }
+            finally
+            {
+                pdbOut?.Dispose();
+            }
 
             File.WriteAllBytes(assemblyPath, assemblyOut.ToArray());
-            if (pdbOut != null) File.WriteAllBytes(pdbPath, pdbOut.ToArray());
             Console.WriteLine("Mirror.Weaver: wove " + assemblyPath + " (" + weaver.Summary + ").");
             return 0;
         }
