@@ -1,4 +1,4 @@
-// Weaving step of the Mirror stand-in (see README): the command line entry point; reads one assembly (and its PDB) fully into memory, weaves it, writes it back in place.
+// Weaving step of the Mirror stand-in (see README): the command line entry point; reads one assembly (and its PDB) fully into memory, weaves it and writes it back in place.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -121,13 +121,17 @@ namespace Mirror.Weaver
             // The whole assembly and the PDB are read into memory first, so writing back in place is safe.
             string pdbPath = Path.ChangeExtension(assemblyPath, ".pdb");
             bool pdbFile = File.Exists(pdbPath) && IsPortablePdb(pdbPath);
+            bool windowsPdb = File.Exists(pdbPath) && !pdbFile;
             var readerParameters = new ReaderParameters
             {
                 AssemblyResolver = resolver,
                 ReadingMode = ReadingMode.Immediate,
                 InMemory = true,
-                ReadSymbols = true,
+                ReadSymbols = !windowsPdb,
             };
+            if (windowsPdb)
+                Console.Error.WriteLine("Mirror.Weaver : warning MWV004: " + pdbPath + " is not a portable PDB; the woven assembly will have no line numbers (use <DebugType>portable</DebugType>).");
+            byte[] originalAssembly = File.ReadAllBytes(assemblyPath);
             byte[] originalPdb = null;
             if (pdbFile)
             {
@@ -135,7 +139,7 @@ namespace Mirror.Weaver
                 readerParameters.SymbolReaderProvider = new PortablePdbReaderProvider();
                 readerParameters.SymbolStream = new MemoryStream(originalPdb, writable: false);
             }
-            else
+            else if (!windowsPdb)
             {
                 // Embedded portable PDB when there is one, otherwise no symbols at all.
                 readerParameters.SymbolReaderProvider = new DefaultSymbolReaderProvider(throwIfNoSymbol: false);
@@ -160,44 +164,24 @@ namespace Mirror.Weaver
                 return 0;
             }
 
-            // The assembly goes to memory first. A PDB file is written straight to its own path, because Cecil records
-            // the name of the PDB's FileStream in the assembly's CodeView entry (as the compiler did); should writing
-            // fail, the original PDB is put back and the assembly is left untouched.
-            var assemblyOut = new MemoryStream();
+            // Written in place by path (Cecil then records the PDB's full path in the CodeView entry, as the compiler
+            // did). Should writing fail, the original bytes are put back so the next build weaves them again.
             var writerParameters = new WriterParameters();
-            FileStream pdbOut = null;
+            if (module.HasSymbols && module.SymbolReader != null)
+            {
+                writerParameters.WriteSymbols = true;
+                writerParameters.SymbolWriterProvider = pdbFile ? new PortablePdbWriterProvider() : module.SymbolReader.GetWriterProvider();
+            }
             try
             {
-                if (module.HasSymbols && module.SymbolReader != null)
-                {
-                    writerParameters.WriteSymbols = true;
-                    writerParameters.SymbolWriterProvider = module.SymbolReader.GetWriterProvider();
-                    if (pdbFile)
-                    {
-                        pdbOut = new FileStream(pdbPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
-                        writerParameters.SymbolWriterProvider = new PortablePdbWriterProvider();
-                        writerParameters.SymbolStream = pdbOut;
-                    }
-                }
-                module.Write(assemblyOut, writerParameters);
-                pdbOut?.Flush();
+                module.Write(assemblyPath, writerParameters);
             }
             catch
             {
-                if (pdbOut != null)
-                {
-                    pdbOut.Dispose();
-                    pdbOut = null;
-                    File.WriteAllBytes(pdbPath, originalPdb);
-                }
+                File.WriteAllBytes(assemblyPath, originalAssembly);
+                if (originalPdb != null) File.WriteAllBytes(pdbPath, originalPdb);
                 throw;
             }
-            finally
-            {
-                pdbOut?.Dispose();
-            }
-
-            File.WriteAllBytes(assemblyPath, assemblyOut.ToArray());
             Console.WriteLine("Mirror.Weaver: wove " + assemblyPath + " (" + weaver.Summary + ").");
             return 0;
         }
