@@ -8,23 +8,25 @@ namespace ValviRo.Avatar
         /// Members take positional values, so Bald is 0; inserting a style mid-list renumbers every
         /// later one.
         /// </summary>
-        Bald, Buzz, Short, Long, Bun, Afro, Ponytail, Dreads, Mohawk, Bob
+        Bald, Buzz, Short, Long, Bun, Afro, Ponytail, Dreads, Mohawk, Bob, Default,
+        LongWavy = Long, Crop = Short
     }
 
     public enum GlassesStyle
     {
-        None, Shades, Round, Aviator, Heart, Pixel, ThreeD, Star
+        None, Shades, Round, Aviator, Heart, Pixel, ThreeD, Star, Default,
+        HeartShades = Heart, PixelShutter = Pixel, Cinema = ThreeD, StarShades = Star, DarkShades = Shades
     }
 
     public enum HeadwearStyle
     {
         None, Beanie, Cap, Bucket, Cowboy, Sombrero, TopHat, Crown, Wizard, Headband, Headphones,
-        LeafCrown, Tam
+        LeafCrown, Tam, Default, Leaf = LeafCrown
     }
 
     public enum NeckStyle
     {
-        None, Chain, Bandana, Scarf, Lei, Bowtie, Pendant
+        None, Chain, Bandana, Scarf, Lei, Bowtie, Pendant, GoldChain = Chain
     }
 
     public enum CosmeticSlot
@@ -58,7 +60,7 @@ namespace ValviRo.Avatar
 
     public enum OutfitPattern
     {
-        Solid, Stripes, TieDye, Hawaiian, Camo, Plaid, Galaxy, Gradient, Checker
+        Solid, Stripes, TieDye, Hawaiian, Camo, Plaid, Galaxy, Gradient, Checker, Plain, Default = Solid
     }
 
     public enum HandPose
@@ -67,7 +69,8 @@ namespace ValviRo.Avatar
         HoldJoint,
         Pinch,
         Grip,
-        Flat
+        Flat,
+        OpenSmall
     }
 
     public struct AvatarPreset

@@ -225,6 +225,12 @@ namespace ValviRo.Avatar
                     sp[0] = 5f; sp[1] = 0f; sp[2] = -5f; sp[3] = -10f;
                     thumb = new Vector3(8f, -30f, 10f); Set(c, 4, 5f, 8f, 6f);
                     break;
+                case HandPose.OpenSmall:
+                    // Just let go: the fingers open a little past Relaxed, short of Flat.
+                    Set(c, 0, 8f, 10f, 6f); Set(c, 1, 10f, 12f, 7f); Set(c, 2, 13f, 15f, 8f); Set(c, 3, 15f, 17f, 9f);
+                    sp[0] = 6f; sp[1] = 0f; sp[2] = -5f; sp[3] = -10f;
+                    thumb = new Vector3(10f, -32f, 14f); Set(c, 4, 7f, 12f, 9f);
+                    break;
                 default: // Relaxed
                     Set(c, 0, 16f, 20f, 12f); Set(c, 1, 20f, 24f, 14f); Set(c, 2, 26f, 30f, 16f); Set(c, 3, 30f, 34f, 18f);
                     sp[0] = 6f; sp[1] = 0f; sp[2] = -5f; sp[3] = -10f;

@@ -54,15 +54,21 @@ namespace ValviRo.Avatar
         private float smokeTimer;
         private float shownGlow;
         public bool IdleSmoke { get; set; } = true;
+        private bool sweep;
+        private Vector3 lastSweepTip;
+        private float sweepTravel;
 
         private bool hasShadowOverride;
         private ShadowCastingMode shadowOverride;
 
-        public static JointModel Create(Transform parent, string jointId, Color paperColor, bool withSmoke = true, bool withLight = false)
+        /// <summary>sweep: the joint is carried through the air by an arm, so a lit one trails smoke from its tip as it moves.</summary>
+        public static JointModel Create(Transform parent, string jointId, Color paperColor, bool withSmoke = true, bool withLight = false,
+            bool sweep = false)
         {
             var jointModel = new GameObject("JointModel");
             jointModel.transform.SetParent(parent, false);
             var joint = jointModel.AddComponent<JointModel>();
+            joint.sweep = sweep;
             joint.Build(jointId, paperColor, withSmoke, withLight);
             return joint;
         }
@@ -476,6 +482,19 @@ namespace ValviRo.Avatar
                     if (smokeTimer > 0.42f)
                     {
                         smokeTimer = 0f;
+                        smoke.Emit(1);
+                    }
+                }
+                if (sweep)
+                {
+                    // Measured against the body, so only the arm's sweep trails smoke, not walking;
+                    // a lit tip leaves a puff every 3 cm it travels.
+                    Vector3 tip = transform.root.InverseTransformPoint(smoke.transform.position);
+                    if (lit && IdleSmoke) sweepTravel += Vector3.Distance(tip, lastSweepTip);
+                    lastSweepTip = tip;
+                    if (sweepTravel > 0.03f)
+                    {
+                        sweepTravel = 0f;
                         smoke.Emit(1);
                     }
                 }

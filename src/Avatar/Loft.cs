@@ -136,8 +136,10 @@ namespace ValviRo.Avatar
 
         /// <summary>A limb hanging down local -y: neck collar, tapering length, drawn tip.
         /// depthScale shrinks the cross-section's z radius so a hand can be flat; belly puffs
-        /// the middle of the length.</summary>
-        public static Mesh Limb(float length, float r0, float r1, float depthScale = 1f, int segments = 14, float belly = 0f)
+        /// the middle of the length; tipScale widens the tip where the next part meets it; pert
+        /// swells the upper part of the length, like a calf.</summary>
+        public static Mesh Limb(float length, float r0, float r1, float depthScale = 1f, int segments = 14, float belly = 0f,
+            float tipScale = 1f, float pert = 0f)
         {
             var rings = new List<Ring>();
             // Collar at 45% then 90% of r0 rounds the joint at the top; the matching 85% and 50%
@@ -148,13 +150,14 @@ namespace ValviRo.Avatar
             for (int i = 0; i <= stations; i++)
             {
                 float t = i / (float)stations;
-                float radius = Mathf.Lerp(r0, r1, t) * (1f + belly * Mathf.Sin(t * Mathf.PI));
+                float radius = Mathf.Lerp(r0, r1, t) * (1f + belly * Mathf.Sin(t * Mathf.PI)
+                    + pert * Mathf.Sin(Mathf.Min(1f, t * 1.6f) * Mathf.PI));
                 // Stations run from 0.02 to length - 0.02, inside the collar and tip rings. With
                 // belly 0.2 the middle station is 20% wider than its lerped radius.
                 rings.Add(new Ring(-Mathf.Lerp(0.02f, length - 0.02f, t), radius, radius * depthScale));
             }
-            rings.Add(new Ring(-length + 0.006f, r1 * 0.85f, r1 * 0.85f * depthScale));
-            rings.Add(new Ring(-length, r1 * 0.5f, r1 * 0.5f * depthScale));
+            rings.Add(new Ring(-length + 0.006f, r1 * 0.85f * tipScale, r1 * 0.85f * tipScale * depthScale));
+            rings.Add(new Ring(-length, r1 * 0.5f * tipScale, r1 * 0.5f * tipScale * depthScale));
             return Build(rings, segments, uTile: 2f, vTile: 1f, capBottom: true, capTop: true, name: "Limb");
         }
 

@@ -36,14 +36,14 @@ namespace ValviRo.Avatar
         }
 
         public static Transform Mesh(Transform parent, string name, Mesh mesh, Material mat,
-            Vector3 pos, Vector3 euler = default, Vector3? scale = null)
+            Vector3 pos = default, Vector3 rotation = default, Vector3? stretch = null)
         {
             var go = new GameObject(name);
             // false keeps the local pose, so pos and euler are read relative to the parent.
             go.transform.SetParent(parent, false);
             go.transform.localPosition = pos;
-            go.transform.localRotation = Quaternion.Euler(euler);
-            go.transform.localScale = scale ?? Vector3.one;
+            go.transform.localRotation = Quaternion.Euler(rotation);
+            go.transform.localScale = stretch ?? Vector3.one;
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = mat;
             return go.transform;
@@ -56,7 +56,7 @@ namespace ValviRo.Avatar
         }
 
         public static Transform Prim(PrimitiveType type, Transform parent, string name, Material mat,
-            Vector3 pos, Vector3 scale, Vector3 euler = default)
+            Vector3 pos, Vector3 scale, Vector3 rotation = default)
         {
             var go = GameObject.CreatePrimitive(type);
             go.name = name;
@@ -70,7 +70,7 @@ namespace ValviRo.Avatar
             go.GetComponent<Renderer>().sharedMaterial = mat;
             go.transform.SetParent(parent, false);
             go.transform.localPosition = pos;
-            go.transform.localRotation = Quaternion.Euler(euler);
+            go.transform.localRotation = Quaternion.Euler(rotation);
             go.transform.localScale = scale;
             return go.transform;
         }

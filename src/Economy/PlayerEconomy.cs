@@ -56,10 +56,10 @@ namespace ValviRo.Economy
         }
 
         [Server]
-        public void ServerAdminSet(int? newMoney, int? newEarned)
+        public void ServerAdminSet(int? money = null, int? earned = null)
         {
-            if (newMoney.HasValue) money = Mathf.Max(0, newMoney.Value);
-            if (newEarned.HasValue) lifetimeEarned = Mathf.Max(0, newEarned.Value);
+            if (money.HasValue) this.money = Mathf.Max(0, money.Value);
+            if (earned.HasValue) lifetimeEarned = Mathf.Max(0, earned.Value);
             Save();
         }
 

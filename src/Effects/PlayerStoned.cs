@@ -38,6 +38,11 @@ namespace ValviRo.Effects
         [SyncVar] private float tolerance;      // 0..0.6, builds with frequent use
         [SyncVar] private bool greenedOut;
 
+        private float Networklevel { get => level; set => level = value; }
+        private string NetworkstrainId { get => strainId; set => strainId = value; }
+        private float Networktolerance { get => tolerance; set => tolerance = value; }
+        private bool NetworkgreenedOut { get => greenedOut; set => greenedOut = value; }
+
         /// <summary>
         /// Server-only timers in NetworkTime seconds; they are not synced and stay on the host.
         /// </summary>

@@ -12,6 +12,7 @@ namespace ValviRo.Interaction
     public class Carryable : NetworkBehaviour
     {
         [SyncVar(hook = nameof(OnCarrierChanged))] private uint carrierNetId;
+        private uint NetworkcarrierNetId { get => carrierNetId; set => carrierNetId = value; }
 
         public bool IsCarried => carrierNetId != 0;
 

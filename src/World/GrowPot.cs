@@ -119,7 +119,7 @@ namespace ValviRo.World
                 tick = 0f;
                 if (growth < 1f && water > 0f)
                 {
-                    StrainInfo info = StrainDatabase.Get(strain);
+                    StrainEffect info = StrainDatabase.Get(strain);
                     // Growth per second is 1 / (GrowSeconds * (1 + highDuration/120)); with
                     // highDuration 60 a full grow takes 300 * 1.5 = 450 watered seconds.
                     float gain = (1f / (GrowSeconds * (1f + info.highDuration / 120f))) * seconds;

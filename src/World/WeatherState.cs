@@ -12,5 +12,9 @@ namespace ValviRo.World
         public static float Overcast;
         public static float Rain;
         public static float Flash;
+
+        /// <summary>Weather kinds as SleepClock.ServerSetWeather takes them: 0 clear, 1 overcast, 2 rain.</summary>
+        public const int Clear = 0;
+        public const int Raining = 2;
     }
 }
