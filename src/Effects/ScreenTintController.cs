@@ -13,6 +13,20 @@ namespace ValviRo.Effects
 
         [SerializeField] private Image tintImage;
 
+        /// <summary>
+        /// No scene holds the tint, so it is created after the first scene loads with its
+        /// full-screen image on the shared overlay, clear until SetTint is called.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Bootstrap()
+        {
+            if (FindAnyObjectByType<ScreenTintController>() != null) return;
+            var tint = new GameObject("ScreenTint").AddComponent<ScreenTintController>();
+            tint.tintImage = ValviRo.UI.UiFactory.MakePanel(ValviRo.UI.UiFactory.Overlay.transform, "ScreenTint", Color.clear);
+            ValviRo.UI.UiFactory.Stretch(tint.tintImage.rectTransform, 0f);
+            tint.tintImage.raycastTarget = false;
+        }
+
         private void Awake()
         {
             Instance = this;

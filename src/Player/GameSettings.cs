@@ -20,6 +20,7 @@ namespace ValviRo.Player
             public float ambience = 0.5f;
             public float mouseSensitivity = 1f;
             public int graphics = 2;
+            public string lanProbeAddress = "8.8.8.8";
         }
 
         /// <summary>Null until first use, and that is the signal to load.</summary>
@@ -87,6 +88,16 @@ namespace ValviRo.Player
                 QualitySettings.SetQualityLevel(Current.graphics, true);
                 Save();
             }
+        }
+
+        /// <summary>
+        /// The outside address the pause menu routes toward to learn this machine's LAN address
+        /// (nothing is sent); a test or an offline machine points it at 127.0.0.1.
+        /// </summary>
+        public static string LanProbeAddress
+        {
+            get => string.IsNullOrEmpty(Current.lanProbeAddress) ? "8.8.8.8" : Current.lanProbeAddress;
+            set { Current.lanProbeAddress = value; Save(); }
         }
 
         /// <summary>Applies the saved volume; the local player calls it when it starts.</summary>

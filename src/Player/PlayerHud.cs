@@ -22,6 +22,49 @@ namespace ValviRo.Player
         private PlayerInventory trackedInventory;
         private float noticeHideAt;
 
+        /// <summary>
+        /// No scene holds the HUD, so it is created after the first scene loads and builds its own
+        /// view on the shared overlay, like the other panels.
+        /// </summary>
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        private static void Bootstrap()
+        {
+            if (FindAnyObjectByType<PlayerHud>() != null) return;
+            new GameObject("PlayerHud").AddComponent<PlayerHud>().BuildView();
+        }
+
+        private void BuildView()
+        {
+            Transform hud = ValviRo.UI.UiFactory.Overlay.transform;
+            promptText = Label(hud, 26, TextAnchor.MiddleCenter, Color.white, new Vector2(.5f, .5f), new Vector2(0f, -90f), new Vector2(1000f, 40f));
+            moneyText = Label(hud, 30, TextAnchor.MiddleRight, ValviRo.UI.UiFactory.AccentColor, new Vector2(1f, 1f), new Vector2(-24f, -24f), new Vector2(320f, 40f));
+            inventoryText = Label(hud, 22, TextAnchor.MiddleRight, Color.white, new Vector2(1f, 1f), new Vector2(-24f, -62f), new Vector2(420f, 32f));
+            noticeText = Label(hud, 26, TextAnchor.MiddleCenter, new Color(1f, .95f, .7f), new Vector2(.5f, 1f), new Vector2(0f, -96f), new Vector2(1200f, 40f));
+            dealerText = Label(hud, 22, TextAnchor.MiddleLeft, new Color(.5f, 1f, .5f), new Vector2(0f, 1f), new Vector2(22f, -104f), new Vector2(480f, 32f));
+            noticeText.gameObject.SetActive(false);
+            dealerText.gameObject.SetActive(false);
+
+            Image panel = ValviRo.UI.UiFactory.MakePanel(hud, "RollingBar", ValviRo.UI.UiFactory.PanelColor);
+            ValviRo.UI.UiFactory.Place(panel.rectTransform, new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(0f, 60f), new Vector2(520f, 64f));
+            rollingPanel = panel.gameObject;
+            rollingLabelText = Label(panel.transform, 20, TextAnchor.MiddleCenter, Color.white, new Vector2(.5f, 1f), new Vector2(0f, -18f), new Vector2(500f, 28f));
+            Image track = ValviRo.UI.UiFactory.MakePanel(panel.transform, "Track", new Color(1f, 1f, 1f, .12f));
+            ValviRo.UI.UiFactory.Place(track.rectTransform, new Vector2(.5f, 0f), new Vector2(.5f, 0f), new Vector2(0f, 10f), new Vector2(480f, 14f));
+            rollingProgressFill = ValviRo.UI.UiFactory.MakePanel(track.transform, "Fill", ValviRo.UI.UiFactory.AccentColor);
+            ValviRo.UI.UiFactory.Stretch(rollingProgressFill.rectTransform, 0f);
+            rollingProgressFill.type = Image.Type.Filled;
+            rollingProgressFill.fillMethod = Image.FillMethod.Horizontal;
+            rollingPanel.SetActive(false);
+        }
+
+        private static Text Label(Transform parent, int size, TextAnchor anchor, Color color, Vector2 at, Vector2 pos, Vector2 box)
+        {
+            Text t = ValviRo.UI.UiFactory.MakeLabel(parent, string.Empty, size, anchor, color);
+            ValviRo.UI.UiFactory.Place(t.rectTransform, at, at, pos, box);
+            t.gameObject.AddComponent<Shadow>().effectColor = new Color(0f, 0f, 0f, .7f);
+            return t;
+        }
+
         private void Start()
         {
             // Blank until an economy is tracked, so no stale placeholder shows.

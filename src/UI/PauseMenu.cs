@@ -186,7 +186,7 @@ namespace ValviRo.UI
                     // A connected UDP socket gets a local endpoint picked by the OS route toward
                     // that address. This gives the outward interface's address without any traffic
                     // being sent.
-                    s.Connect("8.8.8.8", 65530);
+                    s.Connect(GameSettings.LanProbeAddress, 65530);
                     return ((System.Net.IPEndPoint)s.LocalEndPoint).Address.ToString();
                 }
             }
