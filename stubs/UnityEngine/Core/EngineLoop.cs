@@ -108,6 +108,7 @@ namespace UnityEngine
             Time.Reset();
             InputSystem.InputState.Reset();
             Application.ResetForTests();
+            RenderSettings.Reset();
         }
 
         // ---- registry ----
