@@ -17,6 +17,7 @@ namespace ValviRo.Interaction
     public class PlayerTrayDeploy : NetworkBehaviour
     {
         [SerializeField] private GameObject trayPrefab;
+        public GameObject TrayPrefab { get => trayPrefab; set => trayPrefab = value; }
 
         /// <summary>
         /// A value of 0 means no tray is out, since HasTrayOut and every server check read 0 that

@@ -207,6 +207,7 @@ namespace ValviRo.Player
         {
             grants = GetComponent<PlayerGrants>();
             controller = GetComponent<CharacterController>();
+            if (playerCamera == null) playerCamera = GetComponentInChildren<Camera>(true);
             if (playerCamera != null)
             {
                 cameraBaseY = playerCamera.transform.localPosition.y;

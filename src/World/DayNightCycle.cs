@@ -52,8 +52,9 @@ namespace ValviRo.World
 
         private static Light FindSun()
         {
+            // The preview stage's key light is its own, not the world's sun.
             foreach (Light l in FindObjectsByType<Light>(FindObjectsSortMode.None))
-                if (l.type == LightType.Directional) return l;
+                if (l.type == LightType.Directional && l.GetComponentInParent<ValviRo.UI.PreviewStage>() == null) return l;
             return null;
         }
     }
