@@ -124,7 +124,7 @@ namespace ValviRo.UI
                 int index = i;
                 Button b = UiFactory.MakeButton(list, string.Empty, () => Pick(index), new Vector2(0f, 56f));
                 b.interactable = r.enabled;
-                Text label = b.GetComponentInChildren<Text>();
+                Text label = b.GetComponentInChildren<Text>(true);
                 label.alignment = TextAnchor.MiddleLeft;
                 label.supportRichText = true;
                 label.text = "<b>" + r.label + "</b>" + (string.IsNullOrEmpty(r.hint) ? string.Empty : "   <size=18>" + r.hint + "</size>");

@@ -115,7 +115,7 @@ namespace ValviRo.UI
             {
                 int index = i;
                 Button b = UiFactory.MakeButton(tabBar, labels[i], () => ShowTab(index), new Vector2(0f, 44f));
-                b.GetComponentInChildren<Text>().fontSize = 20;
+                b.GetComponentInChildren<Text>(true).fontSize = 20;
                 tabs.Add(b.gameObject);
             }
         }
@@ -153,7 +153,7 @@ namespace ValviRo.UI
             {
                 int row = i;
                 Button b = UiFactory.MakeButton(list, string.Empty, () => Select(row), new Vector2(0f, 42f));
-                Text label = b.GetComponentInChildren<Text>();
+                Text label = b.GetComponentInChildren<Text>(true);
                 label.alignment = TextAnchor.MiddleLeft;
                 label.fontSize = 22;
                 label.supportRichText = true;
@@ -180,13 +180,13 @@ namespace ValviRo.UI
             if (!open) return;
             for (int i = 0; i < rows.Count && i < entries.Count; i++)
             {
-                rows[i].GetComponentInChildren<Text>().text = "<b>" + entries[i].name + "</b>   <color=#BFE8B0>" + State(entries[i]) + "</color>";
+                rows[i].GetComponentInChildren<Text>(true).text = "<b>" + entries[i].name + "</b>   <color=#BFE8B0>" + State(entries[i]) + "</color>";
                 rows[i].GetComponent<Image>().color = i == selected ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 0.10f);
             }
             if (entries.Count == 0) return;
             Entry e = entries[selected];
             detailText.text = "<b>" + e.name + "</b>\n" + e.blurb;
-            actionButton.GetComponentInChildren<Text>().text = Action(e);
+            actionButton.GetComponentInChildren<Text>(true).text = Action(e);
         }
 
         bool Owned(Entry e) => !e.seed && inventory != null

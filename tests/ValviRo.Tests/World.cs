@@ -40,5 +40,35 @@ namespace ValviRo.Tests
         }
 
         protected static void Seconds(float s) => EngineLoop.Run(s);
+
+        /// <summary>Clicks the active button whose label contains the text, as a player would.</summary>
+        protected static void Click(string label)
+        {
+            foreach (UnityEngine.UI.Button b in UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Button>())
+            {
+                UnityEngine.UI.Text t = b.GetComponentInChildren<UnityEngine.UI.Text>();
+                if (t != null && t.text.Contains(label)) { b.Click(); return; }
+            }
+            throw new Xunit.Sdk.XunitException("No button labelled " + label);
+        }
+
+        /// <summary>Presses a key for one frame.</summary>
+        protected static void Press(UnityEngine.InputSystem.KeyControl key)
+        {
+            key.Press();
+            Frames(1);
+            key.Release();
+            Frames(1);
+        }
+
+        /// <summary>Starts the game from the main menu with Host, as a player does, and waits for the local player.</summary>
+        protected static ValviRo.Avatar.PlayerAvatar Host()
+        {
+            Boot();
+            Frames(1);
+            Click("Host a game");
+            Frames(2);
+            return ValviRo.Avatar.PlayerAvatar.Local;
+        }
     }
 }

@@ -160,15 +160,18 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        /// <summary>Depth first over a hierarchy; inactive objects are skipped unless asked for.</summary>
-        static IEnumerable<T> Walk<T>(Transform root, bool includeInactive)
+        /// <summary>
+        /// Depth first over a hierarchy. The object itself is always searched; children that are
+        /// not active in the hierarchy are skipped unless asked for.
+        /// </summary>
+        static IEnumerable<T> Walk<T>(Transform root, bool includeInactive, bool isRoot = true)
         {
             GameObject go = root.m_GameObject;
-            if (!includeInactive && !go.activeInHierarchy) yield break;
+            if (!includeInactive && !isRoot && !go.activeInHierarchy) yield break;
             foreach (Component c in go.components.ToArray())
                 if (!c.destroyed && c is T t) yield return t;
             foreach (Transform child in root.m_Children.ToArray())
-                foreach (T t in Walk<T>(child, includeInactive)) yield return t;
+                foreach (T t in Walk<T>(child, includeInactive, false)) yield return t;
         }
     }
 }
