@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using Mirror;
 using UnityEngine;
 using Xunit;
 
@@ -16,19 +19,81 @@ namespace ValviRo.Tests
     {
         protected readonly string DataPath;
 
+        /// <summary>Errors and exceptions logged during the test; a test that expects one clears it.</summary>
+        protected readonly List<string> Logged = new List<string>();
+
         protected World()
         {
             DataPath = Path.Combine(Path.GetTempPath(), "valviro-tests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             Environment.SetEnvironmentVariable(Application.DataPathVariable, DataPath);
             Debug.ConsoleLogs = false;
-            EngineLoop.Reset();
+            EmptyWorld();
+            // The pause menu's LAN probe points at this machine in every test.
+            ValviRo.Player.GameSettings.LanProbeAddress = "127.0.0.1";
         }
 
         public virtual void Dispose()
         {
+            List<string> logged = new List<string>(Logged);
             EngineLoop.Reset();
             try { Directory.Delete(DataPath, true); } catch (IOException) { }
+            Assert.Empty(logged);
+        }
+
+        /// <summary>
+        /// An empty world as at a fresh start of the program: the engine's world and the game's
+        /// static caches (settings, saves, focus, forced weather) start over; the save folder stays.
+        /// </summary>
+        protected void EmptyWorld()
+        {
+            EngineLoop.Reset();
+            Application.logMessageReceived += (condition, stack, type) =>
+            {
+                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+                    Logged.Add(type + ": " + condition + "\n" + stack);
+            };
+            foreach (Type t in new[] { typeof(ValviRo.Player.GameSettings), typeof(ValviRo.World.GrowSave), typeof(ValviRo.World.HouseDecorSave), typeof(ValviRo.Player.HudNotice), typeof(ValviRo.Player.RollingUI) })
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                    if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, null);
+            ValviRo.Economy.SaveKeys.Clear();
+            ValviRo.Player.UiFocus.Clear();
+            ValviRo.World.WeatherSystem.Forced = null;
+        }
+
+        /// <summary>Quits and starts the program again on the same saves, then hosts.</summary>
+        protected ValviRo.Avatar.PlayerAvatar Restart()
+        {
+            NetworkManager.singleton.StopHost();
+            Frames(1);
+            EmptyWorld();
+            return Host();
+        }
+
+        /// <summary>A second client joins: its player is spawned on this host, not local.</summary>
+        protected static ValviRo.Avatar.PlayerAvatar Join(Vector3 at)
+        {
+            NetworkConnectionToClient conn = NetworkServer.AddRemoteConnection();
+            var other = conn.identity.GetComponent<ValviRo.Avatar.PlayerAvatar>();
+            other.GetComponent<ValviRo.Player.PlayerController>().Teleport(at, 180f);
+            Frames(1);
+            return other;
+        }
+
+        /// <summary>
+        /// Stands the local player on the ground a distance south of a point, facing north, and
+        /// tilts the view onto it with the mouse, as a player walking up to it would.
+        /// </summary>
+        protected static void Face(Vector3 point, float distance = 1.5f)
+        {
+            var me = ValviRo.Interaction.PlayerInteractor.Local.GetComponent<ValviRo.Player.PlayerController>();
+            me.Teleport(new Vector3(point.x, 0f, point.z - distance), 0f);
+            Frames(2);
+            Vector3 eye = me.PlayerCamera.transform.position;
+            float pitch = Mathf.Atan2(eye.y - point.y, distance) * Mathf.Rad2Deg;
+            // Mouse look turns 0.15 degrees a count at the default sensitivity; down is negative.
+            UnityEngine.InputSystem.Mouse.current.delta.MoveBy(new Vector2(0f, -(pitch - Mathf.DeltaAngle(0f, me.PlayerCamera.transform.localEulerAngles.x)) / 0.15f));
+            Frames(2);
         }
 
         /// <summary>Runs the game's scene-load bootstraps, as the player does at start.</summary>
