@@ -37,6 +37,9 @@ namespace ValviRo.Networking
             if (Instance == null) return;
             Instance.gameObject.SetActive(true);
             Instance.status.text = message ?? string.Empty;
+            // The game locked the mouse for looking; the menu needs it back.
+            Cursor.lockState = CursorLockMode.None;
+            Cursor.visible = true;
         }
 
         private void Awake()
