@@ -56,6 +56,7 @@ namespace ValviRo.Avatar
         public bool IdleSmoke { get; set; } = true;
         private bool sweep;
         private Vector3 lastSweepTip;
+        private bool sweepFresh;
         private float sweepTravel;
 
         private bool hasShadowOverride;
@@ -490,8 +491,9 @@ namespace ValviRo.Avatar
                     // Measured against the body, so only the arm's sweep trails smoke, not walking;
                     // a lit tip leaves a puff every 3 cm it travels.
                     Vector3 tip = transform.root.InverseTransformPoint(smoke.transform.position);
-                    if (lit && IdleSmoke) sweepTravel += Vector3.Distance(tip, lastSweepTip);
+                    if (lit && IdleSmoke && !sweepFresh) sweepTravel += Vector3.Distance(tip, lastSweepTip);
                     lastSweepTip = tip;
+                    sweepFresh = false;
                     if (sweepTravel > 0.03f)
                     {
                         sweepTravel = 0f;
@@ -500,6 +502,9 @@ namespace ValviRo.Avatar
                 }
             }
         }
+
+        // Shown again (or for the first time): the tip has no last position to travel from.
+        private void OnEnable() => sweepFresh = true;
 
         private float NextAshLimit()
         {

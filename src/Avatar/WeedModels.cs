@@ -575,7 +575,7 @@ namespace ValviRo.Avatar
                 Vector3 c = basePos + dir * (length * t) + bend * (length * curve * t * t);
                 // Width is forced to zero on the last row, and the sin base starts at 0.12*pi so
                 // the base keeps some width.
-                float w = width * Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Lerp(0.12f, 1f, t)), 0.7f) * (i == rows ? 0f : 1f);
+                float w = width * Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * Mathf.Lerp(0.12f, 1f, t))), 0.7f) * (i == rows ? 0f : 1f);
                 // Odd rows are narrowed by 20%, giving the edge a serrated look.
                 if (i % 2 == 1) w *= 0.8f;
                 b.Add(c - across * w - bend * (w * 0.25f), In(LeafUv, 0f, t));
@@ -605,7 +605,7 @@ namespace ValviRo.Avatar
         /// Rises from 0 to a maximum near t~0.38 and back to 0 at t=1; the 0.72 power fattens the
         /// body and shifts the peak toward the base.
         /// </summary>
-        static float Profile(float t) => Mathf.Pow(Mathf.Sin(Mathf.PI * Mathf.Pow(Mathf.Clamp01(t), 0.72f)), 0.72f);
+        static float Profile(float t) => Mathf.Pow(Mathf.Max(0f, Mathf.Sin(Mathf.PI * Mathf.Pow(Mathf.Clamp01(t), 0.72f))), 0.72f);
 
         // ---------------------------------------- assembly on the bones
 
