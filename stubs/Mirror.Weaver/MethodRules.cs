@@ -12,7 +12,8 @@ namespace Mirror.Weaver
         private bool WeaveMethod(MethodDefinition method)
         {
             CustomAttribute command = FindAttribute(method, CommandAttribute);
-            CustomAttribute server = FindAttribute(method, ServerAttribute) ?? FindAttribute(method, ServerCallbackAttribute);
+            CustomAttribute serverOnly = FindAttribute(method, ServerAttribute);
+            CustomAttribute server = serverOnly ?? FindAttribute(method, ServerCallbackAttribute);
             CustomAttribute targetRpc = FindAttribute(method, TargetRpcAttribute);
             CustomAttribute clientRpc = FindAttribute(method, ClientRpcAttribute);
             CustomAttribute any = command ?? server ?? targetRpc ?? clientRpc;
@@ -45,11 +46,11 @@ namespace Mirror.Weaver
                 commands++;
             }
 
-            // Rule 3: if (!NetworkServer.active) return default;
+            // Rule 3: if (!NetworkServer.active) { WeaverHooks.ServerInactive(name); return default; }  (the warning for [Server] only)
             if (server != null)
             {
                 prologue.Add(Instruction.Create(OpCodes.Call, serverActiveGetter));
-                EmitReturnUnlessTrue(state, prologue);
+                EmitReturnUnlessTrue(state, prologue, serverOnly != null ? method.FullName : null);
                 servers++;
             }
 
@@ -114,11 +115,16 @@ namespace Mirror.Weaver
             public bool Failed { get; set; }
         }
 
-        // Stack holds a bool: when it is true go on with the original body, otherwise return default(TReturn).
-        private void EmitReturnUnlessTrue(PrologueState state, List<Instruction> prologue)
+        // Stack holds a bool: when it is true go on with the original body, otherwise (after the warning, if any) return default(TReturn).
+        private void EmitReturnUnlessTrue(PrologueState state, List<Instruction> prologue, string serverWarning = null)
         {
             Instruction proceed = Instruction.Create(OpCodes.Nop);
             prologue.Add(Instruction.Create(OpCodes.Brtrue, proceed));
+            if (serverWarning != null)
+            {
+                prologue.Add(Instruction.Create(OpCodes.Ldstr, serverWarning));
+                prologue.Add(Instruction.Create(OpCodes.Call, serverInactive));
+            }
             EmitDefaultReturnValue(state, prologue);
             prologue.Add(Instruction.Create(OpCodes.Ret));
             prologue.Add(proceed);

@@ -32,6 +32,7 @@ namespace Mirror.Weaver
         private MethodReference commandSender;
         private MethodReference targetRpcRuns;
         private MethodReference clientRpcRuns;
+        private MethodReference serverInactive;
         private MethodDefinition syncVarChangedDefinition;
 
         private int commands, servers, targetRpcs, clientRpcs, syncVars, syncVarWrites;
@@ -140,6 +141,7 @@ namespace Mirror.Weaver
             MethodDefinition sender = FindStatic(hooks, "CommandSender", NetworkBehaviour);
             MethodDefinition targetRuns = FindStatic(hooks, "TargetRpcRuns", NetworkBehaviour, NetworkConnection);
             MethodDefinition clientRuns = FindStatic(hooks, "ClientRpcRuns", NetworkBehaviour, "System.Boolean");
+            MethodDefinition inactive = FindStatic(hooks, "ServerInactive", "System.String");
             MethodDefinition changed = hooks.Methods.FirstOrDefault(m => m.Name == "SyncVarChanged" && m.IsStatic && m.GenericParameters.Count == 1 && m.Parameters.Count == 2
                 && IsMethodTypeParameter(m.Parameters[0].ParameterType) && IsMethodTypeParameter(m.Parameters[1].ParameterType)
                 && m.ReturnType.MetadataType == MetadataType.Boolean);
@@ -149,6 +151,7 @@ namespace Mirror.Weaver
             if (sender == null) missing.Add("WeaverHooks.CommandSender(NetworkBehaviour)");
             if (targetRuns == null) missing.Add("WeaverHooks.TargetRpcRuns(NetworkBehaviour, NetworkConnection)");
             if (clientRuns == null) missing.Add("WeaverHooks.ClientRpcRuns(NetworkBehaviour, bool)");
+            if (inactive == null) missing.Add("WeaverHooks.ServerInactive(string)");
             if (changed == null) missing.Add("WeaverHooks.SyncVarChanged<T>(T, T)");
             if (missing.Count > 0)
             {
@@ -160,6 +163,7 @@ namespace Mirror.Weaver
             commandSender = module.ImportReference(sender);
             targetRpcRuns = module.ImportReference(targetRuns);
             clientRpcRuns = module.ImportReference(clientRuns);
+            serverInactive = module.ImportReference(inactive);
             syncVarChangedDefinition = changed;
             mirrorModule = mirror;
             return true;

@@ -19,7 +19,7 @@ namespace Mirror
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SyncVarAttribute : Attribute { public string hook; }
 
-    /// <summary>Runs only while the server is active (returns default otherwise).</summary>
+    /// <summary>Runs only while the server is active (otherwise warns and returns default).</summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Constructor)]
     public sealed class ServerAttribute : Attribute { }
 

@@ -24,6 +24,10 @@ namespace Mirror
             return true;
         }
 
+        /// <summary>A [Server] method called while the server is not active warns (a [ServerCallback] one does not).</summary>
+        public static void ServerInactive(string method) =>
+            UnityEngine.Debug.LogWarning("[Server] function '" + method + "' called when server was not active");
+
         public static bool SyncVarChanged<T>(T oldValue, T newValue) => !EqualityComparer<T>.Default.Equals(oldValue, newValue);
     }
 }
