@@ -158,7 +158,7 @@ namespace ValviRo.Effects
             // after a forced sober.
             stoned?.RequestSober();
             hasMunchies = false;
-            peak = 0f;
+            peak = felt = 0f;
         }
 
         /// <summary>Admin testing - kick off the post-high munchies craving.</summary>
