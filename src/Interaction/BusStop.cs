@@ -79,6 +79,8 @@ namespace ValviRo.Interaction
         private void TargetRide(NetworkConnectionToClient target, Vector3 position, float yaw, string stopName)
         {
             GameAudio.Play("door", 0.4f, 1f);
+            // The ride is on, so the shuttle list, which names the stop being left, goes away.
+            ListMenuUI.Close();
             var controller = PlayerInteractor.Local != null ? PlayerInteractor.Local.GetComponent<PlayerController>() : null;
             if (controller == null) return;
             ScreenFade.Transition(() =>

@@ -39,6 +39,8 @@ namespace ValviRo.Player
                     if (File.Exists(FilePath)) data = JsonUtility.FromJson<Data>(File.ReadAllText(FilePath)) ?? new Data();
                 }
                 catch (Exception ex) { Debug.LogWarning("GameSettings: failed to load: " + ex.Message); }
+                // The saved graphics tier is in force from the start.
+                QualitySettings.SetQualityLevel(data.graphics, true);
                 return data;
             }
         }

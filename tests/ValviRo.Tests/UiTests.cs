@@ -86,6 +86,7 @@ namespace ValviRo.Tests
             Restart();
             Assert.True(File.Exists(Path.Combine(DataPath, "Settings.json")));
             Assert.Equal(0.3f, AudioListener.volume, 3);
+            Assert.Equal(0, QualitySettings.GetQualityLevel());
             Press(Keys.escapeKey);
             Assert.Equal(0.3f, SliderOf("Volume").value, 3);
             Assert.Equal(0.8f, SliderOf("Ambience").value, 3);
@@ -341,6 +342,7 @@ namespace ValviRo.Tests
             Seconds(1.5f);
             Assert.InRange(me.transform.position.x, 59f, 61f);
             Assert.NotNull(Shown("Next stop: Lighthouse. Enjoy the island!"));
+            Assert.False(ListMenuUI.IsOpen);
         }
 
         [Fact]

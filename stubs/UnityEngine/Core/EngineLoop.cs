@@ -109,6 +109,7 @@ namespace UnityEngine
             InputSystem.InputState.Reset();
             Application.ResetForTests();
             RenderSettings.Reset();
+            QualitySettings.Reset();
         }
 
         // ---- registry ----

@@ -101,6 +101,7 @@ namespace UnityEngine
 
         public static int GetQualityLevel() => level;
         public static void SetQualityLevel(int index, bool applyExpensiveChanges = true) => level = Mathf.Clamp(index, 0, 2);
+        internal static void Reset() => level = 2;
     }
 
     /// <summary>Editor-only debug drawing: the stand-in has no scene view, so it records the state and draws nothing.</summary>
