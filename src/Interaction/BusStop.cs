@@ -49,7 +49,7 @@ namespace ValviRo.Interaction
             var wallet = interactor.GetComponent<PlayerEconomy>();
             ListMenuUI.Show("Island Shuttle", "You are at: " + stopName,
                 rows.ToArray(),
-                pick => CmdRide(indices[pick]),
+                pick => { ListMenuUI.Close(); CmdRide(indices[pick]); },
                 () => wallet != null ? wallet.Money : 0);
         }
 
