@@ -49,7 +49,7 @@ namespace ValviRo.Interaction
             var wallet = interactor.GetComponent<PlayerEconomy>();
             ListMenuUI.Show("Island Shuttle", "You are at: " + stopName,
                 rows.ToArray(),
-                pick => { ListMenuUI.Close(); CmdRide(indices[pick]); },
+                pick => CmdRide(indices[pick]),
                 () => wallet != null ? wallet.Money : 0);
         }
 

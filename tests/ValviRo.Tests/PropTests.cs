@@ -18,14 +18,6 @@ namespace ValviRo.Tests
     {
         static Keyboard Keys => Keyboard.current;
 
-        public PropTests()
-        {
-            // A fresh start also forgets the bike hint and the frame a bike last took E on, which
-            // World.EmptyWorld does not reset and which the restarted frame count would match.
-            foreach (FieldInfo f in typeof(PlayerBikeRider).GetFields(BindingFlags.Static | BindingFlags.NonPublic))
-                f.SetValue(null, f.FieldType == typeof(int) ? -1 : null);
-        }
-
         /// <summary>Ground and sun under the props already placed, then host from the menu.</summary>
         static PlayerAvatar Play()
         {

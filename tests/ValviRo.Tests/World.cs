@@ -53,7 +53,7 @@ namespace ValviRo.Tests
                 if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
                     Logged.Add(type + ": " + condition + "\n" + stack);
             };
-            foreach (Type t in new[] { typeof(ValviRo.Player.GameSettings), typeof(ValviRo.World.GrowSave), typeof(ValviRo.World.HouseDecorSave), typeof(ValviRo.Player.HudNotice), typeof(ValviRo.Player.RollingUI) })
+            foreach (Type t in new[] { typeof(ValviRo.Player.GameSettings), typeof(ValviRo.World.GrowSave), typeof(ValviRo.World.HouseDecorSave), typeof(ValviRo.Player.HudNotice), typeof(ValviRo.Player.RollingUI), typeof(ValviRo.Bikes.PlayerBikeRider) })
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
                     if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, null);
             ValviRo.Economy.SaveKeys.Clear();
