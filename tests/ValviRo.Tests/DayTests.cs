@@ -315,12 +315,7 @@ namespace ValviRo.Tests
 
         static float Brightness(Color c) => c.r + c.g + c.b;
 
-        static bool Shown(string text)
-        {
-            foreach (UnityEngine.UI.Text t in Object.FindObjectsByType<UnityEngine.UI.Text>())
-                if (t.text != null && t.text.Contains(text)) return true;
-            return false;
-        }
+        static bool Shown(string text) => Screen().Contains(text);
 
         static PlayerStats Stats() => ValviRo.Avatar.PlayerAvatar.Local.GetComponent<PlayerStats>();
 

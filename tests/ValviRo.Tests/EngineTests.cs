@@ -21,15 +21,13 @@ namespace ValviRo.Tests
     /// <summary>The engine rules the game rests on, each seen through the game's own code.</summary>
     public class EngineTests : World
     {
-        readonly List<string> notices = new List<string>();
-
         static int Count<T>() where T : Object => Object.FindObjectsByType<T>(FindObjectsInactive.Include).Length;
 
         ValviRo.Avatar.PlayerAvatar HostOnGround(float size = 400f)
         {
             Level.Ground(size);
             PlayerAvatar me = Host();
-            HudNotice.Notified += notices.Add;
+            Notices.Clear();
             return me;
         }
 
@@ -115,7 +113,7 @@ namespace ValviRo.Tests
             Assert.True(hud.enabled);
 
             Press(Keyboard.current.f12Key);
-            Assert.Contains("Photo saved to Pictures/ValviRo", notices);
+            Assert.Contains("Photo saved to Pictures/ValviRo", Notices);
             byte[] png = File.ReadAllBytes(PhotoMode.LastPhotoPath);
             File.Delete(PhotoMode.LastPhotoPath);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, png.Take(8));
@@ -144,7 +142,7 @@ namespace ValviRo.Tests
             me.GetComponent<PlayerController>().Teleport(new Vector3(0f, 0f, 4.5f), 0f);
             Frames(2);
             Press(Keyboard.current.rKey);
-            Assert.Equal("No flat spot to set the tray down here.", notices.Last());
+            Assert.Equal("No flat spot to set the tray down here.", Notices.Last());
         }
 
         [Fact]

@@ -304,8 +304,7 @@ namespace ValviRo.Tests
             PlayerAvatar other = Join(new Vector3(3f, 0f, 0f));
             var admin = me.GetComponent<PlayerAdmin>();
             admin.Target = other.netId;
-            var notices = new List<string>();
-            HudNotice.Notified += notices.Add;
+            Notices.Clear();
 
             Action[] commands =
             {
@@ -320,8 +319,8 @@ namespace ValviRo.Tests
             foreach (Action command in commands) command();
             Frames(1);
 
-            Assert.Equal(commands.Length, notices.Count);
-            Assert.All(notices, n => Assert.Equal("Admin tools are not available.", n));
+            Assert.Equal(commands.Length, Notices.Count);
+            Assert.All(Notices, n => Assert.Equal("Admin tools are not available.", n));
             Assert.Equal(0, other.GetComponent<PlayerEconomy>().Money);
             Assert.False(other.GetComponent<PlayerGrants>().HasAny);
             Assert.NotNull(other.connectionToClient);
@@ -413,9 +412,7 @@ namespace ValviRo.Tests
 
         // ---- helpers ----
 
-        /// <summary>True when an active uGUI text on screen contains the words.</summary>
-        static bool OnScreen(string words) =>
-            UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>().Any(t => t.text != null && t.text.Contains(words));
+        static bool OnScreen(string words) => Screen().Contains(words);
 
         static UnityEngine.UI.InputField NameField() =>
             UnityEngine.Object.FindObjectsByType<UnityEngine.UI.InputField>()

@@ -22,17 +22,15 @@ namespace ValviRo.Tests
     /// <summary>Host-mode networking as the game's own NetworkBehaviours and network manager use it.</summary>
     public class MirrorTests : World
     {
-        readonly List<string> notices = new List<string>();
-
         PlayerAvatar HostOnGround()
         {
             Level.Ground();
             PlayerAvatar me = Host();
-            HudNotice.Notified += notices.Add;
+            Notices.Clear();
             return me;
         }
 
-        static bool OnScreen(string text) => Object.FindObjectsByType<Text>().Any(t => t.text == text);
+        static bool OnScreen(string text) => Screen().Split('\n').Contains(text);
 
         static int Sounds(string id) => Object.FindObjectsByType<AudioSource>().Count(a => a.name == "OneShot_" + id);
 
@@ -84,7 +82,7 @@ namespace ValviRo.Tests
             Press(Keyboard.current.eKey);
             string track = ValviRo.Audio.RadioMusic.TrackName(0);
             Assert.Equal("[E] Next track (now: " + track + ")", radio.InteractPrompt);
-            Assert.Equal("Radio: " + track, notices.Single());
+            Assert.Equal("Radio: " + track, Notices.Single());
             Assert.True(speaker.isPlaying);
         }
 
@@ -101,7 +99,7 @@ namespace ValviRo.Tests
             // The tray's TargetRpc notice goes to the other client.
             other.GetComponent<PlayerTrayDeploy>().RequestToggle();
             Assert.True(other.GetComponent<PlayerTrayDeploy>().HasTrayOut);
-            Assert.Empty(notices);
+            Assert.Empty(Notices);
 
             // The emote Rpc skips its owner: the host hears the other's cough, not its own twice.
             me.Cough();
@@ -125,7 +123,7 @@ namespace ValviRo.Tests
             Assert.False(tray.GetComponent<Collider>().enabled);
             Assert.True(tray.transform.position.y > 1f);
             Press(Keyboard.current.rKey);
-            Assert.Equal("Put your tray down first (G).", notices.Last());
+            Assert.Equal("Put your tray down first (G).", Notices.Last());
 
             Press(Keyboard.current.gKey);
             Assert.False(carryable.IsCarried);
@@ -133,7 +131,7 @@ namespace ValviRo.Tests
             Assert.Equal(0.015f, tray.transform.position.y, 3);
 
             Press(Keyboard.current.rKey);
-            Assert.Equal("You packed your rolling tray away.", notices.Last());
+            Assert.Equal("You packed your rolling tray away.", Notices.Last());
             Assert.False(NetworkServer.spawned.ContainsKey(id) || NetworkClient.spawned.ContainsKey(id));
             Assert.True(tray == null);
         }

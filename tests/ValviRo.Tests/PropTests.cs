@@ -26,17 +26,6 @@ namespace ValviRo.Tests
             return Host();
         }
 
-        /// <summary>Fills a serialized field the way a scene would.</summary>
-        static T Scene<T>(T prop, string field, object value) where T : Component
-        {
-            prop.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prop, value);
-            return prop;
-        }
-
-        /// <summary>Every text the player can see right now.</summary>
-        static string Screen() => string.Join("\n", Object.FindObjectsByType<UnityEngine.UI.Text>()
-            .Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text)).Select(t => t.text));
-
         /// <summary>Runs frames until the text is on screen (at most the given seconds); false if it never shows.</summary>
         static bool Until(string text, float seconds)
         {
@@ -141,14 +130,6 @@ namespace ValviRo.Tests
         // ---------------------------------------------------------------- bikes
 
         static Bike PlaceBike() => Level.Prop<Bike>("Bike", new Vector3(0f, 0f, 10f), new Vector3(0.9f, 1.1f, 1.9f));
-
-        static void Hold(KeyControl key, float seconds)
-        {
-            key.Press();
-            Seconds(seconds);
-            key.Release();
-            Frames(1);
-        }
 
         [Fact]
         public void BikeMountsRidesRingsAndGetsOff()

@@ -17,7 +17,6 @@ namespace ValviRo.Tests
     public class StashTests : World
     {
         PlayerAvatar me;
-        readonly System.Collections.Generic.List<string> notices = new System.Collections.Generic.List<string>();
         static Keyboard K => Keyboard.current;
         PlayerInventory Inv => me.GetComponent<PlayerInventory>();
         PlayerEconomy Wallet => me.GetComponent<PlayerEconomy>();
@@ -29,13 +28,10 @@ namespace ValviRo.Tests
         {
             Level.Ground();
             me = Host();
-            HudNotice.Notified += notices.Add;
+            Notices.Clear();
             if (money > 0) Wallet.ServerAddMoney(money);
             Frames(1);
         }
-
-        /// <summary>The texts on screen.</summary>
-        internal static string Screen() => string.Join("\n", Object.FindObjectsByType<UnityEngine.UI.Text>().Where(t => t.isActiveAndEnabled).Select(t => t.text));
 
         /// <summary>H down: the joint is lit, then held for a pull of the given seconds.</summary>
         static void LightAndPull(float seconds)
@@ -192,12 +188,12 @@ namespace ValviRo.Tests
             Seconds(1f);
             Assert.True(Stoned.GreenedOut);
             Assert.Equal(1, Stat(StatKey.GreenedOut));
-            Assert.Contains("Whoa... that was a lot. The world is melting. Just breathe.", notices);
+            Assert.Contains("Whoa... that was a lot. The world is melting. Just breathe.", Notices);
             Assert.False(me.GetComponent<CharacterController>().enabled);
             Seconds(12f);
             Assert.False(Stoned.GreenedOut);
             Assert.InRange(Stoned.Level, 0.7f, 0.8f);
-            Assert.Contains("You shake it off. Wow. Maybe slow down a little.", notices);
+            Assert.Contains("You shake it off. Wow. Maybe slow down a little.", Notices);
             Assert.True(me.GetComponent<CharacterController>().enabled);
         }
 
@@ -220,7 +216,7 @@ namespace ValviRo.Tests
             Seconds(40f);
             PlayerHighEffect high = me.GetComponent<PlayerHighEffect>();
             Assert.True(high.HasMunchies);
-            Assert.Contains("The munchies kick in. Maybe raid the fridge?", notices);
+            Assert.Contains("The munchies kick in. Maybe raid the fridge?", Notices);
             Face(fridge.transform.position + Vector3.up);
             Press(K.eKey);
             Assert.Contains("Not enough cash for snacks.", Screen());
@@ -242,7 +238,7 @@ namespace ValviRo.Tests
             high.Sober();
             Seconds(4f);
             Assert.Equal(0f, Stoned.Level);
-            Assert.DoesNotContain("The munchies kick in. Maybe raid the fridge?", notices);
+            Assert.DoesNotContain("The munchies kick in. Maybe raid the fridge?", Notices);
             Assert.False(high.IsHigh);
             Assert.False(high.HasMunchies);
         }

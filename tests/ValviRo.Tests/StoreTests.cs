@@ -30,7 +30,6 @@ namespace ValviRo.Tests
             Frames(1);
         }
 
-        static string Screen() => StashTests.Screen();
 
         /// <summary>Walks up to a counter prop and presses E on it.</summary>
         static void UseCounter<T>(string name, bool networked = false) where T : Component
@@ -154,14 +153,6 @@ namespace ValviRo.Tests
             Mouse.current.leftButton.Press();
             for (int i = 0; i < 8; i++) { Mouse.current.delta.MoveBy(step); Frames(1); }
             Mouse.current.leftButton.Release();
-            Frames(1);
-        }
-
-        static void Hold(KeyControl key, float seconds)
-        {
-            key.Press();
-            Seconds(seconds);
-            key.Release();
             Frames(1);
         }
 

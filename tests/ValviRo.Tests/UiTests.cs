@@ -52,19 +52,12 @@ namespace ValviRo.Tests
             return null;
         }
 
-        /// <summary>Sets a serialized field, as a scene would.</summary>
-        static T Serialized<T>(T c, string field, object value) where T : Component
-        {
-            c.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, value);
-            return c;
-        }
-
         static PlayerEconomy Wallet => PlayerAvatar.Local.GetComponent<PlayerEconomy>();
 
         static JobSite TimingJob()
         {
             Level.Ground();
-            return Serialized(Level.Prop<JobSite>("JobSite", new Vector3(0f, 0f, 10f), new Vector3(1f, 1f, 1f)), "mode", JobMode.Timing);
+            return Scene(Level.Prop<JobSite>("JobSite", new Vector3(0f, 0f, 10f), new Vector3(1f, 1f, 1f)), "mode", JobMode.Timing);
         }
 
         [Fact]
@@ -125,7 +118,7 @@ namespace ValviRo.Tests
         [Fact]
         public void MapOpensAndClosesWithMShowingStopsAndYou()
         {
-            Serialized(Level.Prop<BusStop>("Stop", new Vector3(25f, 0f, 60f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Harbor");
+            Scene(Level.Prop<BusStop>("Stop", new Vector3(25f, 0f, 60f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Harbor");
             PlayerAvatar me = Host();
             Press(Keys.mKey);
             Assert.NotNull(Shown("Sunset Island"));
@@ -327,8 +320,8 @@ namespace ValviRo.Tests
         public void BusRideChargesTheFareAndMovesYouThroughTheFade()
         {
             Level.Ground();
-            Serialized(Level.Prop<BusStop>("Stop1", new Vector3(0f, 0f, 10f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Harbor");
-            Serialized(Level.Prop<BusStop>("Stop2", new Vector3(60f, 0f, 10f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Lighthouse");
+            Scene(Level.Prop<BusStop>("Stop1", new Vector3(0f, 0f, 10f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Harbor");
+            Scene(Level.Prop<BusStop>("Stop2", new Vector3(60f, 0f, 10f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Lighthouse");
             PlayerAvatar me = Host();
             Wallet.ServerAddMoney(1);
             Face(new Vector3(0f, 1f, 10f));

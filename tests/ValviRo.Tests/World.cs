@@ -22,6 +22,9 @@ namespace ValviRo.Tests
         /// <summary>Errors and exceptions logged during the test; a test that expects one clears it.</summary>
         protected readonly List<string> Logged = new List<string>();
 
+        /// <summary>Every HudNotice shown since the start (a test clears it where it starts counting).</summary>
+        protected readonly List<string> Notices = new List<string>();
+
         protected World()
         {
             DataPath = Path.Combine(Path.GetTempPath(), "valviro-tests", Guid.NewGuid().ToString("N"));
@@ -56,6 +59,7 @@ namespace ValviRo.Tests
             foreach (Type t in new[] { typeof(ValviRo.Player.GameSettings), typeof(ValviRo.World.GrowSave), typeof(ValviRo.World.HouseDecorSave), typeof(ValviRo.Player.HudNotice), typeof(ValviRo.Player.RollingUI), typeof(ValviRo.Bikes.PlayerBikeRider) })
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
                     if (!f.IsInitOnly && !f.IsLiteral) f.SetValue(null, null);
+            ValviRo.Player.HudNotice.Notified += Notices.Add;
             ValviRo.Economy.SaveKeys.Clear();
             ValviRo.Player.UiFocus.Clear();
             ValviRo.World.WeatherSystem.Forced = null;
@@ -115,6 +119,33 @@ namespace ValviRo.Tests
                 if (t != null && t.text.Contains(label)) { b.Click(); return; }
             }
             throw new Xunit.Sdk.XunitException("No button labelled " + label);
+        }
+
+        /// <summary>Every text on screen: the active, enabled uGUI texts, one a line.</summary>
+        protected static string Screen() => string.Join("\n", System.Linq.Enumerable.Select(
+            System.Linq.Enumerable.Where(UnityEngine.Object.FindObjectsByType<UnityEngine.UI.Text>(), t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text)),
+            t => t.text));
+
+        /// <summary>Fills a serialized field of a placed prop, as a scene would.</summary>
+        protected static T Scene<T>(T prop, string field, object value) where T : Component
+        {
+            for (Type t = prop.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+                if (f == null) continue;
+                f.SetValue(prop, value);
+                return prop;
+            }
+            throw new MissingFieldException(prop.GetType().Name, field);
+        }
+
+        /// <summary>Holds a key down for the given seconds of game time.</summary>
+        protected static void Hold(UnityEngine.InputSystem.KeyControl key, float seconds)
+        {
+            key.Press();
+            Seconds(seconds);
+            key.Release();
+            Frames(1);
         }
 
         /// <summary>Presses a key for one frame.</summary>
