@@ -30,7 +30,7 @@ namespace ValviRo.UI
         GameObject root;
         Text title, subtitle, moneyText;
         RectTransform list;
-        readonly List<GameObject> rows = new List<GameObject>();
+        readonly List<Button> rows = new List<Button>();
         Action<int> onPick;
         Func<int> money;
         bool open;
@@ -111,13 +111,7 @@ namespace ValviRo.UI
 
         void Fill(Row[] items)
         {
-            // Old rows are hidden at once and destroyed at the end of the frame.
-            foreach (GameObject old in rows)
-            {
-                old.SetActive(false);
-                Destroy(old);
-            }
-            rows.Clear();
+            UiFactory.Remove(rows);
             for (int i = 0; i < items.Length; i++)
             {
                 Row r = items[i];
@@ -132,7 +126,7 @@ namespace ValviRo.UI
                 Text right = UiFactory.MakeLabel(b.transform, r.right ?? string.Empty, 24, TextAnchor.MiddleRight, new Color(.7f, 1f, .7f));
                 UiFactory.Stretch(right.rectTransform, 10f);
                 UiFactory.Fixed(b, 56f);
-                rows.Add(b.gameObject);
+                rows.Add(b);
             }
         }
 

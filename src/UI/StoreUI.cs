@@ -38,7 +38,7 @@ namespace ValviRo.UI
         Button actionButton;
         RectTransform tabBar, list;
         RawImage preview;
-        readonly List<GameObject> tabs = new List<GameObject>();
+        readonly List<Button> tabs = new List<Button>();
         readonly List<Button> rows = new List<Button>();
         readonly List<Entry> entries = new List<Entry>();
         Kind kind;
@@ -102,8 +102,7 @@ namespace ValviRo.UI
 
         void BuildTabs()
         {
-            foreach (GameObject t in tabs) { t.SetActive(false); Destroy(t); }
-            tabs.Clear();
+            UiFactory.Remove(tabs);
             var labels = new List<string>();
             if (kind == Kind.Threads) foreach (CosmeticSlot s in ClothesSlots) labels.Add(CosmeticDatabase.SlotLabel(s));
             else
@@ -116,7 +115,7 @@ namespace ValviRo.UI
                 int index = i;
                 Button b = UiFactory.MakeButton(tabBar, labels[i], () => ShowTab(index), new Vector2(0f, 44f));
                 b.GetComponentInChildren<Text>(true).fontSize = 20;
-                tabs.Add(b.gameObject);
+                tabs.Add(b);
             }
         }
 
@@ -145,10 +144,9 @@ namespace ValviRo.UI
                         entries.Add(new Entry { id = s.strainId, name = s.strainId + " seed", blurb = "Plant it in a grow pot. " + s.description, price = StrainDatabase.SeedPrice(s.strainId), seed = true });
             }
             for (int i = 0; i < tabs.Count; i++)
-                tabs[i].GetComponent<Image>().color = i == tab ? new Color(UiFactory.AccentColor.r, UiFactory.AccentColor.g, UiFactory.AccentColor.b, 0.35f) : new Color(1f, 1f, 1f, 0.10f);
+                tabs[i].GetComponent<Image>().color = UiFactory.RowColor(i == tab);
 
-            foreach (Button r in rows) { r.gameObject.SetActive(false); Destroy(r.gameObject); }
-            rows.Clear();
+            UiFactory.Remove(rows);
             for (int i = 0; i < entries.Count; i++)
             {
                 int row = i;
@@ -181,7 +179,7 @@ namespace ValviRo.UI
             for (int i = 0; i < rows.Count && i < entries.Count; i++)
             {
                 rows[i].GetComponentInChildren<Text>(true).text = "<b>" + entries[i].name + "</b>   <color=#BFE8B0>" + State(entries[i]) + "</color>";
-                rows[i].GetComponent<Image>().color = i == selected ? new Color(1f, 1f, 1f, 0.25f) : new Color(1f, 1f, 1f, 0.10f);
+                rows[i].GetComponent<Image>().color = UiFactory.RowColor(i == selected);
             }
             if (entries.Count == 0) return;
             Entry e = entries[selected];

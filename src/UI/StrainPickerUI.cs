@@ -73,8 +73,7 @@ namespace ValviRo.UI
             options.AddRange(SoloOptions(inventory, grams));
             foreach (string mix in MixOptions(inventory, grams))
                 if (mix != null) options.Add(mix);
-            foreach (Image row in rows) { row.gameObject.SetActive(false); Destroy(row.gameObject); }
-            rows.Clear();
+            UiFactory.Remove(rows);
             for (int i = 0; i < options.Count; i++)
             {
                 int index = i;
@@ -95,7 +94,7 @@ namespace ValviRo.UI
             if (options.Count == 0) return;
             selected = Mathf.Clamp(index, 0, options.Count - 1);
             for (int i = 0; i < rows.Count; i++)
-                rows[i].color = i == selected ? new Color(UiFactory.AccentColor.r, UiFactory.AccentColor.g, UiFactory.AccentColor.b, 0.35f) : new Color(1f, 1f, 1f, 0.10f);
+                rows[i].color = UiFactory.RowColor(i == selected);
             chosenText.text = JointId.Label(options[selected], false);
             PreviewStage stage = PreviewStage.Instance;
             stage.ShowModel(WeedModels.BuildDisplay(options[selected]));

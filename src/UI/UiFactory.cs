@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -138,6 +139,20 @@ namespace ValviRo.UI
             slider.value = value;
             slider.onValueChanged.AddListener(onChanged);
             return slider;
+        }
+
+        /// <summary>The background of a row or tab button: the picked one in the accent colour.</summary>
+        public static Color RowColor(bool picked) => picked ? new Color(AccentColor.r, AccentColor.g, AccentColor.b, 0.35f) : ButtonColor;
+
+        /// <summary>Takes away rows built for an old list: hidden at once, destroyed at the end of the frame.</summary>
+        public static void Remove<T>(List<T> made) where T : Component
+        {
+            foreach (T c in made)
+            {
+                c.gameObject.SetActive(false);
+                UnityEngine.Object.Destroy(c.gameObject);
+            }
+            made.Clear();
         }
 
         /// <summary>A one-line text field with a greyed placeholder; onEndEdit gets the text on Enter or leaving it.</summary>
