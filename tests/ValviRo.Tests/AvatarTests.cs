@@ -1,17 +1,15 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using ValviRo.Avatar;
 using ValviRo.Bikes;
 using ValviRo.Economy;
 using ValviRo.UI;
-using ValviRo.World;
 using Xunit;
 
 namespace ValviRo.Tests
 {
-    /// <summary>Issue 6: the avatar, hand, joint, bud, bike and shop keeper models and the preview stage.</summary>
+    /// <summary>Issue 6: the avatar, hand, joint, bud and bike models and the preview stage (the joint in use: StashTests).</summary>
     public class AvatarTests : World
     {
         static readonly AvatarLook Everything = new AvatarLook
@@ -112,33 +110,6 @@ namespace ValviRo.Tests
         // ---- smoking ----
 
         [Fact]
-        public void AJointIsLitRaisedToTheLipsAndBurnsDown()
-        {
-            PlayerAvatar me = Host();
-            me.GetComponent<PlayerInventory>().ServerAddJoint("Default OG");
-            JointModel fp = me.GetComponentsInChildren<JointModel>(true).Single(j => j != me.Rig.Joint);
-
-            Keyboard.current.hKey.Press();
-            Seconds(0.5f);
-            Assert.True(me.Rig.Joint.gameObject.activeSelf && fp.gameObject.activeInHierarchy);
-            Assert.False(fp.Lit);
-            Seconds(1.5f);
-            Assert.True(me.Rig.Joint.Lit && fp.Lit && me.Rig.HoldsJoint && me.Rig.Drawing);
-            // The third-person arm brings the joint's mouth end to the lips.
-            Assert.True(Vector3.Distance(me.Rig.Joint.transform.position, me.Rig.Mouth.position) < 0.03f);
-            Seconds(1.5f);
-            Keyboard.current.hKey.Release();
-            Seconds(2f);
-
-            Assert.True(fp.BurnZ < JointModel.Length - 0.003f);
-            Assert.True(Part(fp.transform, "Ash").gameObject.activeSelf && !Part(fp.transform, "TwistedTip").gameObject.activeSelf);
-            Assert.True(Part(fp.transform, "Ember").GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
-            // Your own exhale comes out below your view.
-            Assert.True(me.Rig.Smoke.particleCount > 10);
-            Assert.Same(me.GetComponent<ValviRo.Player.PlayerController>().PlayerCamera.transform, me.Rig.Smoke.transform.parent);
-        }
-
-        [Fact]
         public void AnotherPlayersSmokeComesFromTheirMouth()
         {
             Host();
@@ -202,31 +173,7 @@ namespace ValviRo.Tests
             Assert.True(Curl(hand) > 400f);
         }
 
-        [Fact]
-        public void PassingAJointOpensTheFirstPersonHand()
-        {
-            PlayerAvatar me = Host();
-            me.GetComponent<PlayerInventory>().ServerAddJoint("Default OG");
-            Press(Keyboard.current.hKey);
-            Seconds(2f);
-            HandModel hand = me.GetComponentsInChildren<HandModel>(true).Single(h => h.name == "HandL");
-            float holding = Curl(hand);
-
-            me.GetComponent<ValviRo.Player.PlayerController>().Teleport(Vector3.zero, 0f);
-            PlayerAvatar friend = Join(new Vector3(0f, 0f, 1.5f));
-            Press(Keyboard.current.gKey);
-            float least = holding;
-            while (me.Rig.PassTime >= 0f && me.Rig.PassTime < 0.5f)
-            {
-                least = Mathf.Min(least, Curl(hand));
-                Frames(1);
-            }
-
-            Assert.True(friend.GetComponent<ValviRo.Effects.PlayerSmoking>().Holding);
-            Assert.True(least < holding - 60f, "the hand did not open");
-        }
-
-        // ---- buds, the bike, the shop keeper, the preview ----
+        // ---- buds, the bike, the preview ----
 
         [Fact]
         public void BudsAreBuiltWithCalyxesAndHairs()
@@ -261,26 +208,6 @@ namespace ValviRo.Tests
                 Vector3 armEnd = bike.crank.TransformPoint(new Vector3(side * 0.075f, -side * BikeModel.CrankLength, 0f));
                 Assert.True(Mathf.Abs(pedal.position.y - armEnd.y) < 0.001f && Mathf.Abs(pedal.position.z - armEnd.z) < 0.001f);
             }
-        }
-
-        [Fact]
-        public void AShopKeeperIsBuiltAndWavesAtAPlayerWhoComesNear()
-        {
-            var npc = new GameObject("ShopNpc").AddComponent<ShopNpc>();
-            npc.transform.SetPositionAndRotation(new Vector3(0f, 0f, 20f), Quaternion.Euler(0f, 90f, 0f));
-            PlayerAvatar me = Host();
-            me.GetComponent<ValviRo.Player.PlayerController>().Teleport(new Vector3(0f, 0f, 17f), 0f);
-            AvatarRig rig = npc.GetComponentInChildren<AvatarRig>();
-            Assert.NotNull(Part(rig.transform, "Head"));
-
-            bool waved = false;
-            for (int i = 0; i < 60 * 5 && !waved; i++)
-            {
-                Frames(1);
-                waved = rig.HandR.position.y > rig.HeadPivot.position.y;
-            }
-            Assert.True(waved);
-            Assert.InRange(npc.transform.eulerAngles.y, 170f, 190f);
         }
 
         [Fact]
@@ -333,7 +260,7 @@ namespace ValviRo.Tests
         static string Signature(AvatarRig rig) => string.Join("|", rig.GetComponentsInChildren<Renderer>(true).Select(r =>
             r.name + ":" + r.GetComponent<MeshFilter>()?.sharedMesh?.vertexCount + ":" + r.sharedMaterial.color + ":" + r.sharedMaterial.mainTexture?.name));
 
-        static Transform Part(Transform root, string name) =>
+        internal static Transform Part(Transform root, string name) =>
             root.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == name);
 
         static Bounds Bounds(Transform root)
@@ -345,7 +272,7 @@ namespace ValviRo.Tests
         }
 
         /// <summary>How far the fingers are curled: the sum of every finger joint's bend.</summary>
-        static float Curl(HandModel hand) => hand.GetComponentsInChildren<Transform>(true)
+        internal static float Curl(HandModel hand) => hand.GetComponentsInChildren<Transform>(true)
             .Where(t => t.name.StartsWith("Seg") && t.GetComponentsInParent<Transform>(true).Any(p => p.name.StartsWith("Finger")))
             .Sum(t => Mathf.DeltaAngle(0f, t.localEulerAngles.x));
 

@@ -3,7 +3,6 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
-using ValviRo.Admin;
 using ValviRo.Economy;
 using ValviRo.Effects;
 using ValviRo.Interaction;
@@ -236,22 +235,6 @@ namespace ValviRo.Tests
             Assert.Equal("Sour Diesel", pot.Strain);
             Assert.Equal(1, Inventory().CountSeeds("Blue Dream"));
             Assert.False(ValviRo.UI.ListMenuUI.IsOpen);
-        }
-
-        // ---- admin ----
-
-        [Fact]
-        public void TheAdminTimeAndWeatherToolsAreRefused()
-        {
-            Host();
-            double offset = SleepClock.Offset;
-            PlayerAdmin.Local.SetTime(0.9f);
-            PlayerAdmin.Local.SetWeather(WeatherState.Raining);
-            Frames(2);
-
-            Assert.Equal(offset, SleepClock.Offset);
-            Assert.Equal(-1, SleepClock.Instance.WeatherOverride);
-            Assert.True(Shown("Admin tools are not available."));
         }
 
         // ---- helpers ----

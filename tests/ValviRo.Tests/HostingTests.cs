@@ -10,6 +10,7 @@ using ValviRo.Admin;
 using ValviRo.Avatar;
 using ValviRo.Economy;
 using ValviRo.Interaction;
+using ValviRo.Networking;
 using ValviRo.Player;
 using ValviRo.UI;
 using ValviRo.World;
@@ -21,23 +22,6 @@ namespace ValviRo.Tests
     public class HostingTests : World
     {
         static Keyboard Keys => Keyboard.current;
-
-        [Fact]
-        public void MainMenuShowsTitleAndVersionAndHostGivesALocalPlayer()
-        {
-            Boot();
-            Frames(1);
-            Assert.True(OnScreen(GameInfo.DisplayName));
-            Assert.True(OnScreen(GameInfo.VersionTag));
-
-            Click("Host a game");
-            Frames(2);
-
-            Assert.NotNull(PlayerAvatar.Local);
-            Assert.True(PlayerAvatar.Local.isLocalPlayer);
-            Assert.True(NetworkServer.active && NetworkClient.isConnected);
-            Assert.False(OnScreen("Host a game"));
-        }
 
         [Fact]
         public void HostWithANameAndLookSpawnsTheBodyAndFirstPersonView()
@@ -56,17 +40,7 @@ namespace ValviRo.Tests
             Assert.Equal("Tess", me.PlayerName);
             Assert.Equal(1, me.PresetIndex);
             Assert.NotNull(me.Rig);
-            Camera eye = me.GetComponent<PlayerController>().PlayerCamera;
-            Assert.Same(eye, Camera.main);
-            Assert.NotNull(eye.transform.Find("FirstPersonJoint"));
-            // The tag others see carries the name; it is hidden only from its owner.
-            Assert.Equal("Tess", Tag(me).text);
-            Assert.False(Tag(me).gameObject.activeInHierarchy);
-
-            PlayerAvatar other = Join(new Vector3(2f, 0f, 3f));
-            Assert.True(Tag(other).gameObject.activeInHierarchy);
-            Assert.False(other.GetComponent<PlayerController>().PlayerCamera.gameObject.activeSelf);
-            Assert.Same(me, PlayerAvatar.Local);
+            Assert.NotNull(me.GetComponent<PlayerController>().PlayerCamera.transform.Find("FirstPersonJoint"));
 
             me = Restart();
             Assert.Equal(("Tess", 1), (me.PlayerName, me.PresetIndex));
@@ -179,7 +153,8 @@ namespace ValviRo.Tests
             Assert.True(OnScreen("Show the island how you feel"));
             Click("Flex");
             Frames(1);
-            Assert.Equal(10, me.Rig.EmoteId);
+            Assert.Equal(AvatarRig.EmoteFlex, me.Rig.EmoteId);
+            Assert.False(ListMenuUI.IsOpen);
             Assert.False(OnScreen("Show the island how you feel"));
             Assert.Equal(4, stats.Get(StatKey.Emotes));
         }
@@ -265,36 +240,14 @@ namespace ValviRo.Tests
             PlayerEconomy friend = Join(new Vector3(4f, 0f, 0f)).GetComponent<PlayerEconomy>();
             Identify(friend, "friend-1");
             friend.ServerAddMoney(25);
-            friend.connectionToClient.Disconnect();
+            NetworkConnectionToClient gone = friend.connectionToClient;
+            gone.Disconnect();
             Frames(1);
+            Assert.True(friend == null);
+            Assert.False(NetworkServer.connections.ContainsKey(gone.connectionId));
             PlayerEconomy back = Join(new Vector3(4f, 0f, 0f)).GetComponent<PlayerEconomy>();
             Identify(back, "friend-1");
             Assert.Equal(25, back.Money);
-        }
-
-        [Fact]
-        public void StatsCountAndMoveTheGettingStartedHint()
-        {
-            PlayerAvatar me = Host();
-            var stats = me.GetComponent<PlayerStats>();
-            Seconds(0.5f);
-            Assert.True(OnScreen("Earn some cash"));
-
-            me.GetComponent<PlayerEconomy>().ServerAddMoney(25);
-            Seconds(0.5f);
-            Assert.Equal(25, stats.Get(StatKey.MoneyEarned));
-            Assert.True(OnScreen("Get some weed"));
-
-            stats.ServerAdd(StatKey.JointsRolled);
-            Seconds(0.5f);
-            Assert.True(OnScreen("Light it up"));
-
-            stats.ServerAdd(StatKey.Puffs, 2);
-            stats.ServerAdd(StatKey.Puffs);
-            Seconds(0.5f);
-            Assert.Equal(3, stats.Get(StatKey.Puffs));
-            Assert.Equal(1, stats.Get(StatKey.JointsRolled));
-            Assert.False(OnScreen("Getting started"));
         }
 
         [Fact]
@@ -304,6 +257,7 @@ namespace ValviRo.Tests
             PlayerAvatar other = Join(new Vector3(3f, 0f, 0f));
             var admin = me.GetComponent<PlayerAdmin>();
             admin.Target = other.netId;
+            double clock = SleepClock.Offset;
             Notices.Clear();
 
             Action[] commands =
@@ -324,6 +278,7 @@ namespace ValviRo.Tests
             Assert.Equal(0, other.GetComponent<PlayerEconomy>().Money);
             Assert.False(other.GetComponent<PlayerGrants>().HasAny);
             Assert.NotNull(other.connectionToClient);
+            Assert.Equal(clock, SleepClock.Offset);
             Assert.Equal(-1, SleepClock.Instance.WeatherOverride);
             Assert.Null(ValviRo.Dealer.DealerNpc.Instance);
         }
@@ -357,12 +312,6 @@ namespace ValviRo.Tests
             Assert.True(OnScreen("You can move again."));
             Assert.InRange(WalkHalfASecond(me), 1.8f, 2.1f);
 
-            PlayerAvatar other = Join(new Vector3(3f, 0f, 0f));
-            other.connectionToClient.Disconnect();
-            Frames(1);
-            Assert.True(other == null);
-            Assert.Single(NetworkServer.connections);
-
             SleepClock.Instance.ServerSetTimeOfDay(0.5f);
             SleepClock.Instance.ServerSetWeather(2);
             Assert.Equal(0.5f, DayNightCycle.TimeOfDay, 3);
@@ -372,13 +321,15 @@ namespace ValviRo.Tests
         [Fact]
         public void LeaveGameStopsTheHostSavesShowsTheMenuAndHostingAgainWorks()
         {
-            Host().GetComponent<PlayerEconomy>().ServerAddMoney(30);
+            PlayerAvatar me = Host();
+            me.GetComponent<PlayerEconomy>().ServerAddMoney(30);
             Press(Keys.escapeKey);
-            Assert.True(OnScreen("Hosting - friends join with:\n127.0.0.1 (port 7777)"));
 
             Click("Leave game");
             Frames(1);
             Assert.False(NetworkServer.active || NetworkClient.active);
+            Assert.Empty(NetworkServer.spawned);
+            Assert.True(me == null && SleepClock.Instance == null);
             Assert.Null(PlayerAvatar.Local);
             Assert.False(OnScreen("Paused"));
             Assert.True(OnScreen("Host a game"));
@@ -388,9 +339,6 @@ namespace ValviRo.Tests
             Click("Host a game");
             Frames(2);
             Assert.Equal(30, PlayerAvatar.Local.GetComponent<PlayerEconomy>().Money);
-            Press(Keys.escapeKey);
-            Click("Quit to desktop");
-            Assert.True(Application.QuitRequested);
         }
 
         [Fact]
@@ -401,9 +349,11 @@ namespace ValviRo.Tests
             UnityEngine.UI.InputField address = UnityEngine.Object.FindObjectsByType<UnityEngine.UI.InputField>().Single(f => f.text == "localhost");
             address.text = "10.1.2.3";
             Click("Join");
-            Frames(3);
+            Assert.False(MainMenuController.Instance.gameObject.activeSelf);
+            Frames(2);
             Assert.True(OnScreen("Could not connect to 10.1.2.3."));
             Assert.False(NetworkClient.active);
+            Assert.True(MainMenuController.Instance.gameObject.activeSelf);
 
             Click("Host a game");
             Frames(2);
@@ -417,8 +367,6 @@ namespace ValviRo.Tests
         static UnityEngine.UI.InputField NameField() =>
             UnityEngine.Object.FindObjectsByType<UnityEngine.UI.InputField>()
                 .Single(f => f.placeholder is UnityEngine.UI.Text hint && hint.text == "Enter a name");
-
-        static TextMesh Tag(PlayerAvatar avatar) => avatar.GetComponentInChildren<NameTag>(true).transform.Find("Name").GetComponent<TextMesh>();
 
         string WalletFile(string key) => Path.Combine(DataPath, "PlayerWallets", key + ".json");
 

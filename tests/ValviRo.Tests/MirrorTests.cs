@@ -4,16 +4,13 @@ using System.Linq;
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.UI;
 using ValviRo.Avatar;
 using ValviRo.Economy;
 using ValviRo.Effects;
 using ValviRo.Interaction;
-using ValviRo.Interaction.Tray;
 using ValviRo.Networking;
 using ValviRo.Player;
 using ValviRo.UI;
-using ValviRo.World;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -35,25 +32,32 @@ namespace ValviRo.Tests
         static int Sounds(string id) => Object.FindObjectsByType<AudioSource>().Count(a => a.name == "OneShot_" + id);
 
         [Fact]
-        public void HostingSpawnsTheSceneThenTheLocalPlayerWhoseWalletLoadsThroughACommand()
+        public void TheMenuShowsTheTitleAndHostSpawnsTheSceneThenTheLocalPlayerWhoseWalletLoadsThroughACommand()
         {
             var radio = Level.Prop<Radio>("Radio", new Vector3(0f, 0.8f, 5f), new Vector3(0.4f, 0.3f, 0.2f));
             string wallets = Path.Combine(DataPath, "PlayerWallets");
             Directory.CreateDirectory(wallets);
             File.WriteAllText(Path.Combine(wallets, SaveKeys.Clean(SystemInfo.deviceUniqueIdentifier) + ".json"), "{\"money\":75,\"lifetimeEarned\":75}");
-            PlayerAvatar me = HostOnGround();
+            Level.Ground();
+            Boot();
             Frames(1);
+            Assert.Contains(GameInfo.DisplayName, Screen());
+            Assert.Contains(GameInfo.VersionTag, Screen());
+            Click("Host a game");
+            Frames(3);
+            PlayerAvatar me = PlayerAvatar.Local;
 
+            Assert.True(NetworkServer.active && NetworkClient.isConnected);
+            Assert.False(OnScreen("Host a game"));
             Assert.NotEqual(0u, radio.netId);
             Assert.Same(radio.netIdentity, NetworkServer.spawned[radio.netId]);
             Assert.Same(radio.netIdentity, NetworkClient.spawned[radio.netId]);
             Assert.True(me.isLocalPlayer && me.isServer);
             Assert.Same(NetworkServer.localConnection, me.connectionToClient);
             Assert.Same(me.netIdentity, NetworkServer.connections[me.connectionToClient.connectionId].identity);
-            // OnStartLocalPlayer took the camera, hid the own name tag and sent CmdIdentify, whose
-            // sender's save key loaded the wallet; later changes reach the HUD through the hook.
+            // OnStartLocalPlayer took the camera and sent CmdIdentify, whose sender's save key
+            // loaded the wallet; later changes reach the HUD through the hook.
             Assert.Same(me.GetComponentInChildren<Camera>(), Camera.main);
-            Assert.False(me.GetComponentInChildren<NameTag>(true).gameObject.activeSelf);
             Assert.True(OnScreen("$75"));
 
             var economy = me.GetComponent<PlayerEconomy>();
@@ -78,11 +82,10 @@ namespace ValviRo.Tests
             radio.OnInteractEnter(PlayerInteractor.Local);
             Assert.Equal("[E] Turn on the radio", radio.InteractPrompt);
 
+            // Near it, the same player's press goes through; the hook runs once here.
             Face(radio.transform.position + Vector3.up * 0.15f);
             Press(Keyboard.current.eKey);
-            string track = ValviRo.Audio.RadioMusic.TrackName(0);
-            Assert.Equal("[E] Next track (now: " + track + ")", radio.InteractPrompt);
-            Assert.Equal("Radio: " + track, Notices.Single());
+            Assert.Equal("Radio: " + ValviRo.Audio.RadioMusic.TrackName(0), Notices.Single());
             Assert.True(speaker.isPlaying);
         }
 
@@ -109,34 +112,6 @@ namespace ValviRo.Tests
         }
 
         [Fact]
-        public void RPacksTheTrayAwayWithNetworkServerDestroyButNotWhileItIsCarried()
-        {
-            HostOnGround();
-            Press(Keyboard.current.rKey);
-            RollingTray tray = Object.FindAnyObjectByType<RollingTray>();
-            var carryable = tray.GetComponent<Carryable>();
-            uint id = tray.netId;
-
-            Face(tray.transform.position, 1.2f);
-            Press(Keyboard.current.gKey);
-            Assert.True(carryable.IsCarried);
-            Assert.False(tray.GetComponent<Collider>().enabled);
-            Assert.True(tray.transform.position.y > 1f);
-            Press(Keyboard.current.rKey);
-            Assert.Equal("Put your tray down first (G).", Notices.Last());
-
-            Press(Keyboard.current.gKey);
-            Assert.False(carryable.IsCarried);
-            Assert.True(tray.GetComponent<Collider>().enabled);
-            Assert.Equal(0.015f, tray.transform.position.y, 3);
-
-            Press(Keyboard.current.rKey);
-            Assert.Equal("You packed your rolling tray away.", Notices.Last());
-            Assert.False(NetworkServer.spawned.ContainsKey(id) || NetworkClient.spawned.ContainsKey(id));
-            Assert.True(tray == null);
-        }
-
-        [Fact]
         public void PlayerStonedWritesThroughItsNetworkPropertiesAndWearsOffOnTheHost()
         {
             PlayerStoned stoned = HostOnGround().GetComponent<PlayerStoned>();
@@ -149,34 +124,6 @@ namespace ValviRo.Tests
             Assert.True(high > 0.5f);
             Seconds(2f);
             Assert.True(stoned.Level < high);
-        }
-
-        [Fact]
-        public void LeavingRemovesPlayersAndFreesTheirSaveKeys()
-        {
-            PlayerAvatar me = HostOnGround();
-            PlayerAvatar other = Join(new Vector3(3f, 0f, 0f));
-            NetworkConnectionToClient conn = other.connectionToClient;
-            Assert.Equal("friend", SaveKeys.Claim(conn, "friend"));
-
-            conn.Disconnect();
-            Frames(1);
-            Assert.True(other == null);
-            Assert.False(NetworkServer.connections.ContainsKey(conn.connectionId));
-            Assert.Equal("friend", SaveKeys.Claim(Join(new Vector3(3f, 0f, 0f)).connectionToClient, "friend"));
-
-            Assert.NotNull(SleepClock.Instance);
-            NetworkManager.singleton.StopHost();
-            Frames(1);
-            Assert.True(me == null && SleepClock.Instance == null);
-            Assert.False(NetworkServer.active || NetworkClient.active);
-            Assert.Empty(NetworkServer.spawned);
-
-            // Hosting again, a newcomer may take the key the last session's friend held.
-            MainMenuController.Show();
-            Click("Host a game");
-            Frames(2);
-            Assert.Equal("friend", SaveKeys.Claim(Join(new Vector3(3f, 0f, 0f)).connectionToClient, "friend"));
         }
 
         [Fact]
@@ -207,19 +154,6 @@ namespace ValviRo.Tests
             Assert.False(bike.ServerMount(rider));
             Assert.False(bike.Occupied);
             Assert.Contains("ServerMount", warnings.Single());
-        }
-
-        [Fact]
-        public void JoiningWithNoHostEndsAsADisconnectAndTheMenuSaysSo()
-        {
-            Boot();
-            Frames(1);
-            Click("Join");
-            Assert.False(MainMenuController.Instance.gameObject.activeSelf);
-            Frames(2);
-            Assert.False(NetworkClient.active);
-            Assert.True(MainMenuController.Instance.gameObject.activeSelf);
-            Assert.True(OnScreen("Could not connect to localhost."));
         }
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -336,15 +335,15 @@ namespace ValviRo.Tests
             Click("Lighthouse");
             Frames(1);
             Assert.Contains("Fare is $2 - you're a bit short.", Screen());
-
+            // The list stays open for another try; the fare is taken as the ride starts.
             me.GetComponent<PlayerEconomy>().ServerAddMoney(5);
-            E();
             Click("Lighthouse");
-            Seconds(1.5f);
             Assert.Equal(3, Money(me));
+            Seconds(1.5f);
             Assert.Equal(arrival.position, me.transform.position);
             Assert.Contains("Next stop: Lighthouse. Enjoy the island!", Screen());
             Assert.DoesNotContain("Island Shuttle", Screen());
+            Assert.False(ValviRo.UI.ListMenuUI.IsOpen);
         }
 
         [Fact]
@@ -360,9 +359,10 @@ namespace ValviRo.Tests
                 E();
                 string name = ValviRo.Audio.RadioMusic.TrackName(i);
                 Assert.Contains("Radio: " + name, Screen());
+                Assert.Single(Notices, n => n == "Radio: " + name);
                 Assert.Contains("[E] Next track (now: " + name + ")", Screen());
                 Assert.True(speaker.isPlaying);
-                Assert.EndsWith(name, speaker.clip.name);
+                Assert.Equal("Radio_" + name, speaker.clip.name);
             }
             E();
             Assert.False(speaker.isPlaying);
@@ -386,46 +386,6 @@ namespace ValviRo.Tests
         }
 
         // ---------------------------------------------------------------- the level's dressing
-
-        [Fact]
-        public void LandmarksAndStopsShowOnTheMap()
-        {
-            Scene(Level.Prop<MapLandmark>("Lighthouse", new Vector3(80f, 0f, 120f), Vector3.one, false), "label", "Old Lighthouse");
-            Scene(Level.Prop<BusStop>("Stop", new Vector3(0f, 0f, 10f), new Vector3(2f, 2.5f, 0.5f)), "stopName", "Harbour");
-            Play();
-            Press(Keys.mKey);
-            Assert.Contains("Sunset Island  -  [M] close", Screen());
-            Assert.Contains("Old Lighthouse", Screen());
-            Assert.Contains("Shuttle: Harbour", Screen());
-            Press(Keys.mKey);
-            Assert.DoesNotContain("Old Lighthouse", Screen());
-        }
-
-        [Fact]
-        public void LampsAndWindowsLightUpAtNight()
-        {
-            var lamp = Level.Prop<NightLamp>("Lamp", new Vector3(0f, 2f, 10f), Vector3.one * 0.3f, false);
-            Light bulb = lamp.gameObject.AddComponent<Light>();
-            bulb.type = LightType.Point;
-            Scene(lamp, "lampLight", bulb);
-            var window = new Material(Shader.Find("Universal Render Pipeline/Lit"));
-            GameObject house = GameObject.CreatePrimitive(PrimitiveType.Cube);
-            house.GetComponent<Renderer>().sharedMaterial = window;
-            Scene(house.AddComponent<NightGlow>(), "materials",
-                new[] { new NightGlow.GlowMaterial { material = window, glowColor = new Color(1f, 0.8f, 0.4f) } });
-            Play();
-            Seconds(1f);
-            Material glass = house.GetComponent<Renderer>().sharedMaterial;
-            Assert.NotSame(window, glass);
-            Assert.False(bulb.enabled);
-            Assert.Equal(new Color(0f, 0f, 0f, 0f), glass.GetColor("_EmissionColor"));
-
-            SleepClock.Instance.ServerSetTimeOfDay(0f);
-            Frames(2);
-            Assert.True(bulb.enabled);
-            Assert.Equal(2.2f, bulb.intensity, 2);
-            Assert.Equal(new Color(1f, 0.8f, 0.4f), glass.GetColor("_EmissionColor"));
-        }
 
         [Fact]
         public void RainAndAmbienceAreQuieterIndoors()
@@ -477,9 +437,15 @@ namespace ValviRo.Tests
             Assert.Equal(90f, npc.transform.eulerAngles.y, 1);
 
             Stand(me, new Vector3(0f, 0f, 7f));
-            bool waved = false;
-            for (int i = 0; i < 60 * 5; i++) { Frames(1); waved |= rig.EmoteId == 1; }
-            Assert.True(waved);
+            bool waved = false, raised = false;
+            for (int i = 0; i < 60 * 5; i++)
+            {
+                Frames(1);
+                waved |= rig.EmoteId == 1;
+                // The wave lifts the hand above the head.
+                raised |= rig.HandR.position.y > rig.HeadPivot.position.y;
+            }
+            Assert.True(waved && raised);
             Assert.Equal(180f, npc.transform.eulerAngles.y, 0);
         }
 

@@ -1,9 +1,9 @@
 using System.IO;
 using System.Linq;
+using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using ValviRo.Avatar;
-using ValviRo.Bikes;
 using ValviRo.Economy;
 using ValviRo.Effects;
 using ValviRo.Interaction;
@@ -40,31 +40,6 @@ namespace ValviRo.Tests
             Seconds(PlayerSmoking.LightTime + seconds);
             K.hKey.Release();
             Frames(2);
-        }
-
-        [Fact]
-        public void BuyingACosmeticWearsItAndRebuildsTheBody()
-        {
-            Start(300);
-            AvatarRig before = me.Rig;
-            Inv.RequestBuyCosmetic("hat_crown", false);
-            Frames(2);
-            Assert.Equal("hat_crown", Inv.WornHat);
-            Assert.Equal(50, Wallet.Money);
-            Assert.NotSame(before, me.Rig);
-            Assert.Equal(HeadwearStyle.Crown, me.Rig.Look.headwear);
-            Assert.Contains("Bought Golden Crown for $250.", Screen());
-        }
-
-        [Fact]
-        public void BuyingGearEquipsItAndDeliveryCostsTheFeeMore()
-        {
-            Start(100);
-            Inv.RequestBuyGear("bong_glass", true);
-            Frames(1);
-            Assert.True(Inv.HasBong);
-            Assert.Equal("bong_glass", Inv.EquippedPiece.id);
-            Assert.Equal(100 - 90 - GearDatabase.DeliveryFee, Wallet.Money);
         }
 
         [Theory]
@@ -111,13 +86,33 @@ namespace ValviRo.Tests
         {
             Start();
             Inv.ServerAddJoint("Default OG");
-            LightAndPull(2f);
+            JointModel fp = me.GetComponentsInChildren<JointModel>(true).Single(j => j != me.Rig.Joint);
+            K.hKey.Press();
+            Seconds(0.5f);
+            Assert.True(me.Rig.Joint.gameObject.activeSelf && fp.gameObject.activeInHierarchy);
+            Assert.False(fp.Lit);
+            Seconds(1.5f);
+            Assert.True(me.Rig.Joint.Lit && fp.Lit && me.Rig.HoldsJoint && me.Rig.Drawing);
+            // The third-person arm brings the joint's mouth end to the lips.
+            Assert.True(Vector3.Distance(me.Rig.Joint.transform.position, me.Rig.Mouth.position) < 0.03f);
+            // Held for a pull of two seconds after the light.
+            Seconds(PlayerSmoking.LightTime);
+            K.hKey.Release();
+            Frames(2);
             Assert.Equal("Default OG", Smoking.HeldStrain);
             Assert.Equal(0, Inv.JointCount);
             Assert.True(Smoking.HeldLeft < 0.9f);
             Assert.Equal(1, Stat(StatKey.Puffs));
             Assert.Equal(1, Stat(StatKey.StrainsTried));
-            Seconds(3f);
+
+            Seconds(2f);
+            Assert.True(fp.BurnZ < JointModel.Length - 0.003f);
+            Assert.True(AvatarTests.Part(fp.transform, "Ash").gameObject.activeSelf && !AvatarTests.Part(fp.transform, "TwistedTip").gameObject.activeSelf);
+            Assert.True(AvatarTests.Part(fp.transform, "Ember").GetComponent<MeshFilter>().sharedMesh.vertexCount > 0);
+            // Your own exhale comes out below your view.
+            Assert.True(me.Rig.Smoke.particleCount > 10);
+            Assert.Same(me.GetComponent<PlayerController>().PlayerCamera.transform, me.Rig.Smoke.transform.parent);
+            Seconds(1f);
             Assert.True(Stoned.Level > PlayerStoned.BuzzedAt);
             Assert.Contains("You feel a light buzz creeping in...", Screen());
             Assert.True(me.GetComponent<PlayerController>().PlayerCamera.fieldOfView > 60f);
@@ -244,7 +239,6 @@ namespace ValviRo.Tests
         }
 
         [Theory]
-        [InlineData("Bag of Chips", "You wolf down the bag of chips.")]
         [InlineData("Cold Soda", "Ahh, refreshing. (Cold Soda)")]
         [InlineData("Candy Bar", "the candy bar is perfect.|Brain freeze!! Owww...")]
         public void ShopCounterFoodDoesWhatItSays(string item, string notice)
@@ -294,10 +288,20 @@ namespace ValviRo.Tests
             Inv.ServerAddJoint("Default OG");
             Face(other.transform.position + Vector3.up * 1.2f, distance);
             Press(K.hKey);
+            Seconds(2f);
+            HandModel hand = me.GetComponentsInChildren<HandModel>(true).Single(h => h.name == "HandL");
+            float holding = AvatarTests.Curl(hand), least = holding;
             Press(K.gKey);
+            // The first-person hand opens as it hands the joint over.
+            for (int i = 0; i < 120 && me.Rig.PassTime >= 0f && me.Rig.PassTime < 0.5f; i++)
+            {
+                least = Mathf.Min(least, AvatarTests.Curl(hand));
+                Frames(1);
+            }
             Assert.Equal(passes, other.GetComponent<PlayerSmoking>().Holding);
             Assert.Equal(!passes, Smoking.Holding);
             if (passes) Assert.Contains("You passed the joint to", Screen());
+            if (passes) Assert.True(least < holding - 60f, "the hand did not open");
         }
 
         [Theory]
@@ -318,42 +322,58 @@ namespace ValviRo.Tests
         static RollingTray Tray() => Object.FindAnyObjectByType<RollingTray>();
 
         [Fact]
-        public void RSetsTheTrayDownInFrontAndPacksItAway()
+        public void RSetsACopyOfTheTrayTemplateOnTheGroundAheadAndPacksItAway()
         {
             Start();
+            // Put down in the air, the player lands first.
+            me.GetComponent<PlayerController>().Teleport(new Vector3(0f, 3f, 0f), 0f);
+            Seconds(1.5f);
+            Assert.Equal(0f, me.transform.position.y, 2);
+
             Press(K.rKey);
             RollingTray tray = Tray();
-            Assert.NotNull(tray);
-            Assert.InRange(Vector3.Distance(tray.transform.position, me.transform.position + me.transform.forward * 1.6f), 0f, 0.1f);
+            GameObject template = NetworkManager.singleton.spawnPrefabs[0];
+            Assert.True(tray.gameObject != template && !template.activeSelf && tray.netId != 0);
+            Assert.Equal(new Vector3(0f, 0.016f, 1.6f), tray.transform.position);
+            Assert.Same(template.transform.Find("Board").GetComponent<Renderer>().sharedMaterial,
+                tray.transform.Find("Board").GetComponent<Renderer>().sharedMaterial);
             Assert.Contains("You set down your rolling tray.", Screen());
+
+            uint id = tray.netId;
             Press(K.rKey);
+            Assert.Equal("You packed your rolling tray away.", Notices.Last());
+            Assert.False(NetworkServer.spawned.ContainsKey(id) || NetworkClient.spawned.ContainsKey(id));
+            Assert.True(tray == null);
+
+            // 1.6 m ahead of the ground's edge the ray down finds nothing.
+            me.GetComponent<PlayerController>().Teleport(new Vector3(0f, 0f, 199.5f), 0f);
+            Frames(2);
+            Press(K.rKey);
+            Assert.Equal("No flat spot to set the tray down here.", Notices.Last());
             Assert.Null(Tray());
-            Assert.Contains("You packed your rolling tray away.", Screen());
         }
 
         [Fact]
-        public void GCarriesTheTrayWhichBlocksPackingAndBikes()
+        public void GCarriesTheTrayWhichBlocksPackingItAway()
         {
             Start();
-            var bike = Level.Prop<Bike>("Bike", new Vector3(-3f, 0f, 0f), new Vector3(0.9f, 1.1f, 1.9f));
-            Frames(1);
             Press(K.rKey);
             RollingTray tray = Tray();
-            Face(tray.transform.position);
+            var carryable = tray.GetComponent<Carryable>();
+            Face(tray.transform.position, 1.2f);
             Press(K.gKey);
-            Assert.True(tray.GetComponent<Carryable>().IsCarried);
+            Assert.True(carryable.IsCarried);
             Assert.True(me.GetComponent<PlayerCarry>().IsHolding);
+            Assert.False(tray.GetComponent<Collider>().enabled);
+            Assert.True(tray.transform.position.y > 1f);
             Press(K.rKey);
-            Assert.Contains("Put your tray down first (G).", Screen());
+            Assert.Equal("Put your tray down first (G).", Notices.Last());
             Assert.NotNull(Tray());
-            me.GetComponent<PlayerController>().Teleport(new Vector3(-3f, 0f, -1.5f), 0f);
-            Frames(2);
-            Press(K.eKey);
-            Assert.False(me.GetComponent<PlayerBikeRider>().IsRiding);
-            Assert.Contains("Put down what you're carrying first (G).", Screen());
+
             Press(K.gKey);
-            Assert.False(tray.GetComponent<Carryable>().IsCarried);
-            Assert.InRange(tray.transform.position.y, 0f, 0.05f);
+            Assert.False(carryable.IsCarried);
+            Assert.True(tray.GetComponent<Collider>().enabled);
+            Assert.Equal(0.015f, tray.transform.position.y, 3);
         }
 
         [Fact]

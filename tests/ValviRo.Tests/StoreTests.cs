@@ -1,7 +1,6 @@
 using Mirror;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using ValviRo.Admin;
 using ValviRo.Avatar;
 using ValviRo.Dealer;
 using ValviRo.Economy;
@@ -44,6 +43,7 @@ namespace ValviRo.Tests
         public void TheClothesStoreSellsAndWearsClothes()
         {
             Start(300);
+            AvatarRig before = me.Rig;
             UseCounter<ThreadsCounter>("ThreadsCounter");
             Assert.True(StoreUI.IsOpen);
             Assert.Contains("Surf & Threads", Screen());
@@ -53,6 +53,10 @@ namespace ValviRo.Tests
             Frames(1);
             Assert.Equal("hat_crown", Inv.WornHat);
             Assert.Equal(50, Wallet.Money);
+            Assert.Contains("Bought Golden Crown for $250.", Screen());
+            // Wearing it rebuilds the body with the crown on.
+            Assert.NotSame(before, me.Rig);
+            Assert.Equal(HeadwearStyle.Crown, me.Rig.Look.headwear);
             Assert.Contains("Golden Crown</b>   <color=#BFE8B0>Worn", Screen());
             Click("Your own headwear");
             Click("Wear");
@@ -255,13 +259,9 @@ namespace ValviRo.Tests
         }
 
         [Fact]
-        public void AdminSummonIsRefusedHereButTheServerSummonsAndDismisses()
+        public void TheServerSummonsTheDealerAndDismissesHim()
         {
             Start();
-            me.GetComponent<PlayerAdmin>().SummonDealer("Default OG", false);
-            Frames(1);
-            Assert.Contains("Admin tools are not available.", Screen());
-            Assert.Null(DealerNpc.Instance);
             DealerNpc.ServerRequestMeet(NetworkServer.localConnection, "Blue Dream", true);
             DealerNpc.ServerRequestMeet(NetworkServer.localConnection, null, true);
             Frames(1);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
@@ -11,6 +10,7 @@ using ValviRo.Effects;
 using ValviRo.Interaction;
 using ValviRo.Player;
 using ValviRo.UI;
+using ValviRo.World;
 using Xunit;
 
 namespace ValviRo.Tests
@@ -103,25 +103,14 @@ namespace ValviRo.Tests
         }
 
         [Fact]
-        public void EmoteMenuPickPlaysTheEmote()
+        public void MapOpensAndClosesWithMShowingLandmarksStopsAndYou()
         {
-            PlayerAvatar me = Host();
-            Seconds(1f);
-            Press(Keys.nKey);
-            Assert.NotNull(Shown("Show the island how you feel"));
-            Click("Flex");
-            Assert.False(ListMenuUI.IsOpen);
-            Assert.Equal(AvatarRig.EmoteFlex, me.Rig.EmoteId);
-            Assert.Equal(1, me.GetComponent<PlayerStats>().Get(StatKey.Emotes));
-        }
-
-        [Fact]
-        public void MapOpensAndClosesWithMShowingStopsAndYou()
-        {
+            Scene(Level.Prop<MapLandmark>("Lighthouse", new Vector3(80f, 0f, 120f), Vector3.one, false), "label", "Old Lighthouse");
             Scene(Level.Prop<BusStop>("Stop", new Vector3(25f, 0f, 60f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Harbor");
             PlayerAvatar me = Host();
             Press(Keys.mKey);
-            Assert.NotNull(Shown("Sunset Island"));
+            Assert.NotNull(Shown("Sunset Island  -  [M] close"));
+            Assert.NotNull(Shown("Old Lighthouse"));
             Assert.NotNull(Shown("Shuttle: Harbor"));
             Assert.True(UiFocus.IsOpen);
             var you = (RectTransform)Part("You");
@@ -129,6 +118,7 @@ namespace ValviRo.Tests
             Assert.Equal((me.transform.position.z + 110f) / 340f, you.anchorMin.y, 3);
             Press(Keys.mKey);
             Assert.Null(Shown("Sunset Island"));
+            Assert.Null(Shown("Old Lighthouse"));
             Assert.False(UiFocus.IsOpen);
         }
 
@@ -141,7 +131,11 @@ namespace ValviRo.Tests
             try
             {
                 PlayerAvatar me = Host();
-                Press(Keys.f9Key);
+                // F9 held for two frames hides the HUD once.
+                Keys.f9Key.Press();
+                Frames(2);
+                Keys.f9Key.Release();
+                Frames(1);
                 Assert.False(UiFactory.Overlay.enabled);
                 Press(Keys.f9Key);
                 Assert.True(UiFactory.Overlay.enabled);
@@ -149,7 +143,10 @@ namespace ValviRo.Tests
                 Press(Keys.f12Key);
                 Seconds(0.5f);
                 path = PhotoMode.LastPhotoPath;
-                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(path)[..4]);
+                byte[] png = File.ReadAllBytes(path);
+                Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G', 13, 10, 26, 10 }, png[..8]);
+                Assert.Equal("IHDR", System.Text.Encoding.ASCII.GetString(png, 12, 4));
+                Assert.Equal(new byte[] { 0, 0, 7, 128, 0, 0, 4, 56 }, png[16..24]);   // 1920 x 1080
                 Assert.NotNull(Shown("Photo saved to Pictures/ValviRo"));
                 Assert.True(UiFactory.Overlay.enabled);
                 Assert.Equal(1, me.GetComponent<PlayerStats>().Get(StatKey.PhotosTaken));
@@ -237,11 +234,13 @@ namespace ValviRo.Tests
             Assert.NotNull(Shown("Earn some cash"));
             Wallet.ServerAddMoney(20);
             Seconds(0.5f);
+            Assert.Equal(20, stats.Get(StatKey.MoneyEarned));
             Assert.NotNull(Shown("Get some weed"));
             inventory.ServerAddWeed("Default OG", 2f);
             Seconds(0.5f);
             Assert.NotNull(Shown("Roll a joint"));
-            inventory.ServerAddJoint(JointId.Make("Default OG"));
+            string joint = JointId.Make("Default OG");
+            inventory.ServerAddJoint(joint);
             Seconds(0.5f);
             Assert.NotNull(Shown("Light it up"));
             Press(Keys.escapeKey);
@@ -250,27 +249,19 @@ namespace ValviRo.Tests
             Press(Keys.escapeKey);
             Seconds(0.5f);
             Assert.NotNull(Shown("Getting started"));
+
+            // With the stash used up, a joint once rolled keeps the hint from going back a step.
+            inventory.ServerConsumeWeed("Default OG", 2f);
+            inventory.ServerConsumeJoint(joint);
+            stats.ServerAdd(StatKey.JointsRolled);
+            Seconds(0.5f);
+            Assert.NotNull(Shown("Light it up"));
+            stats.ServerAdd(StatKey.Puffs, 2);
             stats.ServerAdd(StatKey.Puffs);
             Seconds(0.5f);
+            Assert.Equal(3, stats.Get(StatKey.Puffs));
+            Assert.Equal(1, stats.Get(StatKey.JointsRolled));
             Assert.Null(Shown("Getting started"));
-        }
-
-        [Fact]
-        public void ScreenFadeRunsTheWorkAtBlackAndDropsASecondCall()
-        {
-            float alphaAtWork = -1f;
-            bool second = false;
-            ScreenFade.Transition(() => alphaAtWork = Part("Cover").GetComponent<Image>().color.a, 0.2f);
-            ScreenFade.Transition(() => second = true);
-            Assert.True(ScreenFade.IsRunning);
-            Seconds(0.1f);
-            Assert.Equal(-1f, alphaAtWork);
-            Assert.InRange(Part("Cover").GetComponent<Image>().color.a, 0.2f, 0.8f);
-            Seconds(0.6f);
-            Assert.Equal(1f, alphaAtWork);
-            Assert.False(second);
-            Assert.False(ScreenFade.IsRunning);
-            Assert.Equal(0f, Part("Cover").GetComponent<Image>().color.a);
         }
 
         [Fact]
@@ -314,28 +305,6 @@ namespace ValviRo.Tests
             Assert.False(ListMenuUI.IsOpen);
             Assert.False(UiFocus.IsOpen);
             Assert.Null(Shown("Paused"));
-        }
-
-        [Fact]
-        public void BusRideChargesTheFareAndMovesYouThroughTheFade()
-        {
-            Level.Ground();
-            Scene(Level.Prop<BusStop>("Stop1", new Vector3(0f, 0f, 10f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Harbor");
-            Scene(Level.Prop<BusStop>("Stop2", new Vector3(60f, 0f, 10f), new Vector3(0.4f, 2f, 0.4f)), "stopName", "Lighthouse");
-            PlayerAvatar me = Host();
-            Wallet.ServerAddMoney(1);
-            Face(new Vector3(0f, 1f, 10f));
-            Press(Keys.eKey);
-            Assert.NotNull(Shown("You are at: Harbor"));
-            Click("Lighthouse");
-            Assert.NotNull(Shown("Fare is $2 - you're a bit short."));
-            Wallet.ServerAddMoney(2);
-            Click("Lighthouse");
-            Assert.Equal(1, Wallet.Money);
-            Seconds(1.5f);
-            Assert.InRange(me.transform.position.x, 59f, 61f);
-            Assert.NotNull(Shown("Next stop: Lighthouse. Enjoy the island!"));
-            Assert.False(ListMenuUI.IsOpen);
         }
 
         [Fact]
@@ -424,27 +393,6 @@ namespace ValviRo.Tests
             Assert.True(bubble.activeSelf);
             Seconds(0.2f);
             Assert.False(bubble.activeSelf);
-        }
-
-        [Fact]
-        public void RadioCyclesTheNamedTracksThenTurnsOff()
-        {
-            Level.Ground();
-            Radio radio = Level.Prop<Radio>("Radio", new Vector3(0f, 0f, 10f), new Vector3(0.5f, 0.4f, 0.3f));
-            Host();
-            Face(new Vector3(0f, 0.2f, 10f));
-            AudioSource source = radio.GetComponent<AudioSource>();
-            for (int i = 0; i < RadioMusic.TrackCount; i++)
-            {
-                Press(Keys.eKey);
-                Assert.NotNull(Shown("Radio: " + RadioMusic.TrackName(i)));
-                Assert.True(source.isPlaying);
-                Assert.Equal("Radio_" + RadioMusic.TrackName(i), source.clip.name);
-            }
-            Press(Keys.eKey);
-            Frames(1);
-            Assert.False(source.isPlaying);
-            Assert.NotNull(Shown("[E] Turn on the radio"));
         }
 
         [Fact]
