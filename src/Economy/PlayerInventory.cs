@@ -17,18 +17,18 @@ namespace ValviRo.Economy
     /// </summary>
     public class PlayerInventory : NetworkBehaviour
     {
-        [SyncVar(hook = nameof(OnLookChanged))] private string wornOutfit = CosmeticDatabase.DefaultOutfit;
-        [SyncVar(hook = nameof(OnLookChanged))] private string wornHair = CosmeticDatabase.DefaultHair;
-        [SyncVar(hook = nameof(OnLookChanged))] private string wornHat = CosmeticDatabase.DefaultHat;
-        [SyncVar(hook = nameof(OnLookChanged))] private string wornGlasses = CosmeticDatabase.DefaultGlasses;
-        [SyncVar(hook = nameof(OnLookChanged))] private string wornNeck = CosmeticDatabase.DefaultNeck;
+        [SyncVar(hook = nameof(OnStateChanged))] private string wornOutfit = CosmeticDatabase.DefaultOutfit;
+        [SyncVar(hook = nameof(OnStateChanged))] private string wornHair = CosmeticDatabase.DefaultHair;
+        [SyncVar(hook = nameof(OnStateChanged))] private string wornHat = CosmeticDatabase.DefaultHat;
+        [SyncVar(hook = nameof(OnStateChanged))] private string wornGlasses = CosmeticDatabase.DefaultGlasses;
+        [SyncVar(hook = nameof(OnStateChanged))] private string wornNeck = CosmeticDatabase.DefaultNeck;
 
-        [SyncVar(hook = nameof(OnLookChanged))] private string equippedLighter = GearDatabase.DefaultLighter;
-        [SyncVar(hook = nameof(OnLookChanged))] private string equippedPapers = GearDatabase.DefaultPapers;
-        [SyncVar(hook = nameof(OnLookChanged))] private string equippedPiece = GearDatabase.DefaultPiece;
-        [SyncVar(hook = nameof(OnLookChanged))] private string equippedGrinder = GearDatabase.DefaultGrinder;
-        [SyncVar(hook = nameof(OnLookChanged))] private string equippedMat = GearDatabase.DefaultMat;
-        [SyncVar(hook = nameof(OnLookChanged))] private string equippedTray = GearDatabase.DefaultTray;
+        [SyncVar(hook = nameof(OnStateChanged))] private string equippedLighter = GearDatabase.DefaultLighter;
+        [SyncVar(hook = nameof(OnStateChanged))] private string equippedPapers = GearDatabase.DefaultPapers;
+        [SyncVar(hook = nameof(OnStateChanged))] private string equippedPiece = GearDatabase.DefaultPiece;
+        [SyncVar(hook = nameof(OnStateChanged))] private string equippedGrinder = GearDatabase.DefaultGrinder;
+        [SyncVar(hook = nameof(OnStateChanged))] private string equippedMat = GearDatabase.DefaultMat;
+        [SyncVar(hook = nameof(OnStateChanged))] private string equippedTray = GearDatabase.DefaultTray;
 
         private readonly SyncList<WeedStack> stacks = new SyncList<WeedStack>();
         private readonly SyncList<string> joints = new SyncList<string>();
@@ -82,7 +82,7 @@ namespace ValviRo.Economy
             ownedCosmetics.Callback += (op, i, a, b) => changed();
         }
 
-        private void OnLookChanged(string oldValue, string newValue) => InventoryChanged?.Invoke();
+        private void OnStateChanged(string oldValue, string newValue) => InventoryChanged?.Invoke();
 
         public override void OnStartLocalPlayer()
         {
