@@ -315,7 +315,7 @@ namespace ValviRo.Avatar
             if (rig != null && !isLocalPlayer) rig.Sitting = newValue;
         }
 
-        // Called on every peer from voice.
+        // Called on every peer from push-to-talk (RpcSetSpeaking).
         public void SetSpeaking(bool speaking)
         {
             if (nameTag != null) nameTag.SetSpeaking(speaking);
@@ -374,11 +374,32 @@ namespace ValviRo.Avatar
             }
 
             if (!isLocalPlayer) return;
+            HandleTalk();
             HandleInput();
             UpdateFirstPerson();
         }
 
         private float stonedShown;
+
+        /// <summary>
+        /// T opens the chat line. V is push-to-talk: held, this player is shown speaking on every
+        /// peer; the release always ends it, even with a panel open.
+        /// </summary>
+        private void HandleTalk()
+        {
+            Keyboard kb = Keyboard.current;
+            if (kb == null) return;
+            if (kb.vKey.wasReleasedThisFrame) CmdSetSpeaking(false);
+            if (UiFocus.IsOpen) return;
+            if (kb.tKey.wasPressedThisFrame) ChatUI.OpenLine();
+            else if (kb.vKey.wasPressedThisFrame) CmdSetSpeaking(true);
+        }
+
+        [Command]
+        private void CmdSetSpeaking(bool speaking) => RpcSetSpeaking(speaking);
+
+        [ClientRpc]
+        private void RpcSetSpeaking(bool speaking) => SetSpeaking(speaking);
 
         private void HandleInput()
         {

@@ -1,12 +1,14 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
+using ValviRo.Avatar;
+using ValviRo.Player;
 
 namespace ValviRo.UI
 {
     /// <summary>
     /// The chat log in the lower left: the last lines said, each with its speaker, your own in the
-    /// accent colour. It fades away a while after the last message.
+    /// accent colour. It fades away a while after the last message. T opens a chat line under it.
     /// </summary>
     public class ChatUI : MonoBehaviour
     {
@@ -19,12 +21,50 @@ namespace ValviRo.UI
         Text log;
         CanvasGroup group;
         float hideAt;
+        InputField line;
+
+        static ChatUI Instance
+        {
+            get
+            {
+                if (instance == null) instance = new GameObject("ChatUI").AddComponent<ChatUI>();
+                return instance;
+            }
+        }
 
         /// <summary>Adds a line; isLocal marks your own.</summary>
         public static void Post(string senderName, string text, bool isLocal)
         {
-            if (instance == null) instance = new GameObject("ChatUI").AddComponent<ChatUI>();
-            instance.Add(senderName, text, isLocal);
+            Instance.Add(senderName, text, isLocal);
+        }
+
+        /// <summary>
+        /// Opens the chat line. It holds UiFocus, so movement and Escape are its own; Enter says the
+        /// line and closes it, Escape or an empty line closes it unsaid.
+        /// </summary>
+        public static void OpenLine()
+        {
+            ChatUI c = Instance;
+            if (c.line == null)
+            {
+                c.line = UiFactory.MakeInputField(UiFactory.Overlay.transform, string.Empty, "Say something", c.Send, new Vector2(560f, 44f));
+                UiFactory.Place((RectTransform)c.line.transform, Vector2.zero, Vector2.zero, new Vector2(22f, 66f), new Vector2(560f, 44f));
+            }
+            c.line.text = string.Empty;
+            c.line.gameObject.SetActive(true);
+            UiFocus.Push(c, c.CloseLine);
+        }
+
+        void Send(string text)
+        {
+            CloseLine();
+            if (!string.IsNullOrWhiteSpace(text)) PlayerAvatar.Local?.Say(text);
+        }
+
+        void CloseLine()
+        {
+            line.gameObject.SetActive(false);
+            UiFocus.Pop(this);
         }
 
         void OnDestroy()

@@ -6,7 +6,7 @@
 //   hold <key> / release <key>
 //   look <dx> <dy>         moves the mouse
 //   mouse                  clicks the left mouse button
-//   screen                 prints the texts on screen
+//   screen                 prints the texts on screen, and who is shown speaking (push-to-talk)
 //   quit
 using System;
 using System.Collections.Concurrent;
@@ -89,6 +89,9 @@ namespace Player
         {
             foreach (Text t in UnityEngine.Object.FindObjectsByType<Text>())
                 if (t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text)) System.Console.WriteLine("| " + t.text.Replace("\n", "\n| "));
+            // No renderer draws the green name tag and the moving mouth, so they are told here.
+            foreach (ValviRo.Avatar.PlayerAvatar p in ValviRo.Avatar.PlayerAvatar.All)
+                if (p.Rig != null && p.Rig.Speaking) System.Console.WriteLine("(speaking: " + p.PlayerName + ")");
             System.Console.WriteLine("--");
         }
     }

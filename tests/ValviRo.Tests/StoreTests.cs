@@ -102,8 +102,10 @@ namespace ValviRo.Tests
         public void OrderedAwayFromACounterEachItemCostsTheDeliveryFee()
         {
             Start(100);
-            GearShopUI.Show(true);
+            Press(K.tabKey);
+            Click("Smoke Shack");
             Frames(1);
+            Assert.False(ListMenuUI.IsOpen);
             Assert.Contains("(delivered, +$5 an item)", Screen());
             Click("Bongs");
             Click("Glass Bong");
@@ -226,8 +228,7 @@ namespace ValviRo.Tests
         public void TextingTheDealerBringsHimAndHeSellsWeed()
         {
             Start(100);
-            ValviRo.Phone.Phone.Local.RequestTextDealer();
-            Frames(2);
+            Press(K.pKey);
             Assert.True(DealerNpc.Instance.IsAvailable);
             Assert.Contains("Your dealer is waiting 6m ahead with some Default OG.", Screen());
             Assert.Contains("Dealer: 6m straight ahead", Screen());
@@ -239,6 +240,20 @@ namespace ValviRo.Tests
             Assert.Equal(80, Wallet.Money);
             Assert.False(DealerNpc.Instance.IsAvailable);
             Assert.DoesNotContain("Dealer:", Screen());
+        }
+
+        [Fact]
+        public void ThePhoneTextsTheDealerForAnUnlockedStrain()
+        {
+            Start(150);
+            Press(K.tabKey);
+            Assert.Contains("Blue Dream", Screen());
+            Assert.DoesNotContain("Pineapple Express", Screen());
+            Click("Blue Dream");
+            Frames(1);
+            Assert.False(ListMenuUI.IsOpen);
+            Assert.True(DealerNpc.Instance.IsAvailable);
+            Assert.Contains("with some Blue Dream.", Screen());
         }
 
         [Fact]

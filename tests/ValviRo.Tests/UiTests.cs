@@ -354,16 +354,68 @@ namespace ValviRo.Tests
             GameSettings.PlayerName = "Tess";
             PlayerAvatar me = Host();
             PlayerAvatar other = Join(new Vector3(3f, 0f, 3f));
-            me.Say("hi <there>");
-            me.Say("too fast");
+            Chat("hi <there>");
+            Chat("too fast");
             other.Say("yo");
             string log = Shown("Tess (you):").text;
             Assert.Contains("<color=#" + ColorUtility.ToHtmlStringRGB(UiFactory.AccentColor) + "><b>Tess (you):</b></color> hi there", log);
             Assert.Contains("<b>...:</b></color> yo", log);
             Assert.DoesNotContain("too fast", log);
             Seconds(0.5f);
-            me.Say("now");
+            // Escape closes the line unsaid and does not reach the pause menu; so does an empty line.
+            Press(Keys.tKey);
+            Assert.True(UiFocus.IsOpen);
+            Shown("Say something").GetComponentInParent<InputField>().text = "never mind";
+            Press(Keys.escapeKey);
+            Assert.False(UiFocus.IsOpen);
+            Assert.Null(Shown("Resume"));
+            Chat("");
+            Assert.False(UiFocus.IsOpen);
+            Chat("now");
             Assert.EndsWith("</color> now", Shown("Tess (you):").text);
+            Assert.DoesNotContain("never mind", Shown("Tess (you):").text);
+        }
+
+        /// <summary>T opens the chat line; the line is typed and Enter ends it.</summary>
+        static void Chat(string line)
+        {
+            Press(Keys.tKey);
+            InputField field = Shown("Say something").GetComponentInParent<InputField>();
+            field.text = line;
+            field.Submit();
+            Frames(1);
+        }
+
+        [Fact]
+        public void HoldingVShowsYouSpeakingOnEveryPeerUntilReleased()
+        {
+            PlayerAvatar me = Host();
+            PlayerAvatar other = Join(new Vector3(3f, 0f, 3f));
+            TextMesh name = me.GetComponentInChildren<NameTag>(true).transform.Find("Name").GetComponent<TextMesh>();
+            Color quiet = name.color;
+            Keys.vKey.Press();
+            Frames(2);
+            Assert.True(me.Rig.Speaking);
+            Assert.NotEqual(quiet, name.color);
+            Assert.False(other.Rig.Speaking);
+            Keys.vKey.Release();
+            Frames(1);
+            Assert.False(me.Rig.Speaking);
+            Assert.Equal(quiet, name.color);
+        }
+
+        [Fact]
+        public void TabPTAndVDoNothingWhileAnotherPanelIsOpen()
+        {
+            Host();
+            Press(Keys.nKey);
+            Assert.NotNull(Shown("Emotes"));
+            foreach (KeyControl key in new[] { Keys.tabKey, Keys.pKey, Keys.tKey, Keys.vKey })
+                Press(key);
+            Assert.Null(Shown("Phone"));
+            Assert.Null(Shown("Say something"));
+            Assert.Null(ValviRo.Dealer.DealerNpc.Instance);
+            Assert.False(PlayerAvatar.Local.Rig.Speaking);
         }
 
         [Fact]
