@@ -1,25 +1,82 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using Mirror;
 using UnityEngine;
 
 namespace ValviRo.Economy
 {
     /// <summary>
-    /// The player's counters, one per StatKey, synced to everyone. No save is kept for them: the
-    /// server fills them with zeros when the player starts, and an empty list means "not loaded
-    /// yet" (GoalHud waits for them).
+    /// The player's counters, one per StatKey, synced to everyone. The server fills them with
+    /// zeros when the player starts, then loads them from the player's claimed save key
+    /// (PlayerStats/&lt;key&gt;.json) and saves them on every change. An empty list means "not
+    /// loaded yet" (GoalHud waits for them).
     /// </summary>
     public class PlayerStats : NetworkBehaviour
     {
         public readonly SyncList<int> counts = new SyncList<int>();
 
         /// <summary>The blends and strains this player has smoked, for StrainsTried (server only).</summary>
-        private readonly System.Collections.Generic.HashSet<string> strainsTried = new System.Collections.Generic.HashSet<string>();
+        private readonly HashSet<string> strainsTried = new HashSet<string>();
+
+        /// <summary>The claimed save key; empty until claimed, and nothing is saved under an empty key.</summary>
+        private string saveKey = string.Empty;
+
+        /// <summary>Field names are the JSON keys.</summary>
+        [Serializable]
+        private class StatsData
+        {
+            public List<int> counts = new List<int>();
+            public List<string> strainsTried = new List<string>();
+        }
+
+        private static string PathFor(string key) => Path.Combine(Application.persistentDataPath, "PlayerStats", key + ".json");
 
         public override void OnStartServer()
         {
             base.OnStartServer();
             counts.Clear();
             for (int i = 0; i < (int)StatKey.Count; i++) counts.Add(0);
+        }
+
+        public override void OnStartLocalPlayer()
+        {
+            base.OnStartLocalPlayer();
+            CmdIdentify(SystemInfo.deviceUniqueIdentifier);
+        }
+
+        /// <summary>Loads under the connection's save key, the one the wallet and the stash use.</summary>
+        [Command]
+        private void CmdIdentify(string clientDeviceId, NetworkConnectionToClient sender = null)
+        {
+            saveKey = SaveKeys.Claim(sender ?? connectionToClient, clientDeviceId);
+            if (saveKey.Length == 0 || !File.Exists(PathFor(saveKey))) return;
+            try
+            {
+                StatsData d = JsonUtility.FromJson<StatsData>(File.ReadAllText(PathFor(saveKey)));
+                // A save from before a key was added is shorter; the new counters stay at zero.
+                for (int i = 0; d?.counts != null && i < d.counts.Count && i < counts.Count; i++) counts[i] = d.counts[i];
+                if (d?.strainsTried != null) strainsTried.UnionWith(d.strainsTried);
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning($"PlayerStats: failed to load for '{saveKey}': {e.Message}");
+            }
+        }
+
+        [Server]
+        private void Save()
+        {
+            if (saveKey.Length == 0) return;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(PathFor(saveKey)));
+                File.WriteAllText(PathFor(saveKey), JsonUtility.ToJson(new StatsData { counts = new List<int>(counts), strainsTried = new List<string>(strainsTried) }));
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning($"PlayerStats: failed to save for '{saveKey}': {e.Message}");
+            }
         }
 
         public int Get(StatKey key)
@@ -34,6 +91,7 @@ namespace ValviRo.Economy
             int i = (int)key;
             if (i < 0 || i >= counts.Count || amount == 0) return;
             counts[i] += amount;
+            Save();
         }
 
         [Server]
@@ -42,6 +100,7 @@ namespace ValviRo.Economy
             int i = (int)key;
             if (i < 0 || i >= counts.Count) return;
             counts[i] = value;
+            Save();
         }
 
         /// <summary>Records a strain or blend smoked; StrainsTried counts the distinct ones.</summary>

@@ -135,7 +135,7 @@ namespace ValviRo.Player
             PlayerEconomy economy = interactor != null ? interactor.GetComponent<PlayerEconomy>() : null;
             // Rebinds only when the tracked component changes, moving the handler so there is
             // never a double subscription or a leak.
-            if (economy != trackedEconomy)
+            if (!ReferenceEquals(economy, trackedEconomy))
             {
                 if (trackedEconomy != null) trackedEconomy.MoneyChanged -= OnMoneyChanged;
                 trackedEconomy = economy;
@@ -155,7 +155,7 @@ namespace ValviRo.Player
         private void UpdateInventory(PlayerInteractor interactor)
         {
             PlayerInventory inventory = interactor != null ? interactor.GetComponent<PlayerInventory>() : null;
-            if (inventory != trackedInventory)
+            if (!ReferenceEquals(inventory, trackedInventory))
             {
                 if (trackedInventory != null) trackedInventory.InventoryChanged -= OnInventoryChanged;
                 trackedInventory = inventory;

@@ -10,6 +10,7 @@
 //   quit
 using System;
 using System.Collections.Concurrent;
+using System.Globalization;
 using System.Reflection;
 using System.Threading;
 using UnityEngine;
@@ -48,12 +49,15 @@ namespace Player
                         if (field == null) System.Console.WriteLine("Click a text field first.");
                         else { field.text = rest; field.Submit(); }
                         break;
-                    case "press": Key(rest)?.Press(); Key(rest)?.Release(); break;
+                    case "press": KeyControl key = Key(rest); key?.Press(); key?.Release(); break;
                     case "hold": Key(rest)?.Press(); break;
                     case "release": Key(rest)?.Release(); break;
                     case "look":
                         string[] d = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                        if (d.Length == 2) Mouse.current.delta.MoveBy(new Vector2(float.Parse(d[0]), float.Parse(d[1])));
+                        if (d.Length == 2 && float.TryParse(d[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float dx)
+                            && float.TryParse(d[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float dy))
+                            Mouse.current.delta.MoveBy(new Vector2(dx, dy));
+                        else System.Console.WriteLine("Usage: look <dx> <dy>, e.g. look 20 -5.5");
                         break;
                     case "mouse": Mouse.current.leftButton.Press(); Mouse.current.leftButton.Release(); break;
                     case "screen": Screen(); break;
@@ -75,7 +79,8 @@ namespace Player
         {
             foreach (Selectable s in UnityEngine.Object.FindObjectsByType<Selectable>())
             {
-                Text t = s is InputField input ? input.placeholder as Text : s.GetComponentInChildren<Text>();
+                // A text field is matched by the text it shows or by its placeholder.
+                Text t = s is InputField input ? (input.textComponent.text.Contains(label, StringComparison.OrdinalIgnoreCase) ? input.textComponent : input.placeholder as Text) : s.GetComponentInChildren<Text>();
                 if (t == null || !t.text.Contains(label, StringComparison.OrdinalIgnoreCase)) continue;
                 if (s is Button b) b.Click();
                 else if (s is InputField input2) field = input2;

@@ -323,6 +323,9 @@ namespace ValviRo.Tests
         {
             PlayerAvatar me = Host();
             me.GetComponent<PlayerEconomy>().ServerAddMoney(30);
+            me.GetComponent<PlayerInventory>().ServerAddWeed("Default OG", 2f);
+            Frames(1);
+            Assert.True(OnScreen("$30") && OnScreen("Weed: 2g"));
             Press(Keys.escapeKey);
 
             Click("Leave game");
@@ -333,6 +336,9 @@ namespace ValviRo.Tests
             Assert.Null(PlayerAvatar.Local);
             Assert.False(OnScreen("Paused"));
             Assert.True(OnScreen("Host a game"));
+            // The last game's money and stash lines are gone from the menu the frame after.
+            Frames(1);
+            Assert.False(OnScreen("$30") || OnScreen("Weed:"));
             Assert.True(Cursor.visible && Cursor.lockState == CursorLockMode.None);
             Assert.Contains("\"money\":30", File.ReadAllText(WalletFile(SaveKeys.Clean(SystemInfo.deviceUniqueIdentifier))));
 

@@ -262,6 +262,13 @@ namespace ValviRo.Tests
             Assert.Equal(3, stats.Get(StatKey.Puffs));
             Assert.Equal(1, stats.Get(StatKey.JointsRolled));
             Assert.Null(Shown("Getting started"));
+
+            // The counters are kept with the player's saves: after a restart the hint stays done.
+            stats = Restart().GetComponent<PlayerStats>();
+            Seconds(0.5f);
+            Assert.Equal(3, stats.Get(StatKey.Puffs));
+            Assert.Equal(20, stats.Get(StatKey.MoneyEarned));
+            Assert.Null(Shown("Getting started"));
         }
 
         [Fact]
