@@ -50,10 +50,11 @@ namespace ValviRo.Economy
         private void CmdIdentify(string clientDeviceId, NetworkConnectionToClient sender = null)
         {
             saveKey = SaveKeys.Claim(sender ?? connectionToClient, clientDeviceId);
-            if (saveKey.Length == 0 || !File.Exists(PathFor(saveKey))) return;
+            string path = PathFor(saveKey);
+            if (saveKey.Length == 0 || !File.Exists(path)) return;
             try
             {
-                StatsData d = JsonUtility.FromJson<StatsData>(File.ReadAllText(PathFor(saveKey)));
+                StatsData d = JsonUtility.FromJson<StatsData>(File.ReadAllText(path));
                 // A save from before a key was added is shorter; the new counters stay at zero.
                 for (int i = 0; d?.counts != null && i < d.counts.Count && i < counts.Count; i++) counts[i] = d.counts[i];
                 if (d?.strainsTried != null) strainsTried.UnionWith(d.strainsTried);
@@ -68,10 +69,11 @@ namespace ValviRo.Economy
         private void Save()
         {
             if (saveKey.Length == 0) return;
+            string path = PathFor(saveKey);
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(PathFor(saveKey)));
-                File.WriteAllText(PathFor(saveKey), JsonUtility.ToJson(new StatsData { counts = new List<int>(counts), strainsTried = new List<string>(strainsTried) }));
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, JsonUtility.ToJson(new StatsData { counts = new List<int>(counts), strainsTried = new List<string>(strainsTried) }));
             }
             catch (Exception e)
             {
