@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using ValviRo.Audio;
 using ValviRo.Avatar;
 using ValviRo.Player;
+using ValviRo.UI;
 
 namespace ValviRo.Economy
 {
@@ -88,6 +90,35 @@ namespace ValviRo.Economy
         {
             base.OnStartLocalPlayer();
             CmdIdentify(SystemInfo.deviceUniqueIdentifier);
+        }
+
+        /// <summary>I opens the inventory, on the local player only and not while another panel has focus.</summary>
+        private void Update()
+        {
+            if (!isLocalPlayer || UiFocus.IsOpen) return;
+            if (Keyboard.current != null && Keyboard.current.iKey.wasPressedThisFrame) ShowInventory();
+        }
+
+        /// <summary>
+        /// What the player holds: weed by strain, the joints, seeds by strain and the equipped gear.
+        /// The rows are information only; a pick closes the list.
+        /// </summary>
+        private void ShowInventory()
+        {
+            var rows = new List<ListMenuUI.Row>();
+            foreach (string strain in Strains())
+                rows.Add(new ListMenuUI.Row { label = strain, hint = "weed", right = $"{GramsOf(strain):0.#}g", enabled = true });
+            rows.Add(new ListMenuUI.Row { label = "Joints", right = JointCount.ToString(), enabled = true });
+            var seedStrains = new List<string>();
+            foreach (string strain in seeds)
+            {
+                if (seedStrains.Contains(strain)) continue;
+                seedStrains.Add(strain);
+                rows.Add(new ListMenuUI.Row { label = strain, hint = "seeds", right = "x" + CountSeeds(strain), enabled = true });
+            }
+            foreach (GearItem gear in new[] { EquippedGrinder, EquippedPapers, EquippedMat, EquippedTray, EquippedPiece, EquippedLighter })
+                rows.Add(new ListMenuUI.Row { label = gear.slot.ToString(), right = gear.name, enabled = true });
+            ListMenuUI.Show("Inventory", "What you're holding", rows.ToArray(), pick => ListMenuUI.Close());
         }
 
         /// <summary>

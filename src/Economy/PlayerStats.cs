@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using Mirror;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using ValviRo.Player;
+using ValviRo.UI;
 
 namespace ValviRo.Economy
 {
@@ -43,6 +47,34 @@ namespace ValviRo.Economy
         {
             base.OnStartLocalPlayer();
             CmdIdentify(SystemInfo.deviceUniqueIdentifier);
+        }
+
+        /// <summary>J opens the journal, on the local player only and not while another panel has focus.</summary>
+        private void Update()
+        {
+            if (!isLocalPlayer || UiFocus.IsOpen) return;
+            if (Keyboard.current != null && Keyboard.current.jKey.wasPressedThisFrame) ShowJournal();
+        }
+
+        /// <summary>A row per counter, named from its key, then a Map row that opens the map.</summary>
+        private void ShowJournal()
+        {
+            var rows = new List<ListMenuUI.Row>();
+            for (StatKey key = 0; key < StatKey.Count; key++)
+                rows.Add(new ListMenuUI.Row { label = Label(key), right = Get(key).ToString(), enabled = true });
+            rows.Add(new ListMenuUI.Row { label = "Map", hint = "the whole island", enabled = true });
+            ListMenuUI.Show("Journal", "Your counters", rows.ToArray(), pick =>
+            {
+                ListMenuUI.Close();
+                if (pick == (int)StatKey.Count) MapUI.OpenMap();
+            });
+        }
+
+        /// <summary>The key's name as words: JointsRolled reads "Joints rolled".</summary>
+        private static string Label(StatKey key)
+        {
+            string name = key.ToString();
+            return name[0] + Regex.Replace(name.Substring(1), "[A-Z]", m => " " + m.Value.ToLowerInvariant());
         }
 
         /// <summary>Loads under the connection's save key, the one the wallet and the stash use.</summary>
@@ -118,5 +150,11 @@ namespace ValviRo.Economy
 
         [Command]
         private void CmdPhotoCredit() => ServerAdd(StatKey.PhotosTaken);
+
+        /// <summary>The local controller hands in the whole meters it walked.</summary>
+        public void RequestMetersWalked(int meters) => CmdMetersWalked(meters);
+
+        [Command]
+        private void CmdMetersWalked(int meters) => ServerAdd(StatKey.MetersWalked, meters);
     }
 }

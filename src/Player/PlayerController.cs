@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using ValviRo.Admin;
 using ValviRo.Audio;
+using ValviRo.Economy;
 
 namespace ValviRo.Player
 {
@@ -49,6 +50,8 @@ namespace ValviRo.Player
         private CharacterController controller;
         private Vector3 verticalVelocity;
         private float stepAccumulator;
+        /// <summary>Meters walked on foot not yet handed to PlayerStats (under one).</summary>
+        private float metersWalked;
         private bool frozen;
         private bool flying;
         private bool hasFocus;
@@ -392,8 +395,20 @@ namespace ValviRo.Player
             }
             else
             {
+                CountWalked(transform.position - posBeforeMove);
                 UpdateFootsteps();
             }
+        }
+
+        /// <summary>Adds the step's horizontal distance and hands whole meters to the server.</summary>
+        private void CountWalked(Vector3 moved)
+        {
+            moved.y = 0f;
+            metersWalked += moved.magnitude;
+            if (metersWalked < 1f) return;
+            int whole = (int)metersWalked;
+            metersWalked -= whole;
+            GetComponent<PlayerStats>()?.RequestMetersWalked(whole);
         }
 
         public bool IsFlying => flying;

@@ -171,6 +171,16 @@ namespace ValviRo.Tests
             Assert.False(bike.Occupied);
             Assert.False(me.Rig.Riding);
             Assert.True(Vector3.Distance(bike.transform.position, me.transform.position) < 1.5f);
+            // The ride and the teleports on and off the bike are no walking.
+            Assert.Equal(0, me.GetComponent<PlayerStats>().Get(StatKey.MetersWalked));
+        }
+
+        [Fact]
+        public void WalkingOnFootCountsTheMetersWalked()
+        {
+            PlayerAvatar me = Play();
+            Hold(Keys.wKey, 2f);
+            Assert.InRange(me.GetComponent<PlayerStats>().Get(StatKey.MetersWalked), 7, 8);
         }
 
         [Theory]

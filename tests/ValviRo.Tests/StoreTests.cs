@@ -257,6 +257,25 @@ namespace ValviRo.Tests
         }
 
         [Fact]
+        public void IListsTheWeedJointsSeedsAndEquippedGear()
+        {
+            Start(100);
+            Inv.ServerAddWeed("Blue Dream", 3.5f);
+            Inv.ServerAddSeed("Default OG");
+            Inv.ServerAddSeed("Default OG");
+            Inv.RequestBuyGear("grinder_wood", false);
+            Frames(1);
+            Press(K.iKey);
+            string listed = Screen();
+            Assert.Contains("<b>Blue Dream</b>   <size=18>weed</size>\n3.5g", listed);
+            Assert.Contains("<b>Joints</b>\n0", listed);
+            Assert.Contains("<b>Default OG</b>   <size=18>seeds</size>\nx2", listed);
+            Assert.Contains("<b>Grinder</b>\nWooden Grinder", listed);
+            Click("Joints");
+            Assert.False(ListMenuUI.IsOpen);
+        }
+
+        [Fact]
         public void TheDealerRefusesWhileOutAndWhenBroke()
         {
             Start();

@@ -412,7 +412,7 @@ namespace ValviRo.Tests
         }
 
         [Fact]
-        public void TabPTAndVDoNothingWhileAnotherPanelIsOpen()
+        public void TabPTVIAndJDoNothingWhileAnotherPanelIsOpen()
         {
             Host();
             Press(Keys.nKey);
@@ -423,6 +423,28 @@ namespace ValviRo.Tests
             Assert.Null(Shown("Say something"));
             Assert.Null(ValviRo.Dealer.DealerNpc.Instance);
             Assert.False(PlayerAvatar.Local.Rig.Speaking);
+
+            Press(Keys.escapeKey);
+            Press(Keys.tabKey);
+            Press(Keys.iKey);
+            Press(Keys.jKey);
+            Assert.NotNull(Shown("Phone"));
+            Assert.Null(Shown("Inventory"));
+            Assert.Null(Shown("Journal"));
+        }
+
+        [Fact]
+        public void JListsTheCountersAndItsMapRowOpensTheMap()
+        {
+            PlayerAvatar me = Host();
+            me.GetComponent<PlayerStats>().ServerAdd(StatKey.JointsRolled, 2);
+            Press(Keys.jKey);
+            Assert.Contains("<b>Joints rolled</b>\n2", Screen());
+            Assert.Contains("<b>Greened out</b>\n0", Screen());
+            Click("<b>Map</b>");
+            Frames(1);
+            Assert.Null(Shown("Journal"));
+            Assert.NotNull(Shown("Sunset Island  -  [M] close"));
         }
 
         [Fact]
