@@ -138,7 +138,7 @@ namespace ValviRo.Bikes
             // This is only the starting pose. Animate moves the pedals again every tick through
             // PedalPosition.
             parts.pedalLeft = PartBuilder.Prim(PrimitiveType.Cube, root, "PedalL", mTyre,
-                BottomBracket + new Vector3(-PedalSpread, -CrankLength, 0f),
+                BottomBracket + new Vector3(-PedalSpread, CrankLength, 0f),
                 new Vector3(0.07f, 0.020f, 0.11f));
             parts.pedalRight = PartBuilder.Prim(PrimitiveType.Cube, root, "PedalR", mTyre,
                 BottomBracket + new Vector3(PedalSpread, -CrankLength, 0f),

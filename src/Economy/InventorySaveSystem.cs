@@ -36,6 +36,10 @@ namespace ValviRo.Economy
 
         private static string DirectoryPath => Path.Combine(Application.persistentDataPath, "PlayerInventories");
 
+        // Keys whose file is there but could not be read: their saves are held back, so an empty
+        // inventory never overwrites the real one.
+        private static readonly HashSet<string> unreadable = new HashSet<string>();
+
         private static string PathFor(string deviceId) => Path.Combine(DirectoryPath, deviceId + ".json");
 
         public static InventoryData Load(string deviceId)
@@ -47,6 +51,7 @@ namespace ValviRo.Economy
                 return data;
             }
 
+            unreadable.Remove(deviceId);
             try
             {
                 string path = PathFor(deviceId);
@@ -62,6 +67,7 @@ namespace ValviRo.Economy
             catch (Exception ex)
             {
                 Debug.LogWarning($"InventorySaveSystem: failed to load for '{deviceId}': {ex.Message}");
+                unreadable.Add(deviceId);
             }
 
             data.stacks = data.stacks ?? new List<WeedStack>();
@@ -91,7 +97,7 @@ namespace ValviRo.Economy
 
         public static void Save(string deviceId, InventoryData data)
         {
-            if (string.IsNullOrEmpty(deviceId))
+            if (string.IsNullOrEmpty(deviceId) || unreadable.Contains(deviceId))
             {
                 return;
             }

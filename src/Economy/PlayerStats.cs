@@ -94,6 +94,7 @@ namespace ValviRo.Economy
             catch (Exception e)
             {
                 Debug.LogWarning($"PlayerStats: failed to load for '{saveKey}': {e.Message}");
+                saveKey = string.Empty;   // no saves, so zeros never overwrite the unreadable file
             }
         }
 

@@ -17,6 +17,10 @@ namespace ValviRo.Economy
 
         private static string DirectoryPath => System.IO.Path.Combine(Application.persistentDataPath, "PlayerWallets");
 
+        // Ids whose file is there but could not be read: their saves are held back, so a fresh
+        // wallet never overwrites the real one.
+        private static readonly System.Collections.Generic.HashSet<string> unreadable = new System.Collections.Generic.HashSet<string>();
+
         private static string PathFor(string deviceId)
         {
             return System.IO.Path.Combine(DirectoryPath, $"{deviceId}.json");
@@ -30,6 +34,7 @@ namespace ValviRo.Economy
             lifetimeEarned = 0;
             if (string.IsNullOrEmpty(deviceId)) return;
 
+            unreadable.Remove(deviceId);
             try
             {
                 string path = PathFor(deviceId);
@@ -48,15 +53,16 @@ namespace ValviRo.Economy
             }
             catch (System.Exception e)
             {
-                // Load failures only warn, never throw, so a bad file costs the player their
-                // balance rather than blocking the session.
+                // Load failures only warn, never throw, so a bad file doesn't block the session;
+                // the file is kept, as this id's saves are held back.
                 Debug.LogWarning($"WalletSaveSystem: failed to load wallet for '{deviceId}': {e.Message}");
+                unreadable.Add(deviceId);
             }
         }
 
         public static void Save(string deviceId, int money, int lifetimeEarned)
         {
-            if (string.IsNullOrEmpty(deviceId)) return;
+            if (string.IsNullOrEmpty(deviceId) || unreadable.Contains(deviceId)) return;
 
             try
             {

@@ -121,8 +121,9 @@ namespace ValviRo.Effects
         void OnDestroy()
         {
             if (Local == this) Local = null;
-            // Drops the post-process volume weight so the high look doesn't outlive this player.
-            if (volume != null) volume.weight = 0f;
+            // Drops the post-process volume weight so the high look doesn't outlive this player,
+            // and its own copy of the profile with it.
+            if (volume != null) { volume.weight = 0f; Destroy(volume.profile); }
         }
 
         void FindVolume()

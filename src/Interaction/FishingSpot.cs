@@ -206,6 +206,7 @@ namespace ValviRo.Interaction
             bitten = false;
             if (activeSpot == this) activeSpot = null;
             if (rod != null) Destroy(rod);
+            if (line != null) Destroy(line.material);
             if (bobber != null) Destroy(bobber);
             rod = null;
             bobber = null;

@@ -165,8 +165,8 @@ namespace ValviRo.Player
         {
             frozen = value;
             // Disabling the CharacterController also stops Move and isGrounded from acting while
-            // frozen.
-            if (controller != null) controller.enabled = !value;
+            // frozen. Unfreezing mid-flight leaves it off, as flight has no collisions.
+            if (controller != null) controller.enabled = !value && !flying;
             // Cleared so a fall in progress does not resume with stale speed after unfreezing.
             verticalVelocity = Vector3.zero;
         }

@@ -84,6 +84,13 @@ namespace ValviRo.Player
             RollingUI.ProgressUpdated -= OnRollingProgress;
         }
 
+        private void OnDestroy()
+        {
+            // The player's components outlive the HUD, so their handlers to it go with it.
+            if (trackedEconomy != null) trackedEconomy.MoneyChanged -= OnMoneyChanged;
+            if (trackedInventory != null) trackedInventory.InventoryChanged -= OnInventoryChanged;
+        }
+
         private void Update()
         {
             // Polled each frame because the local player can appear or be replaced after the HUD

@@ -268,6 +268,11 @@ namespace ValviRo.Interaction.Tray {
             }
         }
 
+        // The paper's mesh is this prop's own, so it goes with the prop.
+        void OnDestroy() {
+            if (paper != null) Destroy(paper.mesh);
+        }
+
         void BuildPaperAndRope() {
             rollGroup = new GameObject("RollGroup").transform;
             rollGroup.SetParent(transform, false); rollGroup.localPosition = PaperCenter;
