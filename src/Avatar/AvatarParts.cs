@@ -27,12 +27,11 @@ namespace ValviRo.Avatar
             return PartBuilder.Cached($"haircap{grow:0.###}_{yLow:0.###}", () =>
             {
                 var r = new List<Ring>();
-                // Rings run bottom to top with rising height, except the first two, which both
-                // follow yLow. A yLow at or above 0.03 puts the second ring at or above 0.06,
-                // level with or above the third, fixed ring, so the cap folds. Buzz's 0.03 lands
-                // exactly on 0.06, and Mohawk's 0.05 lands at 0.08.
+                // Rings run bottom to top with rising height; the first two follow yLow. The
+                // second sits 0.03 above the first, or halfway to the third, fixed ring at 0.06
+                // where that would reach it (Buzz's 0.03, Mohawk's 0.05), so the cap never folds.
                 r.Add(new Ring(yLow, 0.092f + grow, 0.070f, 0f, -0.050f));
-                r.Add(new Ring(yLow + 0.03f, 0.097f + grow, 0.085f + grow, 0f, -0.03f));
+                r.Add(new Ring(yLow + 0.03f < 0.06f ? yLow + 0.03f : (yLow + 0.06f) * 0.5f, 0.097f + grow, 0.085f + grow, 0f, -0.03f));
                 r.Add(new Ring(0.06f, 0.096f + grow, 0.098f + grow, 0f, -0.016f));
                 r.Add(new Ring(0.085f, 0.088f + grow, 0.098f + grow, 0f, -0.010f));
                 r.Add(new Ring(0.105f, 0.070f + grow, 0.085f + grow, 0f, -0.012f));

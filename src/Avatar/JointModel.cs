@@ -188,12 +188,13 @@ namespace ValviRo.Avatar
         public void SetState(bool isLit, float left)
         {
             left = Mathf.Clamp01(left);
-            // On lighting, the display starts from the given amount with a small stub of ash
-            // rather than animating down from the previous value.
+            // On lighting, the display and the burn point start from the given amount with a small
+            // stub of ash rather than animating down from the previous value.
             if (isLit && !lit)
             {
                 ashLen = 0.0006f;
                 shownLeft = left;
+                burnZ = Mathf.Lerp(MinBurnZ, Length, left);
             }
             // A jump back up of more than 5%, such as a fresh joint or a network correction, snaps
             // the display at once instead of creeping. Going unlit clears the ash entirely.

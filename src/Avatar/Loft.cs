@@ -92,8 +92,10 @@ namespace ValviRo.Avatar
                     AddTri(verts, normals, tris, b, c, d);
                 }
 
-            if (capBottom) Cap(rings[0], verts, normals, uvs, tris, segments, Vector3.down);
-            if (capTop) Cap(rings[n - 1], verts, normals, uvs, tris, segments, Vector3.up);
+            // Each cap faces away from its neighbouring ring, so rings stacked downward are capped
+            // outward too.
+            if (capBottom) Cap(rings[0], verts, normals, uvs, tris, segments, rings[0].y > rings[1].y ? Vector3.up : Vector3.down);
+            if (capTop) Cap(rings[n - 1], verts, normals, uvs, tris, segments, rings[n - 1].y < rings[n - 2].y ? Vector3.down : Vector3.up);
 
             var mesh = new Mesh { name = name };
             mesh.SetVertices(verts);

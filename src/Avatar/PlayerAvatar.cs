@@ -127,6 +127,8 @@ namespace ValviRo.Avatar
         {
             if (fpJoint != null) Destroy(fpJoint.gameObject);
             if (fpLighterRig != null) Destroy(fpLighterRig.gameObject);
+            if (fpBong != null) Destroy(fpBong.root);
+            fpBong = null;
             fpJoint = null;
             fpHand = null;
             fpJointModel = null;

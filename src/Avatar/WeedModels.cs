@@ -467,6 +467,8 @@ namespace ValviRo.Avatar
             var n1 = center + Random01(rng) * size;
             var n2 = center + Random01(rng) * size;
             var n3 = center + Random01(rng) * size * 0.6f;
+            // Faces are wound against the corners' centroid, which always lies inside the flake.
+            center = (cc + n1 + n2 + n3) / 4f;
 
             var ua = In(poolUv, sub, sub2);
             var ub = In(poolUv, sub + 0.2f, sub2);

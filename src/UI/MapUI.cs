@@ -137,7 +137,8 @@ namespace ValviRo.UI
             zoom.clearFlags = CameraClearFlags.SolidColor;
             zoom.backgroundColor = new Color(0.16f, 0.4f, 0.55f);  // sea
             // The camera is not left targeting the texture. It draws into the map only through the
-            // render request, so it never renders to the screen.
+            // render request, or with the map as its target for the fallback's one render, so it
+            // never renders to the screen.
             zoom.targetTexture = null;
             zoom.allowHDR = false;
             zoom.allowMSAA = false;
@@ -156,7 +157,10 @@ namespace ValviRo.UI
             if (RenderPipeline.SupportsRenderRequest(zoom, request))
                 RenderPipeline.SubmitRenderRequest(zoom, request);
             else
+            {
+                zoom.targetTexture = map;
                 zoom.Render();
+            }
             RenderSettings.fog = oldFog;
             // The camera is only needed for this one render, so it is destroyed straight after.
             Destroy(cam);

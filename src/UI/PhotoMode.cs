@@ -112,10 +112,10 @@ namespace ValviRo.UI
             {
                 try
                 {
-                    // The file name has one-second resolution, so two shots taken within the same
-                    // second write to the same path.
+                    // The file name has millisecond resolution, so two shots taken within the same
+                    // second each keep their own file.
                     string path = Path.Combine(PhotoFolder(),
-                        "ValviRo_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".png");
+                        "ValviRo_" + System.DateTime.Now.ToString("yyyyMMdd_HHmmss_fff") + ".png");
                     File.WriteAllBytes(path, tex.EncodeToPNG());
                     LastPhotoPath = path;
                     HudNotice.Show("Photo saved to Pictures/ValviRo");

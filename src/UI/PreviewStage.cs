@@ -23,6 +23,9 @@ namespace ValviRo.UI
         // with the stage and the stage lights nothing real.
         static readonly Vector3 Origin = new Vector3(5200f, 5000f, 5200f);
 
+        // The stage's own layer: only its two lights light it, and they light nothing else.
+        const int StageLayer = 31;
+
         /// <summary>
         /// Lazily created on first use; there is no DontDestroyOnLoad here, so a scene change that
         /// destroys it leaves a fake-null reference and the next access builds a fresh stage.
@@ -87,6 +90,7 @@ namespace ValviRo.UI
             keyL.intensity = 1.25f;
             keyL.color = new Color(1f, 0.96f, 0.88f);
             keyL.shadows = LightShadows.None;
+            keyL.cullingMask = 1 << StageLayer;
 
             var fill = new GameObject("Fill");
             fill.transform.SetParent(transform, false);
@@ -97,6 +101,7 @@ namespace ValviRo.UI
             fillL.intensity = 1.2f;
             fillL.color = new Color(0.75f, 0.85f, 1f);
             fillL.shadows = LightShadows.None;
+            fillL.cullingMask = 1 << StageLayer;
 
             // ---- a podium under the avatar, so it is standing somewhere ---
             var p = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
@@ -163,6 +168,18 @@ namespace ValviRo.UI
             spinner.localRotation = Quaternion.Euler(0f, headAndShoulders ? -25f : -20f, 0f);
             spin = 0f;
             cam.enabled = true;
+            Isolate();
+        }
+
+        /// <summary>
+        /// Puts everything on the stage on its layer and leaves that layer out of the scene's own
+        /// lights, so the sun and the level's lights never change how a picture is lit.
+        /// </summary>
+        void Isolate()
+        {
+            foreach (Transform t in GetComponentsInChildren<Transform>(true)) t.gameObject.layer = StageLayer;
+            foreach (Light l in FindObjectsByType<Light>())
+                if (!l.transform.IsChildOf(transform)) l.cullingMask &= ~(1 << StageLayer);
         }
 
         /// <summary>
@@ -199,7 +216,7 @@ namespace ValviRo.UI
             // its own pivot, which is fine on an avatar and not here, because
             // here the pivot is all there is.
             var centre = first ? b.center - spinner.position : Vector3.zero;
-            model.transform.localPosition = -centre;
+            model.transform.localPosition -= centre;
 
             // Half the bounds diagonal is a sphere that holds the whole model; the 0.15 floor
             // keeps tiny items from pulling the camera inside the near plane.
@@ -218,9 +235,10 @@ namespace ValviRo.UI
             // the old one.
             cam.transform.LookAt(spinner.position);
 
-            spinner.localRotation = Quaternion.Euler(0f, -30f, 0f);
+            spinner.localRotation = Quaternion.Euler(0f, -20f, 0f);
             spin = 0f;
             cam.enabled = true;
+            Isolate();
         }
 
         /// <summary>Stop rendering and put the stage away. Called when the UI closes.</summary>

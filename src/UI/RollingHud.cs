@@ -172,6 +172,8 @@ namespace ValviRo.UI
             {
                 float x = 28f + span * (i + 0.5f);
                 pips[i].rectTransform.anchoredPosition = new Vector2(x, -18f);
+                // A pip left mid-pop by a quick step goes back to its size.
+                pips[i].rectTransform.localScale = Vector3.one;
                 pipLabels[i].rectTransform.anchoredPosition = new Vector2(x, -36f);
             }
         }

@@ -214,17 +214,28 @@ namespace ValviRo.Tests
         public void ThePreviewStageShowsAnAvatarThenAModel()
         {
             PreviewStage stage = PreviewStage.Instance;
+            Light sun = new GameObject("Sun").AddComponent<Light>();
+            sun.type = LightType.Directional;
             stage.ShowAvatar(Everything, false);
             Frames(1);
             Camera cam = stage.GetComponentInChildren<Camera>();
             AvatarRig rig = stage.GetComponentInChildren<AvatarRig>();
             Assert.True(cam.enabled && cam.targetTexture == stage.Texture);
+            // The stage's key light lights the stage alone, and the sun leaves the stage out.
+            int onStage = 1 << Part(rig.transform, "Head").gameObject.layer;
+            Light key = Part(stage.transform, "Key").GetComponent<Light>();
+            Assert.True(key.cullingMask == onStage && (sun.cullingMask & onStage) == 0 && (sun.cullingMask & 1) == 1);
             Assert.True(Vector3.Angle(cam.transform.forward, rig.transform.position + Vector3.up - cam.transform.position) < 10f);
 
-            stage.ShowModel(WeedModels.BuildDisplay("Northern Lights"));
+            GameObject bud = WeedModels.BuildDisplay("Northern Lights");
+            bud.transform.localPosition = new Vector3(0.5f, 0f, 0f);
+            stage.ShowModel(bud);
             Frames(1);
             Assert.Null(stage.GetComponentInChildren<AvatarRig>());
-            Bounds model = Bounds(stage.transform.Find("Spinner"));
+            Transform spinner = stage.transform.Find("Spinner");
+            Bounds model = Bounds(spinner);
+            // Centred on the turntable's axis, whatever its own offset was.
+            Assert.True(new Vector2(model.center.x - spinner.position.x, model.center.z - spinner.position.z).magnitude < 0.01f);
             Assert.True(Vector3.Angle(cam.transform.forward, model.center - cam.transform.position) < 5f);
             Assert.InRange(Vector3.Distance(cam.transform.position, model.center), model.extents.magnitude, cam.farClipPlane);
 
@@ -240,6 +251,10 @@ namespace ValviRo.Tests
             Assert.InRange(Radius(plain, 0f, 0.4f), 0.0599f, 0.0601f);
             Assert.InRange(Radius(plain, 0.1f, 0.2f), 0.0549f, 0.0551f);
             Assert.InRange(Radius(plain, 0.3999f, 0.4f), 0.0199f, 0.0201f);
+            // It hangs down, so the shoulder cap faces up and the tip cap down.
+            Vector3[] at = plain.vertices, normals = plain.normals;
+            Assert.Equal(Vector3.up, normals[System.Array.IndexOf(at, Vector3.zero)]);
+            Assert.Equal(Vector3.down, normals[System.Array.IndexOf(at, new Vector3(0f, -0.4f, 0f))]);
             // The calf swells and the tip is fuller.
             Mesh shin = Loft.Limb(0.4f, 0.06f, 0.04f, tipScale: 1.05f, pert: 0.06f);
             Assert.True(Radius(shin, 0.1f, 0.2f) > Radius(plain, 0.1f, 0.2f) + 0.002f);

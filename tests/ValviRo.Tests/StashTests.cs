@@ -123,8 +123,15 @@ namespace ValviRo.Tests
         {
             Start();
             Inv.ServerAddJoint("Default OG@0.10");
+            JointModel fp = me.GetComponentsInChildren<JointModel>(true).Single(j => j != me.Rig.Joint);
+            int flakes = 0;
+            fp.AshFlicked += () => flakes++;
             Press(K.hKey);
             Assert.True(Smoking.Holding);
+            // Lit where it was left: no flake of ash for the part already smoked.
+            Seconds(PlayerSmoking.LightTime + 0.3f);
+            Assert.True(fp.Lit);
+            Assert.Equal(0, flakes);
             Seconds(12f);
             Assert.False(Smoking.Holding);
             Assert.Equal(0, Inv.JointCount);

@@ -68,6 +68,8 @@ namespace UnityEngine
         public float range { get; set; } = 10f;
         public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; } = LightShadows.None;
+        /// <summary>The layers this light lights (all by default).</summary>
+        public int cullingMask { get; set; } = -1;
     }
 
     public static class RenderSettings
