@@ -55,9 +55,9 @@ namespace ValviRo.World
             // out the hours you stood outside for and leave the sky blank until you reloaded.
             main.startLifetime = new ParticleSystem.MinMaxCurve(1e7f);
             main.startSpeed = 0f;
-            // World space keeps emitted stars where they were placed rather than carrying them
-            // with the transform as it follows the camera each frame.
-            main.simulationSpace = ParticleSystemSimulationSpace.World;
+            // Local space carries the stars with the transform as it follows the camera each
+            // frame, so the dome stays centred on the viewer.
+            main.simulationSpace = ParticleSystemSimulationSpace.Local;
             // Room for the 900 stars emitted below.
             main.maxParticles = 1200;
 

@@ -51,13 +51,14 @@ namespace ValviRo.World
             if (sky == null || sky.shader == null || sky.shader.name != "ValviRo/StylizedSky")
             {
                 var shader = Shader.Find("ValviRo/StylizedSky");
-                // If the shader is not found, sky stays as the scene skybox or null; Update then
-                // returns early while sky is null.
+                // If the shader is not found, sky is left null, so the scene's own skybox is never
+                // written to and Update returns early.
                 if (shader != null)
                 {
                     sky = new Material(shader);
                     RenderSettings.skybox = sky;
                 }
+                else sky = null;
             }
             else
             {

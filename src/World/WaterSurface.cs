@@ -140,10 +140,10 @@ namespace ValviRo.World
                 // keeps rising (r*0.35) with no wrap seam.
                 Vector3 dir = ShoreDir(r % foamRows);
                 float shore = ShoreRadius(dir);
-                // Reaches across the dry side of the shoreline (+2.5) and the
-                // wet side (-1) so wave run-up has foam to ride up the beach.
-                foamBase[r * 2] = centerY + dir * (shore + 2.5f);
-                foamBase[r * 2 + 1] = centerY + dir * (shore - 1f);
+                // Reaches 1 m out on the wet side of the shoreline and 2.5 m up
+                // the dry side, so wave run-up has foam to ride up the beach.
+                foamBase[r * 2] = centerY + dir * (shore + 1f);
+                foamBase[r * 2 + 1] = centerY + dir * (shore - 2.5f);
                 uv[r * 2] = new Vector2(0f, r * 0.35f);
                 uv[r * 2 + 1] = new Vector2(1f, r * 0.35f);
             }
@@ -225,8 +225,8 @@ namespace ValviRo.World
                 // The dry edge is always transparent and the wet edge ranges from 25% to 100%
                 // alpha, so the foam fades out up the beach.
                 byte wetA = (byte)(255f * Mathf.Clamp01(0.25f + phase * 0.75f));
-                foamColors[r * 2] = new Color32(255, 255, 255, dryA);
-                foamColors[r * 2 + 1] = new Color32(255, 255, 255, wetA);
+                foamColors[r * 2] = new Color32(255, 255, 255, wetA);
+                foamColors[r * 2 + 1] = new Color32(255, 255, 255, dryA);
             }
             // Bounds are not recalculated, so the mesh keeps the bounds built from foamBase; the
             // wash moves the vertices at most 2 m.

@@ -167,9 +167,9 @@ namespace ValviRo.World
         private void Update()
         {
             if (runtimeSheet == null) return;
-            // Scroll only decreases and is never wrapped; the Repeat wrap mode is what makes the
-            // texture tile.
-            scroll -= Time.deltaTime * 1.6f;
+            // Scroll decreases and wraps at one whole tile, which the Repeat wrap mode shows
+            // seamlessly, so it keeps its precision over a long session.
+            scroll = Mathf.Repeat(scroll - Time.deltaTime * 1.6f, 1f);
             runtimeSheet.mainTextureOffset = new Vector2(0f, scroll);
         }
     }

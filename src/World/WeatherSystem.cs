@@ -199,6 +199,8 @@ namespace ValviRo.World
                     nextThunder = Time.time + Random.Range(18f, 45f);
                 }
             }
+            // Cleared once the storm eases, so the next heavy storm schedules its own first strike.
+            else nextThunder = 0f;
             if (thunderAt > 0 && Time.time >= thunderAt)
             {
                 thunderAt = -1f;

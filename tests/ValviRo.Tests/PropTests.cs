@@ -475,7 +475,11 @@ namespace ValviRo.Tests
             Play();
 
             Mesh waves = sea.transform.Find("WaveGrid").GetComponent<MeshFilter>().sharedMesh;
-            Assert.NotNull(sea.transform.Find("ShoreFoam"));
+            // The foam's clear edge lies up the beach, nearer the island's centre than its wet edge.
+            Mesh foam = sea.transform.Find("ShoreFoam").GetComponent<MeshFilter>().sharedMesh;
+            Vector3[] edge = foam.vertices;
+            int dry = foam.colors32[0].a < foam.colors32[1].a ? 0 : 1;
+            Assert.True(new Vector2(edge[dry].x - 20f, edge[dry].z - 34f).magnitude < new Vector2(edge[1 - dry].x - 20f, edge[1 - dry].z - 34f).magnitude);
             float crest = waves.vertices[5000].y;
             Frames(20);
             Assert.NotEqual(crest, waves.vertices[5000].y);
