@@ -22,6 +22,8 @@ namespace ValviRo.Tests
         PlayerEconomy Wallet => me.GetComponent<PlayerEconomy>();
         PlayerSmoking Smoking => me.GetComponent<PlayerSmoking>();
         PlayerStoned Stoned => me.GetComponent<PlayerStoned>();
+        /// <summary>The joint in the first-person hand (the rig's own is the third-person one).</summary>
+        JointModel FirstPersonJoint => me.GetComponentsInChildren<JointModel>(true).Single(j => j != me.Rig.Joint);
         int Stat(StatKey k) => me.GetComponent<PlayerStats>().Get(k);
 
         void Start(int money = 0)
@@ -86,7 +88,7 @@ namespace ValviRo.Tests
         {
             Start();
             Inv.ServerAddJoint("Default OG");
-            JointModel fp = me.GetComponentsInChildren<JointModel>(true).Single(j => j != me.Rig.Joint);
+            JointModel fp = FirstPersonJoint;
             K.hKey.Press();
             Seconds(0.5f);
             Assert.True(me.Rig.Joint.gameObject.activeSelf && fp.gameObject.activeInHierarchy);
@@ -123,7 +125,7 @@ namespace ValviRo.Tests
         {
             Start();
             Inv.ServerAddJoint("Default OG@0.10");
-            JointModel fp = me.GetComponentsInChildren<JointModel>(true).Single(j => j != me.Rig.Joint);
+            JointModel fp = FirstPersonJoint;
             int flakes = 0;
             fp.AshFlicked += () => flakes++;
             Press(K.hKey);
