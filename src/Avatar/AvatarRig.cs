@@ -199,7 +199,7 @@ namespace ValviRo.Avatar
         {
             stonedLevel = Mathf.Clamp(level, 0f, 1.3f);
             // The whites go pink, not red - a flat red sphere reads as "miswired" rather than tired.
-            float t = Mathf.Clamp01(stonedLevel * LightDuration);
+            float t = Mathf.Clamp01(stonedLevel * 1.15f);
             // Changes under 0.02 are skipped, so the eye-white renderers are not touched every
             // frame.
             if (Mathf.Abs(t - shownRed) < 0.02f) return;          // touching many renderers on every
@@ -696,7 +696,7 @@ namespace ValviRo.Avatar
             if (lightT >= 0f && flame != null && lighterRoot != null && lighterRoot.gameObject.activeSelf && !Riding)
             {
                 // Lighter arm, ramped in and out by lightT so the hand never pops between targets.
-                float ik = Mathf.Clamp01(Mathf.Min((lightT - 0.10f) / FA, (LightDuration - lightT) / 0.25f));
+                float ik = Mathf.Clamp01(Mathf.Min((lightT - 0.10f) / 0.30f, (LightDuration - lightT) / 0.25f));
                 // Smoothstep on the ramp, so the lighter arm eases in and out instead of moving
                 // linearly.
                 ik = ik * ik * (3f - 2f * ik);
@@ -947,7 +947,7 @@ namespace ValviRo.Avatar
 
             // Full jog swing is reached at 2.5 units/s.
             float moving = Sitting ? 0f : Mathf.Clamp01(speed / 2.5f);
-            phase += speed * SmokeExhaleAt * dt;   // cycle rate scales with speed
+            phase += speed * 2.6f * dt;   // cycle rate scales with speed
 
             float swing = Mathf.Sin(phase) * 32f * moving;      // degrees, +/- on each leg
             float counter = Mathf.Cos(phase);
