@@ -420,9 +420,9 @@ namespace ValviRo.Avatar
                 }
             }
 
-            if (kb.zKey.wasPressedThisFrame) { TryEmote(1); return; }
-            if (kb.xKey.wasPressedThisFrame) { TryEmote(2); return; }
-            if (kb.cKey.wasPressedThisFrame) TryEmote(3);
+            if (kb.zKey.wasPressedThisFrame) { TryEmote(AvatarRig.EmoteWave); return; }
+            if (kb.xKey.wasPressedThisFrame) { TryEmote(AvatarRig.EmoteDance); return; }
+            if (kb.cKey.wasPressedThisFrame) TryEmote(AvatarRig.EmoteCheer);
         }
 
         public void DoEmote(int id)
@@ -446,8 +446,8 @@ namespace ValviRo.Avatar
             if (rig == null) return;
             // Cough skips the local cooldown, but the server's 0.5 second gate still applies
             // before others see it.
-            rig.PlayEmote(9);
-            CmdEmote(9);
+            rig.PlayEmote(AvatarRig.EmoteCough);
+            CmdEmote(AvatarRig.EmoteCough);
         }
 
         [Command]
@@ -473,7 +473,7 @@ namespace ValviRo.Avatar
             if (rig == null) return;
             rig.PlayEmote(id);
             // Only the cough has a sound, placed at head height on remote copies.
-            if (id == 9)
+            if (id == AvatarRig.EmoteCough)
                 GameAudio.PlayAt("cough", transform.position + Vector3.up * 1.5f, 0.8f, 1f);
         }
 
@@ -666,7 +666,7 @@ namespace ValviRo.Avatar
                 fpBong.root.transform.localRotation = Quaternion.Euler(-6f - weight * 24f, 0f, 0f);
 
                 // The ember and bubbling water show only from 0.30 to 2.6 seconds into the draw.
-                bool lit = power >= 0.30f && power < 2.6f;
+                bool lit = power >= 0.30f && power < AvatarRig.SmokeExhaleAt;
                 fpBong.ember.enabled = lit;
                 if (fpBong.water != null && lit)
                     fpBong.water.localScale = new Vector3(0.082f, 0.058f + 0.008f * Mathf.Sin(power * 22f), 0.082f);
@@ -753,7 +753,7 @@ namespace ValviRo.Avatar
             float time = rig.LightingTime;
             // Ramps from 0 to 1 over 0.3 seconds, holds, then back to 0 by 1.15: at 0.15 seconds w
             // is 0.5, at 1.0 seconds it is 0.5 again. Smoothstep then eases it.
-            float w = Mathf.Clamp01(Mathf.Min(time / 0.30f, (1.15f - time) / 0.30f));
+            float w = Mathf.Clamp01(Mathf.Min(time / 0.30f, (AvatarRig.LightDuration - time) / 0.30f));
             w = w * w * (3f - 2f * w);
             // The tip is measured in camera space because the lighter rig is also a child of the
             // camera.
