@@ -187,12 +187,12 @@ namespace ValviRo.Avatar
                 // shoes.
                 look.top = o.a; look.top2 = o.b; look.bottom = o.c; look.shoes = o.d;
                 look.topPattern = (OutfitPattern)o.style;
-                look.longSleeves = (o.flags & 1) != 0;
-                look.shorts = (o.flags & 2) != 0;
-                look.hood = (o.flags & 4) != 0;
+                look.longSleeves = (o.flags & CosmeticItem.LongSleeves) != 0;
+                look.shorts = (o.flags & CosmeticItem.Shorts) != 0;
+                look.hood = (o.flags & CosmeticItem.Hood) != 0;
                 // Without flag 8 the bottom is reset to Default even when the preset had a
                 // patterned bottom.
-                look.bottomPattern = (o.flags & 8) != 0 ? look.topPattern : OutfitPattern.Default;
+                look.bottomPattern = (o.flags & CosmeticItem.BottomPattern) != 0 ? look.topPattern : OutfitPattern.Default;
             }
             if (Exists(hair) && hair != DefaultHair)
             {
