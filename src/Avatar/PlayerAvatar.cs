@@ -628,23 +628,23 @@ namespace ValviRo.Avatar
         {
             if (fpJoint == null || rig == null) return;
 
-            float power = rig.SmokeTime;
+            float smokeTime = rig.SmokeTime;
             // A negative SmokeTime means no draw is running. Only bong draws (kind 1) show the
             // first-person bong.
-            bool drawing = power >= 0f && rig.SmokeKind == 1;
+            bool drawing = smokeTime >= 0f && rig.SmokeKind == 1;
             bool held = smoking != null && smoking.Holding;
 
             if (drawing)
             {
                 // Your own bong rides up from below the view to your mouth.
-                Color wc = smoking != null ? smoking.BongColor : new Color(0.45f, 0.85f, 0.90f);
+                Color bongColor = smoking != null ? smoking.BongColor : new Color(0.45f, 0.85f, 0.90f);
                 // The bong is rebuilt when the chosen glass colour changes, because the colour is
                 // set at build time.
-                if (fpBong == null || fpBongColor != wc)
+                if (fpBong == null || fpBongColor != bongColor)
                 {
                     if (fpBong != null) Destroy(fpBong.root);
-                    fpBong = SmokingProps.BuildBong(controller.PlayerCamera.transform, wc, 1.15f);
-                    fpBongColor = wc;
+                    fpBong = SmokingProps.BuildBong(controller.PlayerCamera.transform, bongColor, 1.15f);
+                    fpBongColor = bongColor;
 
                     AvatarLook look = CurrentLook();
                     // The hands that hold it — the neck, not the bowl.
@@ -658,7 +658,7 @@ namespace ValviRo.Avatar
                 }
                 fpBong.root.SetActive(true);
 
-                float weight = AvatarRig.SmokeWeight(power);
+                float weight = AvatarRig.SmokeWeight(smokeTime);
                 Vector3 hip = new Vector3(0.30f, -0.62f, 0.62f);
                 Vector3 mouth = new Vector3(0f, -0.42f, 0.51f);
                 fpBong.root.transform.localPosition = Vector3.Lerp(hip, mouth, weight);
@@ -666,10 +666,10 @@ namespace ValviRo.Avatar
                 fpBong.root.transform.localRotation = Quaternion.Euler(-6f - weight * 24f, 0f, 0f);
 
                 // The ember and bubbling water show only from 0.30 to 2.6 seconds into the draw.
-                bool lit = power >= 0.30f && power < AvatarRig.SmokeExhaleAt;
+                bool lit = smokeTime >= 0.30f && smokeTime < AvatarRig.SmokeExhaleAt;
                 fpBong.ember.enabled = lit;
                 if (fpBong.water != null && lit)
-                    fpBong.water.localScale = new Vector3(0.082f, 0.058f + 0.008f * Mathf.Sin(power * 22f), 0.082f);
+                    fpBong.water.localScale = new Vector3(0.082f, 0.058f + 0.008f * Mathf.Sin(smokeTime * 22f), 0.082f);
             }
             else if (fpBong != null && fpBong.root.activeSelf) fpBong.root.SetActive(false);
 
