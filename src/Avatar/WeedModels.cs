@@ -136,8 +136,8 @@ namespace ValviRo.Avatar
                     {
                         // HAIR: pistil colour streaks.
                         float r = (u) * 2f, q = (v - 0.5f) * 2f;
-                        float ang = ValueNoise(r * 14f, 0.5f, seed + 5);
-                        col = Color.Lerp(look.pistil * 1.1f, look.pistil * new Color(0.62f, 0.45f, 0.36f), Mathf.Clamp01(ang * 1.3f - 0.2f + q * 0.3f));
+                        float streak = ValueNoise(r * 14f, 0.5f, seed + 5);
+                        col = Color.Lerp(look.pistil * 1.1f, look.pistil * new Color(0.62f, 0.45f, 0.36f), Mathf.Clamp01(streak * 1.3f - 0.2f + q * 0.3f));
                         col *= 0.88f + 0.24f * ValueNoise(r * 30f, q * 6f, seed + 9);
                     }
                     else
@@ -344,9 +344,9 @@ namespace ValviRo.Avatar
 
             float area = 0f;
             foreach (var l in lobes) area += l.Area;
-            // Named uvEnd but used as the scale for the lobe's base surface, 0.6..0.82 by density,
-            // so calyxes placed at 0.68..0.86 sit slightly outside it.
-            float uvEnd = Mathf.Lerp(0.6f, 0.82f, look.density);
+            // The scale for the lobe's base surface, 0.6..0.82 by density, so calyxes placed at
+            // 0.68..0.86 sit slightly outside it.
+            float surfaceScale = Mathf.Lerp(0.6f, 0.82f, look.density);
 
             // Cumulative profile over 64 steps, so calyx placements follow the lobe's girth along its length.
             float[] branchProfile = new float[65];
@@ -365,7 +365,7 @@ namespace ValviRo.Avatar
                     for (int ai = 0; ai <= 14; ai++)
                     {
                         float ang = ai / 14f * Mathf.PI * 2f;
-                        p = lobe.At(t, ang, uvEnd, look.density, out normal);
+                        p = lobe.At(t, ang, surfaceScale, look.density, out normal);
                         // Only v 0.2..0.5 of the calyx region is used here, not its full height.
                         b.Add(p, In(CalyxUv, ai / 14f, 0.2f + t * 0.3f));
                     }
@@ -383,14 +383,14 @@ namespace ValviRo.Avatar
 
                 // Calyx count is shared by area among lobes and scales with density and length; it
                 // can round to 0 for a small lobe.
-                int kHair = Mathf.RoundToInt(Mathf.Lerp(200f, 300f, look.density) * look.length * lobe.Area / area * 1.25f);
-                for (int k = 0; k < kHair; k++)
+                int kCalyx = Mathf.RoundToInt(Mathf.Lerp(200f, 300f, look.density) * look.length * lobe.Area / area * 1.25f);
+                for (int k = 0; k < kCalyx; k++)
                 {
                     // every third calyx is a larger one that stands further out from the bud
                     bool cigar = (k % 3) == 0;
                     // Inverse-CDF placement: stratified evenly over cumulative girth, so more
                     // calyxes land where the lobe is thickest.
-                    float hw = (k + 0.5f + ((float)rng.NextDouble() - 0.5f) * 0.8f) / kHair * branchProfile[64];
+                    float hw = (k + 0.5f + ((float)rng.NextDouble() - 0.5f) * 0.8f) / kCalyx * branchProfile[64];
                     int seg = 1; while (seg < 64 && branchProfile[seg] < hw) seg++;
                     // Linear interpolation inside the found step, then mapped into 0.05..0.97 to
                     // stay off the pointed ends.
@@ -400,11 +400,11 @@ namespace ValviRo.Avatar
                     float ang = k * 2.39996f + ((float)rng.NextDouble() - 0.5f) * 0.5f;
                     p = lobe.At(t, ang, Mathf.Lerp(0.68f, 0.86f, look.density) * (cigar ? 1.08f : 1f), look.density, out normal);
                     // larger ones stand up and away, the others press in along the bud surface.
-                    Vector3 hair = normal * Mathf.Lerp(cigar ? 1.2f : 0.7f, 0.45f, t) + lobe.axis * Mathf.Lerp(0.7f, 1.3f, t) + Random01(rng) * 0.45f;
-                    Vector3 axis = hair.normalized;
+                    Vector3 calyxDir = normal * Mathf.Lerp(cigar ? 1.2f : 0.7f, 0.45f, t) + lobe.axis * Mathf.Lerp(0.7f, 1.3f, t) + Random01(rng) * 0.45f;
+                    Vector3 axis = calyxDir.normalized;
                     float len = Mathf.Lerp(0.55f, 1.0f, Profile(t)) * (0.7f + (float)rng.NextDouble() * 0.6f) * (cigar ? 0.8f : 1f);
-                    float L2 = 0.0033f * len * Mathf.Lerp(1.45f, 0.95f, look.density);
-                    Calyx(b, p, axis, L2, L2 * Mathf.Lerp(0.4f, 0.52f, look.density), rng);
+                    float calyxLength = 0.0033f * len * Mathf.Lerp(1.45f, 0.95f, look.density);
+                    Calyx(b, p, axis, calyxLength, calyxLength * Mathf.Lerp(0.4f, 0.52f, look.density), rng);
                 }
                 // a closing calyx on the tip
                 Vector3 tipAxis = lobe.axis + Random01(rng) * 0.2f;
@@ -422,8 +422,8 @@ namespace ValviRo.Avatar
                 }
 
                 // pistil hairs
-                int kFlake = Mathf.RoundToInt(150 * look.length * lobe.Area / area);
-                for (int k = 0; k < kFlake; k++)
+                int kHair = Mathf.RoundToInt(150 * look.length * lobe.Area / area);
+                for (int k = 0; k < kHair; k++)
                 {
                     float mt2 = Mathf.Lerp(0.10f, 0.99f, (float)rng.NextDouble());
                     p = lobe.At(mt2, (float)rng.NextDouble() * Mathf.PI * 2f, 0.90f, look.density, out normal);
