@@ -11,7 +11,7 @@ namespace ValviRo.Avatar
         /// </summary>
         static void Calyx(Builder b, Vector3 pos, Vector3 axis, float length, float radius, System.Random rng)
         {
-            Vector3 lean = Random01(rng) * (length * 0.18f);
+            Vector3 lean = RandomDirection(rng) * (length * 0.18f);
             float[] shape = { 0.35f, 0.95f, 1f, 0.7f, 0.12f };
             var path = new Vector3[shape.Length];
             var radii = new float[shape.Length];
@@ -30,7 +30,7 @@ namespace ValviRo.Avatar
         /// </summary>
         static void Hair(Builder b, Vector3 pos, Vector3 axis, float length, float radius, System.Random rng)
         {
-            Vector3 curl = Random01(rng) * (length * 0.45f);
+            Vector3 curl = RandomDirection(rng) * (length * 0.45f);
             const int points = 4;
             var path = new Vector3[points];
             var radii = new float[points];

@@ -400,14 +400,14 @@ namespace ValviRo.Avatar
                     float ang = k * 2.39996f + ((float)rng.NextDouble() - 0.5f) * 0.5f;
                     p = lobe.At(t, ang, Mathf.Lerp(0.68f, 0.86f, look.density) * (cigar ? 1.08f : 1f), look.density, out normal);
                     // larger ones stand up and away, the others press in along the bud surface.
-                    Vector3 calyxDir = normal * Mathf.Lerp(cigar ? 1.2f : 0.7f, 0.45f, t) + lobe.axis * Mathf.Lerp(0.7f, 1.3f, t) + Random01(rng) * 0.45f;
+                    Vector3 calyxDir = normal * Mathf.Lerp(cigar ? 1.2f : 0.7f, 0.45f, t) + lobe.axis * Mathf.Lerp(0.7f, 1.3f, t) + RandomDirection(rng) * 0.45f;
                     Vector3 axis = calyxDir.normalized;
                     float len = Mathf.Lerp(0.55f, 1.0f, Profile(t)) * (0.7f + (float)rng.NextDouble() * 0.6f) * (cigar ? 0.8f : 1f);
                     float calyxLength = 0.0033f * len * Mathf.Lerp(1.45f, 0.95f, look.density);
                     Calyx(b, p, axis, calyxLength, calyxLength * Mathf.Lerp(0.4f, 0.52f, look.density), rng);
                 }
                 // a closing calyx on the tip
-                Vector3 tipAxis = lobe.axis + Random01(rng) * 0.2f;
+                Vector3 tipAxis = lobe.axis + RandomDirection(rng) * 0.2f;
                 // Tip calyx size scales with the lobe's length relative to the main cola.
                 Calyx(b, lobe.origin + lobe.axis * (lobe.length * 0.93f), tipAxis.normalized, 0.0055f * lobe.length / L + 0.002f, 0.0024f, rng);
 
@@ -417,7 +417,7 @@ namespace ValviRo.Avatar
                 {
                     float mt = Mathf.Lerp(0.06f, 0.85f, (float)rng.NextDouble());
                     p = lobe.At(mt, (float)rng.NextDouble() * Mathf.PI * 2f, 0.72f, look.density, out normal);
-                    Vector3 axis = (normal * 0.55f + lobe.axis + Random01(rng) * 0.25f).normalized;
+                    Vector3 axis = (normal * 0.55f + lobe.axis + RandomDirection(rng) * 0.25f).normalized;
                     Leaf(b, p, axis, 0.0055f + (float)rng.NextDouble() * 0.0045f, 0.0011f + (float)rng.NextDouble() * 0.0006f, rng);
                 }
 
@@ -427,7 +427,7 @@ namespace ValviRo.Avatar
                 {
                     float mt2 = Mathf.Lerp(0.10f, 0.99f, (float)rng.NextDouble());
                     p = lobe.At(mt2, (float)rng.NextDouble() * Mathf.PI * 2f, 0.90f, look.density, out normal);
-                    Vector3 axis = (normal * 0.8f + lobe.axis * 0.6f + Random01(rng) * 0.8f).normalized;
+                    Vector3 axis = (normal * 0.8f + lobe.axis * 0.6f + RandomDirection(rng) * 0.8f).normalized;
                     // a minority of hairs are long ones that stick out of the bud, the rest are short.
                     float sz = rng.NextDouble() < 0.15 ? 0.0045f + (float)rng.NextDouble() * 0.0020f : 0.0015f + (float)rng.NextDouble() * 0.0020f;
                     Hair(b, p, axis, sz, 0.00024f, rng);
@@ -463,10 +463,10 @@ namespace ValviRo.Avatar
             var poolUv = kind < 0.66 ? CalyxUv : (kind < 0.9 ? LeafUv : HairUv);
             // Sub-rectangles start at 0..0.8 and span 0.2, so they always stay inside the region.
             float sub = (float)rng.NextDouble() * 0.8f, sub2 = (float)rng.NextDouble() * 0.8f;
-            var cc = center + Random01(rng) * size;
-            var n1 = center + Random01(rng) * size;
-            var n2 = center + Random01(rng) * size;
-            var n3 = center + Random01(rng) * size * 0.6f;
+            var cc = center + RandomDirection(rng) * size;
+            var n1 = center + RandomDirection(rng) * size;
+            var n2 = center + RandomDirection(rng) * size;
+            var n3 = center + RandomDirection(rng) * size * 0.6f;
             // Faces are wound against the corners' centroid, which always lies inside the flake.
             center = (cc + n1 + n2 + n3) / 4f;
 
@@ -550,12 +550,12 @@ namespace ValviRo.Avatar
                 System.Random rng = new System.Random((strainId.GetHashCode() & 0xFFFF) + variant * 7 + 3);
                 var b = new Builder();
                 for (int i = 0; i < 4; i++)                                      // a handful of flakes, just enough to read as "a bit of bud", not a nug
-                    Flake(b, Random01(rng) * 0.0015f, Mathf.Lerp(0.0008f, 0.0015f, (float)rng.NextDouble()), rng);
+                    Flake(b, RandomDirection(rng) * 0.0015f, Mathf.Lerp(0.0008f, 0.0015f, (float)rng.NextDouble()), rng);
                 return b.ToMesh("Pinch_" + strainId);
             });
         }
 
-        static Vector3 Random01(System.Random rng) =>
+        static Vector3 RandomDirection(System.Random rng) =>
             new Vector3((float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f, (float)rng.NextDouble() - 0.5f).normalized;
 
         /// <summary>
