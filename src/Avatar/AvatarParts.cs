@@ -192,12 +192,12 @@ namespace ValviRo.Avatar
             // The hat pivot is raised 0.025 for every style, and for the afro it goes up a further
             // 0.06 and back 0.02. That puts it at (0, 0.085, -0.02), near the afro ellipsoid
             // centred at (0, 0.095, -0.05).
-            var baseY = new Vector3(0, 0.025f + (look.hair == HairStyle.Afro ? 0.06f : 0f), look.hair == HairStyle.Afro ? -0.02f : 0f);
+            var pivotPos = new Vector3(0, 0.025f + (look.hair == HairStyle.Afro ? 0.06f : 0f), look.hair == HairStyle.Afro ? -0.02f : 0f);
             var c = look.headwearColor;
             var cloth = Cloth(c);
             // The accent is the headwear colour darkened to 75%, used for the trims.
             var accent = Cloth(c * 0.75f);
-            var root = PartBuilder.Pivot(head, "Headwear", baseY);
+            var root = PartBuilder.Pivot(head, "Headwear", pivotPos);
             // Uniform scale, so every child position and size below is in unscaled head units.
             // With an afro the sombrero brim reaches 0.35 × 1.35 ≈ 0.47 from the pivot.
             root.localScale = Vector3.one * g;
@@ -422,13 +422,13 @@ namespace ValviRo.Avatar
                     {
                         float a = (float)i / 7 * Mathf.PI * 2f;
                         // Seven leaf clusters sit at 360/7 ≈ 51.4° apart on a 0.09 ring.
-                        var root2 = PartBuilder.Pivot(root, "LeafRoot", new Vector3(Mathf.Sin(a) * 0.09f, 0.100f, Mathf.Cos(a) * 0.09f - 0.005f));
+                        var leafRoot = PartBuilder.Pivot(root, "LeafRoot", new Vector3(Mathf.Sin(a) * 0.09f, 0.100f, Mathf.Cos(a) * 0.09f - 0.005f));
                         // The yaw is applied after the -24° pitch, so every leaf tilts outward
                         // from its own ring position, not all the same way.
-                        root2.localRotation = Quaternion.Euler(0, a * Mathf.Rad2Deg, 0) * Quaternion.Euler(-24f, 0, 0);
-                        PartBuilder.Ell(root2, "Leaf", leaf, new Vector3(0, 0.05f, 0), 0.013f, 0.06f, 0.004f);
-                        PartBuilder.Ell(root2, "LeafL", leaf, new Vector3(-0.020f, 0.035f, 0), 0.009f, 0.042f, 0.004f, new Vector3(0, 0, 24f));
-                        PartBuilder.Ell(root2, "LeafR", leaf, new Vector3(0.020f, 0.035f, 0), 0.009f, 0.042f, 0.004f, new Vector3(0, 0, -24f));
+                        leafRoot.localRotation = Quaternion.Euler(0, a * Mathf.Rad2Deg, 0) * Quaternion.Euler(-24f, 0, 0);
+                        PartBuilder.Ell(leafRoot, "Leaf", leaf, new Vector3(0, 0.05f, 0), 0.013f, 0.06f, 0.004f);
+                        PartBuilder.Ell(leafRoot, "LeafL", leaf, new Vector3(-0.020f, 0.035f, 0), 0.009f, 0.042f, 0.004f, new Vector3(0, 0, 24f));
+                        PartBuilder.Ell(leafRoot, "LeafR", leaf, new Vector3(0.020f, 0.035f, 0), 0.009f, 0.042f, 0.004f, new Vector3(0, 0, -24f));
                     }
                     break;
 
@@ -514,17 +514,16 @@ namespace ValviRo.Avatar
 
                 case GlassesStyle.Heart:
                 {
-                    // Despite the variable name, the heart colour is the glasses colour the player
-                    // chose.
-                    var red = AvatarMaterials.Get(look.glassesColor, 0.7f);
+                    // The heart colour is the glasses colour the player chose.
+                    var heart = AvatarMaterials.Get(look.glassesColor, 0.7f);
                     for (int i = -1; i <= 1; i += 2)
                     {
                         float x = 0.038f * i;
                         // Each heart is two circles 0.022 apart above a cube turned 45° whose
                         // lower corner forms the point.
-                        PartBuilder.Ell(head, "HeartA", red, new Vector3(x - 0.011f, 0.028f, 0.093f), 0.016f, 0.016f, 0.007f);
-                        PartBuilder.Ell(head, "HeartB", red, new Vector3(x + 0.011f, 0.028f, 0.093f), 0.016f, 0.016f, 0.007f);
-                        PartBuilder.Prim(PrimitiveType.Cube, head, "HeartC", red, new Vector3(x, 0.018f, 0.093f), new Vector3(0.026f, 0.026f, 0.012f), new Vector3(0, 0, 45f));
+                        PartBuilder.Ell(head, "HeartA", heart, new Vector3(x - 0.011f, 0.028f, 0.093f), 0.016f, 0.016f, 0.007f);
+                        PartBuilder.Ell(head, "HeartB", heart, new Vector3(x + 0.011f, 0.028f, 0.093f), 0.016f, 0.016f, 0.007f);
+                        PartBuilder.Prim(PrimitiveType.Cube, head, "HeartC", heart, new Vector3(x, 0.018f, 0.093f), new Vector3(0.026f, 0.026f, 0.012f), new Vector3(0, 0, 45f));
                     }
                     PartBuilder.Prim(PrimitiveType.Cube, head, "Bridge", frame, new Vector3(0, 0.030f, 0.093f), new Vector3(0.020f, 0.005f, 0.005f));
                     Temples(0.088f);
