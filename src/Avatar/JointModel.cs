@@ -252,7 +252,7 @@ namespace ValviRo.Avatar
             // Paper with a light grey value takes up to 24% of the strain tint, while dark paper
             // takes as little as 2%, so the tint shows on white paper but does not muddy dark
             // paper.
-            var blackout = Mathf.Lerp(0.02f, 0.24f, Mathf.InverseLerp(0.2f, 0.95f, paperGrey));
+            var stainStrength = Mathf.Lerp(0.02f, 0.24f, Mathf.InverseLerp(0.2f, 0.95f, paperGrey));
             // 0.019/0.088 is about 0.216 of the texture's height. Paper UVs map z/Length onto v,
             // so this row falls where the crutch meets the packed part.
             const float MouthV = CrutchLength / Length;   // where the crutch ends along the barrel
@@ -274,7 +274,7 @@ namespace ValviRo.Avatar
                         // patches of the second strain's colour. Otherwise the first strain's
                         // colour is used everywhere.
                         var stain = second != null && Around(u, 3f, v, 9f, variety + 2) > 0.5f ? calyxB : calyxA;
-                        c = Color.Lerp(c, stain, blackout * Mathf.SmoothStep(0.25f, 0.85f, lump));
+                        c = Color.Lerp(c, stain, stainStrength * Mathf.SmoothStep(0.25f, 0.85f, lump));
                     }
                     else
                     {
@@ -743,7 +743,7 @@ namespace ValviRo.Avatar
                 var tu = new List<Vector2>();
                 var tt = new List<int>();
                 const int Rings = 9;
-                const float TwistLength = 0.0018f;
+                const float TipCurve = 0.0018f;
                 for (var i = 0; i < Rings; i++)
                 {
                     var t = i / (float)(Rings - 1);
@@ -755,7 +755,7 @@ namespace ValviRo.Avatar
                     {
                         var angle = j / (float)Sides * Mathf.PI * 2f;
                         var buckle = 1f + 0.25f * Mathf.Sin(angle * 5f + t * 11f) * Mathf.Clamp01(t * 2.5f);
-                        var tip = t * t * TwistLength;                       // relaxing paper curves its end out of the axis
+                        var tip = t * t * TipCurve;                          // relaxing paper curves its end out of the axis
                         tv.Add(new Vector3(Mathf.Cos(angle) * rr * buckle + tip, Mathf.Sin(angle) * rr * buckle, z));
                         tu.Add(new Vector2(j / (float)Sides, 0.94f + t * 0.05f));
                     }
