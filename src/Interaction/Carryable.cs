@@ -12,7 +12,6 @@ namespace ValviRo.Interaction
     public class Carryable : NetworkBehaviour
     {
         [SyncVar(hook = nameof(OnCarrierChanged))] private uint carrierNetId;
-        private uint NetworkcarrierNetId { get => carrierNetId; set => carrierNetId = value; }
 
         public bool IsCarried => carrierNetId != 0;
 
@@ -51,7 +50,7 @@ namespace ValviRo.Interaction
         public void ServerPickUp(uint carrierId)
         {
             if (col != null) col.enabled = false;
-            NetworkcarrierNetId = carrierId;
+            carrierNetId = carrierId;
         }
 
         [Server]
@@ -66,7 +65,7 @@ namespace ValviRo.Interaction
                 at.y = halfHeight;
             transform.SetPositionAndRotation(at, Quaternion.Euler(0f, transform.eulerAngles.y, 0f));
             if (col != null) col.enabled = true;
-            NetworkcarrierNetId = 0;
+            carrierNetId = 0;
         }
 
         private void OnCarrierChanged(uint oldValue, uint newValue) => ApplyCollider();
