@@ -271,7 +271,7 @@ namespace ValviRo.Bikes
                     float dir = Vector3.Dot(d, riderTransform.forward) < 0f ? -1f : 1f;
                     // Wheel angle from distance over a 0.35 m radius: 1 m forward turns the wheels
                     // by 1/0.35 rad, about 164 degrees. dir makes backing up turn them backwards.
-                    wheelDegrees += dir * horiz / 0.35f * Mathf.Rad2Deg;
+                    wheelDegrees += dir * horiz / BikeModel.WheelRadius * Mathf.Rad2Deg;
                     crank += dir * horiz * 1.6f;
                     tickDistance += horiz;
                     // 1 - exp(-k*dt) makes the smoothing independent of frame rate; with k = 10 at

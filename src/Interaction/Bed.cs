@@ -38,7 +38,7 @@ namespace ValviRo.Interaction
         [Command(requiresAuthority = false)]
         private void CmdSleep(NetworkConnectionToClient sender = null)
         {
-            if (!ServerReach.Near(sender, transform.position, 8f)) return;
+            if (!ServerReach.Near(sender, transform.position, ServerReach.Default)) return;
 
             if (SleepClock.Instance == null) return;
             bool skipped = SleepClock.Instance.ServerSkipToMorning();

@@ -44,7 +44,7 @@ namespace ValviRo.Interaction
         {
             // The server repeats the isOpen check because a client's view can lag, so two players
             // pressing at once still pay out only once.
-            if (isOpen || !ServerReach.Near(sender, transform.position, 8f)) return;
+            if (isOpen || !ServerReach.Near(sender, transform.position, ServerReach.Default)) return;
             var econ = sender.identity.GetComponent<PlayerEconomy>();
             if (econ == null) return;
 

@@ -347,7 +347,7 @@ namespace ValviRo.Interaction.Tray
                 {
                     // Step 5 is the last entry of StepTitles, so the finished joint is drawn in
                     // its twisted-tip state before the outro.
-                    visuals.Apply(5, 1f); // a finished joint sits at the tip step
+                    visuals.Apply(RollingVisuals.StageTwist, 1f); // a finished joint sits at the tip step
                     visuals.Finish();
                     outro = visuals;
                     outroUntil = Time.time + 1.1f;
@@ -375,7 +375,7 @@ namespace ValviRo.Interaction.Tray
         {
             // Reach is checked on the server against the tray position, so a client far from the
             // tray cannot roll; the range is 8 units.
-            if (!ServerReach.Near(sender, transform.position, 8f)) return;
+            if (!ServerReach.Near(sender, transform.position, ServerReach.Default)) return;
 
             // sender is supplied by Mirror on the server; with requiresAuthority false any client
             // can call this, which is why reach and stock are checked here.
