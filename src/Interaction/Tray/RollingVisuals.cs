@@ -223,7 +223,7 @@ namespace ValviRo.Interaction.Tray {
         void BuildGrinder(GearItem item) {
             bool hex = item.style == 1, gradient = item.style == 2;
             Color body = item.color * 0.8f; body.a = 1;
-            var metal = AvatarMaterials.Metal(body, HandScale, 0.8f);
+            var metal = AvatarMaterials.Metal(body, 0.62f, 0.8f);
             var lidMat = AvatarMaterials.Metal(gradient ? item.color2 : item.color, 0.68f, 0.85f);
             var burr = AvatarMaterials.Metal(new Color(0.26f, 0.27f, 0.30f), 0.45f, 0.7f);
             var teeth = AvatarMaterials.Metal(new Color(0.7f, 0.72f, 0.76f), 0.7f, 0.9f);
@@ -561,7 +561,7 @@ namespace ValviRo.Interaction.Tray {
                 case StageShape: return PaperWidth * Mathf.Lerp(0.10f, 0.58f, e);
                 case StageTuck: return PaperWidth * Mathf.Lerp(0.58f, 0.93f, e);
                 case StageLick: return PaperWidth * 0.93f;
-                case StageTwist: return PaperWidth * Mathf.Lerp(0.93f, TrayWorldWidth, Mathf.Clamp01(smooth * 2.5f));
+                case StageTwist: return PaperWidth * Mathf.Lerp(0.93f, 0.99f, Mathf.Clamp01(smooth * 2.5f));
             }
             return 0;
         }
