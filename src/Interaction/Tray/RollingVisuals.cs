@@ -281,11 +281,11 @@ namespace ValviRo.Interaction.Tray {
 
             ropeRoot = new GameObject("Rope").transform;
             ropeRoot.SetParent(rollGroup, false); ropeRoot.localPosition = new Vector3(RopeX0, 0, 0);
-            float architecture = RopeX1 - RopeX0;
+            float ropeLength = RopeX1 - RopeX0;
             string[] sources = strainB == null ? new[] { strainA } : new[] { strainA, strainB };
             for (int k = 0; k < RopeSections; k++) ropeParts[k] = new List<Transform>();
             for (int s = 0; s < sources.Length; s++) {
-                var parts = WeedModels.GroundRope(sources[s], architecture, RopeR0, RopeR1,
+                var parts = WeedModels.GroundRope(sources[s], ropeLength, RopeR0, RopeR1,
                     RopeSections, sources.Length == 1 ? 60 : 34, s, true);
                 for (int k = 0; k < RopeSections; k++) {
                     var go = WeedModels.Place(ropeRoot, "Rope" + k, parts[k], sources[s], Vector3.zero, Quaternion.identity);
@@ -501,11 +501,11 @@ namespace ValviRo.Interaction.Tray {
             // This is the top of the grinder body in prop space. The lid eases from its
             // upside-down rest spot to here while following the body's tilt and its own spin.
             Vector3 hinge = transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0, BodyH + 0.000f, 0)));
-            Quaternion deal = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0, lidSpin, 0);
-            Vector3 shut = LidRest + new Vector3(0, LidH, 0);
+            Quaternion seated = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0, lidSpin, 0);
+            Vector3 rest = LidRest + new Vector3(0, LidH, 0);
             Quaternion flipped = Quaternion.Euler(180, 0, 0);
-            lid.localPosition = Vector3.Lerp(shut, hinge, e2) + Vector3.up * (Mathf.Sin(e2 * Mathf.PI) * 0.05f);
-            lid.localRotation = Quaternion.Slerp(flipped, deal, e2);
+            lid.localPosition = Vector3.Lerp(rest, hinge, e2) + Vector3.up * (Mathf.Sin(e2 * Mathf.PI) * 0.05f);
+            lid.localRotation = Quaternion.Slerp(flipped, seated, e2);
 
             // heaps: filling while ground → emptying as it's sprinkled → nearly gone
             float fill = stage == StageGrind ? smooth : stage == StageSprinkle ? 1 - smooth * 0.92f : 0.08f;
@@ -603,9 +603,9 @@ namespace ValviRo.Interaction.Tray {
             }
             // While sprinkling, the rope is held at 1.28 deep whatever the pack is. After that,
             // its cross-section follows the pack.
-            float p01 = stage <= StageSprinkle ? 1.28f : pack;
+            float ropeDepth = stage <= StageSprinkle ? 1.28f : pack;
             ropeRoot.localPosition = new Vector3(RopeX0, 0, centerZ);
-            ropeRoot.localScale = new Vector3(1, stage <= StageSprinkle ? 1f : pack, p01);
+            ropeRoot.localScale = new Vector3(1, stage <= StageSprinkle ? 1f : pack, ropeDepth);
 
             // Crutch: from its rest spot on the tray to the mouth end of the roll.
             Vector3 atRoll = transform.InverseTransformPoint(rollGroup.TransformPoint(new Vector3(CrutchX0, roll.RadiusAt(CrutchX0 + 0.004f), centerZ)));
@@ -652,9 +652,9 @@ namespace ValviRo.Interaction.Tray {
             if (tongue.gameObject.activeSelf != want) tongue.gameObject.SetActive(want);
             if (!want) return;
             // The tongue travels from near the crutch end to near the tip as the lick progresses.
-            float lag = Mathf.Lerp(-0.039f, 0.041f, smooth);
+            float x = Mathf.Lerp(-0.039f, 0.041f, smooth);
             float arc = Mathf.Max(0.0015f, roll.flatFar);
-            Vector3 at = rollGroup.TransformPoint(new Vector3(lag, 0.001f, roll.centerZ + arc * 0.5f));
+            Vector3 at = rollGroup.TransformPoint(new Vector3(x, 0.001f, roll.centerZ + arc * 0.5f));
             // The tongue sits out from the gum line, up and back from the paper, tip toward it.
             Vector3 outward = rollGroup.TransformDirection(new Vector3(0, 1, -0.55f)).normalized;
             Vector3 down = rollGroup.TransformDirection(new Vector3(0, 0.55f, 1)).normalized;
@@ -699,7 +699,7 @@ namespace ValviRo.Interaction.Tray {
 
         void UpdateHands(float dt) {
             bool finishing = finishT >= 0;
-            Quaternion roll = Quaternion.Inverse(transform.rotation) * rollGroup.rotation;
+            Quaternion rollRot = Quaternion.Inverse(transform.rotation) * rollGroup.rotation;
             float rock = Mathf.Sin(rockPhase) * 0.004f;   // small and faster: reads as a rock at normal viewing distance
             // During the finish this evaluates to -1, which reaches the default branch and sends
             // both hands away.
@@ -709,9 +709,9 @@ namespace ValviRo.Interaction.Tray {
                     bool on = age > 0.9f;
                     // The wrist sways ±18° at half the lid's spin rate.
                     float wob = Mathf.Sin(lidSpin * Mathf.Deg2Rad / 2) * 18;
-                    Quaternion world = Quaternion.Euler(0, wob, 0);
-                    Vector3 rightTip = grinder.localPosition + world * new Vector3(0, 0.0379f, 0.014f);
-                    handR.SetPose(HandPose.Grip); PlaceHand(handR, on, 1, rightTip, world * Quaternion.LookRotation(new Vector3(-0.3f, -0.3f, 1), new Vector3(0, 1, 0.3f)), dt);
+                    Quaternion sway = Quaternion.Euler(0, wob, 0);
+                    Vector3 rightTip = grinder.localPosition + sway * new Vector3(0, 0.0379f, 0.014f);
+                    handR.SetPose(HandPose.Grip); PlaceHand(handR, on, 1, rightTip, sway * Quaternion.LookRotation(new Vector3(-0.3f, -0.3f, 1), new Vector3(0, 1, 0.3f)), dt);
                     handL.SetPose(HandPose.Grip); PlaceHand(handL, on, 1, grinder.localPosition + new Vector3(-0.0084f, 0.014f, -0.0266f), Quaternion.LookRotation(new Vector3(.75f, -0.3f, .6f), new Vector3(-0.3f, 0.95f, -.1f)), dt);
                 }
                 break;
@@ -727,8 +727,8 @@ namespace ValviRo.Interaction.Tray {
                     float e = stage == StageTuck ? 1 : 0;
                     handL.SetPose(HandPose.Pinch);
                     handR.SetPose(HandPose.Pinch);
-                    Quaternion leftWrist = roll * Quaternion.LookRotation(new Vector3(.25f, -0.14f, 1), new Vector3(0, 1, .14f));
-                    Quaternion rightWrist = roll * Quaternion.LookRotation(new Vector3(-.25f, -0.14f, 1), new Vector3(0, 1, .14f));
+                    Quaternion leftWrist = rollRot * Quaternion.LookRotation(new Vector3(.25f, -0.14f, 1), new Vector3(0, 1, .14f));
+                    Quaternion rightWrist = rollRot * Quaternion.LookRotation(new Vector3(-.25f, -0.14f, 1), new Vector3(0, 1, .14f));
                     PlaceHand(handL, true, 0, OnRoll(-0.014f, .45f - e * 0.20f, 1.05f) + new Vector3(0, 0, rock), leftWrist, dt);
                     PlaceHand(handR, true, 0, OnRoll(0.029f, .45f - e * .20f, 1.05f) + new Vector3(0, 0, rock), rightWrist, dt);
                 }
@@ -736,9 +736,9 @@ namespace ValviRo.Interaction.Tray {
                 case StageLick: case StageTwist: {
                     bool twisting = stage == StageTwist;
                     handL.SetPose(HandPose.Pinch); handR.SetPose(HandPose.Pinch);
-                    Quaternion leftWrist = roll * Quaternion.LookRotation(new Vector3(.4f, -.14f, 1f), new Vector3(0, 1, .14f));
+                    Quaternion leftWrist = rollRot * Quaternion.LookRotation(new Vector3(.4f, -.14f, 1f), new Vector3(0, 1, .14f));
                     float p = twisting ? Mathf.Sin(smooth * 30f) * 25f : 0;
-                    Quaternion rightWrist = roll * Quaternion.Euler(0, 0, p) * Quaternion.LookRotation(new Vector3(-.4f, -.14f, 1f), new Vector3(0, 1, .14f));
+                    Quaternion rightWrist = rollRot * Quaternion.Euler(0, 0, p) * Quaternion.LookRotation(new Vector3(-.4f, -.14f, 1f), new Vector3(0, 1, .14f));
                     PlaceHand(handL, true, 0, OnRoll(-0.041f, .50f, 1.05f), leftWrist, dt);
                     PlaceHand(handR, true, 0, OnRoll(twisting ? 0.048f : 0.040f, .50f, 1.05f), rightWrist, dt);
                 }
