@@ -228,12 +228,12 @@ namespace ValviRo.Bikes
             // instead of jumping to the origin.
             if (parkedPos != Vector3.zero)
             {
-                Quaternion room = Quaternion.Euler(0f, parkedYaw, 0f);
+                Quaternion parkedRot = Quaternion.Euler(0f, parkedYaw, 0f);
                 // Only writes the transform when it has moved or turned, so a parked bike is not
                 // rewritten every frame.
                 if ((transform.position - parkedPos).sqrMagnitude > 0.0001f ||
-                    Quaternion.Angle(transform.rotation, room) > 0.1f)
-                    transform.SetPositionAndRotation(parkedPos, room);
+                    Quaternion.Angle(transform.rotation, parkedRot) > 0.1f)
+                    transform.SetPositionAndRotation(parkedPos, parkedRot);
             }
             model.localPosition = Vector3.zero;
             // Eases the model to a 9 degree roll, so a parked bike rests tipped to one side.

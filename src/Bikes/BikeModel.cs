@@ -67,24 +67,24 @@ namespace ValviRo.Bikes
             var mRubber = AvatarMaterials.Get(new Color(0.05f, 0.05f, 0.06f), 0.08f);
 
             // ── frame ──
-            var eyeFront = new Vector3(0f, 0.80f, -0.235f);
-            var eyeTop = new Vector3(0f, 0.86f, 0.36f);
-            var eyeRear = new Vector3(0f, 0.74f, 0.40f);
-            Tube(root, BottomBracket, eyeFront, 0.016f, mFrame);
-            Tube(root, eyeFront, eyeTop, 0.015f, mFrame);
-            Tube(root, BottomBracket, eyeRear, 0.019f, mFrame);
-            Tube(root, eyeRear, eyeTop + new Vector3(0f, 0.03f, -0.01f), 0.020f, mFrame);
+            var seatTubeTop = new Vector3(0f, 0.80f, -0.235f);
+            var headTubeTop = new Vector3(0f, 0.86f, 0.36f);
+            var headTubeBottom = new Vector3(0f, 0.74f, 0.40f);
+            Tube(root, BottomBracket, seatTubeTop, 0.016f, mFrame);
+            Tube(root, seatTubeTop, headTubeTop, 0.015f, mFrame);
+            Tube(root, BottomBracket, headTubeBottom, 0.019f, mFrame);
+            Tube(root, headTubeBottom, headTubeTop + new Vector3(0f, 0.03f, -0.01f), 0.020f, mFrame);
             // side takes only the values -1 and +1, one for each chainstay and seatstay pair.
             for (int side = -1; side <= 1; side += 2)
             {
                 Tube(root, BottomBracket + new Vector3(side * 0.03f, 0f, 0f),
                     RearAxle + new Vector3(side * 0.055f, 0f, 0f), 0.011f, mFrame);
-                Tube(root, eyeFront + new Vector3(side * 0.02f, 0f, 0f),
+                Tube(root, seatTubeTop + new Vector3(side * 0.02f, 0f, 0f),
                     RearAxle + new Vector3(side * 0.055f, 0f, 0f), 0.009f, mFrame);
             }
 
             var saddle = new Vector3(0f, SaddleTop - 0.025f, SaddleZ);
-            Tube(root, eyeFront, saddle + new Vector3(0f, 0.005f, -0.005f), 0.012f, mMetal);
+            Tube(root, seatTubeTop, saddle + new Vector3(0f, 0.005f, -0.005f), 0.012f, mMetal);
             PartBuilder.Ell(root, "Saddle", mSeat,
                 saddle + new Vector3(0f, 0.012f, 0f), 0.075f, 0.025f, 0.14f);
 
