@@ -60,7 +60,7 @@ namespace ValviRo.Bikes
 
         /// <summary>Where the bike actually is: the rider's last position while
         /// ridden, otherwise its own position.</summary>
-        public Vector3 ParkedPosition =>
+        public Vector3 Position =>
             riderNetId != 0 ? lastRiderPos : transform.position;
 
         public string InteractPrompt => "[E] Ride bike";

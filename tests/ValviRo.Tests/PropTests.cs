@@ -151,7 +151,7 @@ namespace ValviRo.Tests
             float cruising = controller.BikeSpeed;
             Assert.InRange(cruising, 6f, PlayerBikeRider.TopSpeed);
             Assert.True(me.transform.position.z > 20f, me.transform.position.ToString());
-            Assert.True(Vector3.Distance(bike.ParkedPosition, me.transform.position) < 0.5f);
+            Assert.True(Vector3.Distance(bike.Position, me.transform.position) < 0.5f);
             Assert.True(me.Rig.RidePhase > 10f);
             Keys.leftShiftKey.Press();
             Hold(Keys.wKey, 2f);
