@@ -144,11 +144,11 @@ namespace ValviRo.Interaction
                 // The score rewards facing (dot product times 2, range -2 to 2) and loses 0.1 per
                 // metre. Facing dead on from 1m scores 2 - 0.1 = 1.9, while a target 60° off at 1m
                 // scores 1 - 0.1 = 0.9.
-                float facing = Vector3.Dot(toward.normalized, forward) * 2f - toward.magnitude * 0.1f;
+                float score = Vector3.Dot(toward.normalized, forward) * 2f - toward.magnitude * 0.1f;
                 // Anything at or below 0.2 is ignored, which drops objects off to the side or
                 // behind the camera.
-                if (facing <= 0.2f) continue;
-                if (facing > bestScore) { bestScore = facing; best = iact; }
+                if (score <= 0.2f) continue;
+                if (score > bestScore) { bestScore = score; best = iact; }
             }
             return best;
         }
