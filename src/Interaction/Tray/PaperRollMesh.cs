@@ -75,7 +75,6 @@ namespace ValviRo.Interaction.Tray
             float hw = w * 0.5f;
             // Once more than half the sheet is wound, the flat/rolled boundary moves along z.
             float tw = Mathf.Max(0f, s - hw);
-            float cz = tw;
             // Flat paper still trailing beyond the wound roll.
             float fe = Mathf.Max(0f, hw - s);
 
@@ -84,7 +83,7 @@ namespace ValviRo.Interaction.Tray
 
             var result = new Result
             {
-                centerZ = cz,
+                centerZ = tw,
                 outerRadius = new float[columns],
                 x = new float[columns],
                 flatFar = hw - tw,

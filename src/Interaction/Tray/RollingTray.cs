@@ -158,7 +158,7 @@ namespace ValviRo.Interaction.Tray
                 visuals = RollingVisuals.Create(focus + Vector3.up * 0.002f, faceOn, a, b,
                     inventory.EquippedGrinder,
                     inventory.EquippedPapers.color,
-                    inventory.EquippedMatId == "mat_none" ? (Color?)null : (Color?)inventory.EquippedMat.color,
+                    inventory.EquippedMatId == "mat_none" ? (Color?)null : inventory.EquippedMat.color,
                     inventory.EquippedTray,
                     look.skin,
                     look.SleeveColor);
