@@ -122,28 +122,28 @@ namespace ValviRo.UI
             // This snapshot is taken once. Later changes to the world aren't redrawn on the map.
             map = new RenderTexture(1024, 1024, 24, RenderTextureFormat.ARGB32)
                   { name = "IslandMap" };
-            GameObject cam = new GameObject("MapCamera");
-            Camera zoom = cam.AddComponent<Camera>();
-            zoom.orthographic = true;
+            GameObject camGo = new GameObject("MapCamera");
+            Camera cam = camGo.AddComponent<Camera>();
+            cam.orthographic = true;
             // The orthographic size is half the view height, so 170 covers the full 340 m square.
             // On the square texture the width matches too.
-            zoom.orthographicSize = Half;
+            cam.orthographicSize = Half;
             // The camera sits 320 m up. With a 1..800 clip range, geometry from about 319 m above
             // the ground down to 480 m below is drawn.
-            zoom.transform.position = new Vector3(Center.x, 320f, Center.y);
-            zoom.transform.rotation = Quaternion.Euler(90f, 0f, 0f); // top down, north +z up
-            zoom.nearClipPlane = 1f;
-            zoom.farClipPlane = 800f;
-            zoom.clearFlags = CameraClearFlags.SolidColor;
-            zoom.backgroundColor = new Color(0.16f, 0.4f, 0.55f);  // sea
+            cam.transform.position = new Vector3(Center.x, 320f, Center.y);
+            cam.transform.rotation = Quaternion.Euler(90f, 0f, 0f); // top down, north +z up
+            cam.nearClipPlane = 1f;
+            cam.farClipPlane = 800f;
+            cam.clearFlags = CameraClearFlags.SolidColor;
+            cam.backgroundColor = new Color(0.16f, 0.4f, 0.55f);  // sea
             // The camera is not left targeting the texture. It draws into the map only through the
             // render request, or with the map as its target for the fallback's one render, so it
             // never renders to the screen.
-            zoom.targetTexture = null;
-            zoom.allowHDR = false;
-            zoom.allowMSAA = false;
+            cam.targetTexture = null;
+            cam.allowHDR = false;
+            cam.allowMSAA = false;
 
-            UniversalAdditionalCameraData data = cam.AddComponent<UniversalAdditionalCameraData>();
+            UniversalAdditionalCameraData data = camGo.AddComponent<UniversalAdditionalCameraData>();
             data.renderPostProcessing = false;
             data.renderShadows = true;
 
@@ -154,16 +154,16 @@ namespace ValviRo.UI
             var request = new UniversalRenderPipeline.SingleCameraRequest { destination = map };
             // The single-camera request is URP's way of rendering once into a texture.
             // Camera.Render is the path used when the pipeline won't accept it.
-            if (RenderPipeline.SupportsRenderRequest(zoom, request))
-                RenderPipeline.SubmitRenderRequest(zoom, request);
+            if (RenderPipeline.SupportsRenderRequest(cam, request))
+                RenderPipeline.SubmitRenderRequest(cam, request);
             else
             {
-                zoom.targetTexture = map;
-                zoom.Render();
+                cam.targetTexture = map;
+                cam.Render();
             }
             RenderSettings.fog = oldFog;
             // The camera is only needed for this one render, so it is destroyed straight after.
-            Destroy(cam);
+            Destroy(camGo);
         }
 
         private void Build()
