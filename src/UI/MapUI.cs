@@ -241,7 +241,7 @@ namespace ValviRo.UI
             int fontSize = stop ? 17 : 20;
             // The dot's position in map pixels. For example, UV (0.5, 0.25) on 880x880 gives (440,
             // 220).
-            Vector2 dot2 = uv * mapRect.sizeDelta;
+            Vector2 dotPos = uv * mapRect.sizeDelta;
             // Width assumes each character is half the font size. For example, 10 characters at
             // size 20 give 10*20*0.5+6 = 106 px.
             float w = text.Length * fontSize * 0.5f + 6f;   // rough width
@@ -264,7 +264,7 @@ namespace ValviRo.UI
             float bestScore = float.MaxValue;
             for (int i = 0; i < candidates.Length; i++)
             {
-                Vector2 c = dot2 + candidates[i].off;
+                Vector2 c = dotPos + candidates[i].off;
                 Rect rect = new Rect(c.x - w / 2f, c.y - h / 2f, w, h);
                 float overlap = 0f;
                 foreach (Rect other in placedLabels)
@@ -289,8 +289,8 @@ namespace ValviRo.UI
             // show.
             if (stop && bestScore > 0f) return;
 
-            Vector2 ctr = dot2 + candidates[best].off;
-            // The rectangle is stored in map pixels, the same space as dot2, so later labels are
+            Vector2 ctr = dotPos + candidates[best].off;
+            // The rectangle is stored in map pixels, the same space as dotPos, so later labels are
             // compared in that space.
             placedLabels.Add(new Rect(ctr.x - w / 2f, ctr.y - h / 2f, w, h));
 
