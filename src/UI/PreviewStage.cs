@@ -206,16 +206,16 @@ namespace ValviRo.UI
             // Starts from the first renderer's bounds rather than the empty seed, because
             // encapsulating into a zero-size box at the pivot would drag the pivot into the
             // bounds.
-            bool first = false;
+            bool hasBounds = false;
             foreach (var r in model.GetComponentsInChildren<Renderer>())
             {
-                if (!first) { b = r.bounds; first = true; }
+                if (!hasBounds) { b = r.bounds; hasBounds = true; }
                 else b.Encapsulate(r.bounds);
             }
             // Centre it on the turntable. A model is usually authored above
             // its own pivot, which is fine on an avatar and not here, because
             // here the pivot is all there is.
-            var centre = first ? b.center - spinner.position : Vector3.zero;
+            var centre = hasBounds ? b.center - spinner.position : Vector3.zero;
             model.transform.localPosition -= centre;
 
             // Half the bounds diagonal is a sphere that holds the whole model; the 0.15 floor
