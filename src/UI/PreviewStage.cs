@@ -257,7 +257,7 @@ namespace ValviRo.UI
             // A slow turn. Driven by unscaled time, so it does not care
             // whether the game is paused behind the menu.
             spin += Time.unscaledDeltaTime * 28f;
-            spinner.localRotation = Quaternion.Euler(0f, (closeUp ? -25f : -20f) + Mathf.Sin(spin * 0.03f) * 0f + spin, 0f);
+            spinner.localRotation = Quaternion.Euler(0f, (closeUp ? -25f : -20f) + spin, 0f);
         }
 
         void OnDestroy()
