@@ -309,8 +309,7 @@ namespace ValviRo.UI
             if (me == null) return;
 
             Vector3 p = me.transform.position;
-            Vector2 uv = ToMap(p.x, p.z);
-            playerArrow.anchorMin = playerArrow.anchorMax = uv;
+            playerArrow.anchorMin = playerArrow.anchorMax = ToMap(p.x, p.z);
             // Yaw is negated because a positive yaw turns clockwise seen from above, while a
             // positive UI rotation turns counter-clockwise.
             playerArrow.localRotation = Quaternion.Euler(0f, 0f, -me.transform.eulerAngles.y);
@@ -322,8 +321,7 @@ namespace ValviRo.UI
             if (showDealer)
             {
                 Vector3 dp = dealer.transform.position;
-                Vector2 duv = ToMap(dp.x, dp.z);
-                dealerDot.anchorMin = dealerDot.anchorMax = duv;
+                dealerDot.anchorMin = dealerDot.anchorMax = ToMap(dp.x, dp.z);
             }
         }
     }
