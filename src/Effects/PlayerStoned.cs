@@ -38,11 +38,6 @@ namespace ValviRo.Effects
         [SyncVar] private float tolerance;      // 0..0.6, builds with frequent use
         [SyncVar] private bool greenedOut;
 
-        private float Networklevel { get => level; set => level = value; }
-        private string NetworkstrainId { get => strainId; set => strainId = value; }
-        private float Networktolerance { get => tolerance; set => tolerance = value; }
-        private bool NetworkgreenedOut { get => greenedOut; set => greenedOut = value; }
-
         /// <summary>
         /// Server-only timers in NetworkTime seconds; they are not synced and stay on the host.
         /// </summary>
@@ -96,7 +91,7 @@ namespace ValviRo.Effects
 
             pending.Add(new Pending { at = NetworkTime.time + delay, gain = gain, strain = strain });
             // Tolerance grows when the hit is taken, not when it lands, and never passes 0.6.
-            Networktolerance = Mathf.Min(0.6f, tolerance + 0.025f * Mathf.Max(0.5f, power));
+            tolerance = Mathf.Min(0.6f, tolerance + 0.025f * Mathf.Max(0.5f, power));
         }
 
         [Server]
@@ -104,8 +99,8 @@ namespace ValviRo.Effects
         {
             // Queued hits are dropped too, or they would land after sobering up.
             pending.Clear();
-            Networklevel = 0f;
-            NetworkgreenedOut = false;
+            level = 0f;
+            greenedOut = false;
         }
 
         /// <summary>Admin knob: jump straight to any level (and optionally a strain).</summary>
@@ -113,8 +108,8 @@ namespace ValviRo.Effects
         public void ServerAdminSet(float newLevel, string strain)
         {
             pending.Clear();
-            if (!string.IsNullOrEmpty(strain)) NetworkstrainId = strain;
-            Networklevel = Mathf.Clamp(newLevel, 0f, 1.3f);
+            if (!string.IsNullOrEmpty(strain)) strainId = strain;
+            level = Mathf.Clamp(newLevel, 0f, 1.3f);
             // Resynced so jumping straight to baked is not counted as a fresh crossing.
             wasBaked = level >= BakedAt;
         }
@@ -135,10 +130,10 @@ namespace ValviRo.Effects
             for (int i = pending.Count - 1; i >= 0; i--)
             {
                 if (now < pending[i].at) continue;
-                NetworkstrainId = pending[i].strain;
+                strainId = pending[i].strain;
                 // Several hits landing in one frame stack, capped at 1.3; the last one applied
                 // sets the strain.
-                Networklevel = Mathf.Min(1.3f, level + pending[i].gain);
+                level = Mathf.Min(1.3f, level + pending[i].gain);
                 pending.RemoveAt(i);
             }
 
@@ -149,10 +144,10 @@ namespace ValviRo.Effects
                 // Time to decay one full level, with a floor of 20 × 4.5 = 90 seconds; a 60-second
                 // strain takes 270 seconds per unit.
                 float lifetime = Mathf.Max(20f, fx.highDuration) * 4.5f;
-                Networklevel = Mathf.Max(0f, level - Time.deltaTime / lifetime);
+                level = Mathf.Max(0f, level - Time.deltaTime / lifetime);
             }
             // Tolerance fades at 0.002 a second, so the 0.6 cap takes 300 seconds to clear.
-            if (tolerance > 0f) Networktolerance = Mathf.Max(0f, tolerance - 0.002f * Time.deltaTime);
+            if (tolerance > 0f) tolerance = Mathf.Max(0f, tolerance - 0.002f * Time.deltaTime);
 
             // Count "baked" once each time you cross that line, not every frame you stay there.
             if (level >= BakedAt && !wasBaked)
@@ -166,7 +161,7 @@ namespace ValviRo.Effects
             // throughout.
             if (!greenedOut && level >= GreenAt && now >= nextGreenAllowed)
             {
-                NetworkgreenedOut = true;
+                greenedOut = true;
                 greenUntil = now + 9;
                 nextGreenAllowed = now + 75;
                 GetComponent<PlayerStats>()?.ServerAdd(StatKey.GreenedOut, 1);
@@ -176,14 +171,14 @@ namespace ValviRo.Effects
             {
                 // Between green-outs the level is held at 1, below GreenAt, so more hits cannot
                 // pass it.
-                Networklevel = 1f;   // cap just under greening out
+                level = 1f;   // cap just under greening out
             }
             if (greenedOut && now >= greenUntil)
             {
-                NetworkgreenedOut = false;
+                greenedOut = false;
                 // Leaves the player baked but under GreenAt; the 75-second cooldown stops an
                 // instant repeat.
-                Networklevel = 0.8f;
+                level = 0.8f;
             }
 
             // The fun part: little giggles at any real height, for everyone to laugh at.
