@@ -206,7 +206,7 @@ namespace ValviRo.Economy
             Color color;
             if (distance <= zoneWidth * 0.18f)
             {
-                earned = 3;
+                earned = MaxPointsPerRound;
                 text = "Perfect!";
                 color = new Color(0.6f, 1f, 0.5f);
                 GameAudio.Play("success", 0.5f, 1.2f);

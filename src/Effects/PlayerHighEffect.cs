@@ -265,9 +265,9 @@ namespace ValviRo.Effects
 
         int StageOf(float value)
         {
-            if (value >= 0.75f) return 3;
-            if (value >= 0.4f) return 2;
-            if (value >= 0.12f) return 1;
+            if (value >= PlayerStoned.BakedAt) return 3;
+            if (value >= PlayerStoned.StonedAt) return 2;
+            if (value >= PlayerStoned.BuzzedAt) return 1;
             return 0;
         }
 

@@ -80,7 +80,7 @@ namespace ValviRo.Effects
         /// Fraction of the joint a pull burns, capped at four seconds: a 0.15 s pull spends about
         /// 0.044, a full 4 s pull 0.035 + 0.232 = 0.267.
         /// </summary>
-        private static float BurnFor(float seconds) { return 0.035f + 0.058f * Mathf.Clamp(seconds, 0f, 4f); }
+        private static float BurnFor(float seconds) { return 0.035f + 0.058f * Mathf.Clamp(seconds, 0f, MaxDraw); }
 
         private void Awake()
         {
