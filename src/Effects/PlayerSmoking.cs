@@ -149,11 +149,11 @@ namespace ValviRo.Effects
             if (drawing && NetworkTime.time - serverDrawStart > MaxDraw + 0.8d) ServerEndDraw();
 
             // the equipped lighter's value slows the burn
-            float stamp = inventory != null ? Mathf.Max(0.5f, inventory.EquippedLighter.value) : 1f;
+            float slowdown = inventory != null ? Mathf.Max(0.5f, inventory.EquippedLighter.value) : 1f;
             // Burn is accumulated and written to the SyncVar in steps of at least 0.01, so
             // heldLeft is not resent every frame. A lighter value of 2 halves the burn; values
             // below 0.5 are held at 0.5, so at most the rate doubles.
-            burnAccum += (BurnPerSecond / stamp) * Time.deltaTime;
+            burnAccum += (BurnPerSecond / slowdown) * Time.deltaTime;
             if (burnAccum < 0.01f) return;
             SetLeft(heldLeft - burnAccum);
             burnAccum = 0f;
