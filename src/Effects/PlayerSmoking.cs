@@ -371,21 +371,21 @@ namespace ValviRo.Effects
             if (NetworkTime.time - lastLight < 0.8d) return;
 
             lastLight = NetworkTime.time;
-            string strain = inventory.PeekJoint(preferred);
+            string jointId = inventory.PeekJoint(preferred);
             // The joint leaves the inventory only when the consume succeeds; on failure nothing is
             // held and no message is sent.
-            if (strain == null || !inventory.ServerConsumeJoint(strain)) return;
+            if (jointId == null || !inventory.ServerConsumeJoint(jointId)) return;
 
             heldPaper = inventory.EquippedPapers.color;
-            heldLeft = JointId.Left(strain);
+            heldLeft = JointId.Left(jointId);
             // heldStrain is written last so that, when its hook runs, paper and remainder are
             // normally already in place for RefreshHeldJoint.
-            heldStrain = JointId.Blend(strain);
+            heldStrain = JointId.Blend(jointId);
             burnAccum = 0f;
             drawing = false;
 
-            avatar?.ServerBroadcastLightUp(strain, heldPaper);
-            TargetMessage("Lit the " + JointId.Label(strain, true) + " joint.  Hold [H] to pull,  [G] to pass.");
+            avatar?.ServerBroadcastLightUp(jointId, heldPaper);
+            TargetMessage("Lit the " + JointId.Label(jointId, true) + " joint.  Hold [H] to pull,  [G] to pass.");
         }
 
         [Command]
