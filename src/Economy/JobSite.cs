@@ -300,8 +300,8 @@ namespace ValviRo.Economy
             TimingBarUI.Instance.SetMarker(MarkerPosition());
 
             bool keyboardHit = keyboard != null && keyboard.spaceKey.wasPressedThisFrame;
-            bool flickHit = mouse != null && mouse.leftButton.wasPressedThisFrame;
-            if (keyboardHit || flickHit)
+            bool mouseHit = mouse != null && mouse.leftButton.wasPressedThisFrame;
+            if (keyboardHit || mouseHit)
             {
                 RegisterHit();
             }
