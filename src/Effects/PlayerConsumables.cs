@@ -24,8 +24,7 @@ namespace ValviRo.Effects
             {
                 if (instance == null)
                 {
-                    GameObject go = new GameObject("PlayerConsumables");
-                    instance = go.AddComponent<PlayerConsumables>();
+                    instance = new GameObject("PlayerConsumables").AddComponent<PlayerConsumables>();
                 }
                 return instance;
             }

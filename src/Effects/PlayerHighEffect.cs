@@ -128,8 +128,7 @@ namespace ValviRo.Effects
 
         void FindVolume()
         {
-            Volume[] all = Object.FindObjectsByType<Volume>();
-            foreach (Volume v in all)
+            foreach (Volume v in Object.FindObjectsByType<Volume>())
             {
                 // Uses the first Volume named "HighFx" that has a profile. If none is found,
                 // volume stays null and TickVisuals skips all post-processing.
