@@ -30,7 +30,7 @@ namespace ValviRo.Economy
         public string name;
         public string description;
         /// <summary>
-        /// StatKey is declared in MissionData.cs in this namespace.
+        /// StatKey is declared in StatKey.cs in this namespace.
         /// </summary>
         public StatKey stat;
         public int goal;
