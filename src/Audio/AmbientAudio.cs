@@ -67,11 +67,11 @@ namespace ValviRo.Audio
             // Doubles the setting, so a setting of 0.5 leaves the mix levels unchanged.
             float master = GameSettings.Ambience * 2f;
             // Indoors the bed drops hard.
-            var cam = FindAnyObjectByType<AudioListener>();
-            Vector3 lp = cam != null ? cam.transform.position : Vector3.zero;
+            var listener = FindAnyObjectByType<AudioListener>();
+            Vector3 lp = listener != null ? listener.transform.position : Vector3.zero;
             // Changes by at most 2 per second, so going in or out takes about half a second.
             indoor = Mathf.MoveTowards(indoor,
-                cam != null && IndoorZone.Contains(lp) ? 1f : 0f,
+                listener != null && IndoorZone.Contains(lp) ? 1f : 0f,
                 Time.deltaTime * 2f);
             // Fully indoors, every bed drops to 30%.
             float rm = Mathf.Lerp(1f, 0.3f, indoor);
@@ -84,7 +84,7 @@ namespace ValviRo.Audio
 
             // Surf: close to the shore is loud, fades to nothing at ~65 m.
             float surfVol = 0f;
-            if (cam != null && ShoreField.TryNearest(lp, out Vector3 surfPos, out float sd))
+            if (listener != null && ShoreField.TryNearest(lp, out Vector3 surfPos, out float sd))
             {
                 // The source glides toward the nearest shore point, so a change in which point is
                 // nearest does not make it jump.
@@ -122,12 +122,12 @@ namespace ValviRo.Audio
         // second, slightly higher note.
         static void PlayBird()
         {
-            var cam = FindAnyObjectByType<AudioListener>();
-            if (cam == null) return;
+            var listener = FindAnyObjectByType<AudioListener>();
+            if (listener == null) return;
             // Close around the player so every call reads as "nearby".
             var dir = UnityEngine.Random.insideUnitCircle.normalized
                 * UnityEngine.Random.Range(8f, 22f);
-            var p = cam.transform.position + new Vector3(dir.x,
+            var p = listener.transform.position + new Vector3(dir.x,
                 UnityEngine.Random.Range(3f, 8f), dir.y);
             float pitch = UnityEngine.Random.Range(0.8f, 1.3f);
             GameAudio.PlayAt("chirp", p, 0.5f, pitch);
