@@ -149,9 +149,9 @@ namespace ValviRo.Audio
             var rng = new System.Random(7);
             // Every noise path needs its own Biquad, because each one keeps its own history in x1,
             // x2, y1 and y2.
-            var lp1 = new Biquad();    // main body
-            var hp = Biquad.BandPass(160f, 0.7f, rate); // low rumble
-            var clp = new Biquad();    // gust edge
+            var body = new Biquad();    // main body
+            var rumble = Biquad.BandPass(160f, 0.7f, rate); // low rumble
+            var gustEdge = new Biquad();    // gust edge
             var hp0 = Biquad.HighPass(90f, 0.707f, rate);  // removes DC
             float gust = 0f;
             for (int i = 0; i < n; i++)
@@ -166,12 +166,12 @@ namespace ValviRo.Audio
                     gust = Mathf.Clamp01(0.5f
                         + 0.30f * Mathf.Sin(2 * Mathf.PI * t / 16f * 2f + 0.3f)
                         + 0.20f * Mathf.Sin(2 * Mathf.PI * t / 16f * 5f + 1.7f));
-                    lp1.SetBandPass(350f + 450f * gust, 0.9f, rate);
-                    clp.SetBandPass(900f + 500f * gust, 6f, rate);
+                    body.SetBandPass(350f + 450f * gust, 0.9f, rate);
+                    gustEdge.SetBandPass(900f + 500f * gust, 6f, rate);
                 }
                 float w = (float)(rng.NextDouble() * 2 - 1);
-                float x = lp1.Process(w) + 0.5f * hp.Process(w)
-                        + 0.12f * gust * gust * clp.Process(w);
+                float x = body.Process(w) + 0.5f * rumble.Process(w)
+                        + 0.12f * gust * gust * gustEdge.Process(w);
                 // Gusts also scale the level, from 0.35 at gust 0 up to 1.
                 data[i] = hp0.Process(x) * (0.35f + 0.65f * Mathf.Pow(gust, 1.5f));
             }
@@ -222,7 +222,7 @@ namespace ValviRo.Audio
             const int n = rate * 30;
             var data = new float[n];
             var rng = new System.Random(19);
-            var lp = Biquad.BandPass(220, 0.6f, rate);  // wet-sand body
+            var body = Biquad.BandPass(220, 0.6f, rate);  // wet-sand body
             var foam = Biquad.BandPass(1100, 0.5f, rate);   // air-through-foam, wide
             var hp0 = Biquad.HighPass(70f, 0.707f, rate);   // removes DC
             for (int i = 0; i < n; i++)
@@ -235,7 +235,7 @@ namespace ValviRo.Audio
                 // edge ranges from 0.25 to 1. The foam is multiplied by edge again, so it follows
                 // the swells more sharply than the body does.
                 float edge = 0.25f + 0.75f * Mathf.Pow(0.65f * e1 + 0.35f * e2, 2);
-                float x = lp.Process(w) * 0.9f
+                float x = body.Process(w) * 0.9f
                         + foam.Process(w) * 1.1f * edge * edge;
                 data[i] = hp0.Process(x) * edge; // body still recedes with the wave
             }
