@@ -299,7 +299,7 @@ namespace ValviRo.Audio
             const int rate = 44100, n = (int)(rate * 12f);
             var lch = new float[n]; var rch = new float[n];
             var rng = new System.Random(3);
-            var chirps = new (float hz, float dur, int pulses, float amp, float az, float start)[]
+            var chirps = new (float hz, float period, int pulses, float amp, float az, float start)[]
             {
                 // pitch, call period, pulses per call, level, pan, first call
                 (4350f, 0.78f, 3, 1.00f, -0.45f, 0.10f),
@@ -307,7 +307,7 @@ namespace ValviRo.Audio
                 (3980f, 0.93f, 3, 0.55f, 0.15f, 0.61f),
                 (5150f, 0.71f, 3, 0.35f, -0.80f, 0.23f)
             };
-            foreach (var (hz, dur, pulses, amp, az, start) in chirps)
+            foreach (var (hz, period, pulses, amp, az, start) in chirps)
             {
                 // Equal-power pan. az -1 gives left only, az 1 gives right only, and az 0 gives
                 // 0.707 on each side.
@@ -316,7 +316,7 @@ namespace ValviRo.Audio
                 // Each call is started only if its last pulse ends at least 20 ms before the clip
                 // end, so no chirp is cut at the loop point. The period then gets ±7% jitter.
                 for (float t0 = start; t0 + (pulses - 1) * 0.042f + 0.016f < n / (float)rate - 0.02f;
-                     t0 += dur * (1f + (float)(rng.NextDouble() - 0.5) * 0.14f))
+                     t0 += period * (1f + (float)(rng.NextDouble() - 0.5) * 0.14f))
                 {
                     // The jitter random draws are still taken for skipped calls in the step
                     // expression, but no sound is written for them.
