@@ -241,7 +241,7 @@ namespace ValviRo.Audio
             }
             Normalize(data, 0.07f);
             // A 1 s crossfade, leaving a 29 s loop.
-            data = Seamless(data, 44100);
+            data = Seamless(data, rate);
             var clip = AudioClip.Create("SurfLoop", data.Length, 1, rate, false);
             clip.SetData(data, 0);
             return clip;
