@@ -60,7 +60,7 @@ namespace ValviRo.World
                     // A wave when the player walks up, but not more than once every ten seconds.
                     if (Time.time >= nextWave && distance < greetRadius - 1.5f)
                     {
-                        rig.PlayEmote(1);
+                        rig.PlayEmote(AvatarRig.EmoteWave);
                         nextWave = Time.time + 10f;
                     }
                 }
