@@ -65,13 +65,13 @@ namespace ValviRo.World
         /// <summary>The forecast for a given forecast-hour slot (0 clear, 1 overcast, 2 rain). Hour 0 is always clear.</summary>
         public static int KindForSlot(long slot)
         {
-            if (slot <= 0) return 0;
+            if (slot <= 0) return WeatherState.Clear;
             // Seeded only by the slot number, so every client with the same clock gets the same
             // result with no messages. The long product is cast to int, so large slots wrap but
             // stay deterministic.
             double r = new System.Random((int)(slot * 7919L + 13L)).NextDouble();
             // Roughly 55% clear, 25% overcast, 20% rain.
-            return r < 0.55 ? 0 : (r < 0.80 ? 1 : 2);
+            return r < 0.55 ? WeatherState.Clear : (r < 0.80 ? 1 : WeatherState.Raining);
         }
 
         private void ComputeTarget()
@@ -90,8 +90,8 @@ namespace ValviRo.World
                 kind = KindForSlot((long)Mathf.Floor((float)cycle));
             }
             // Kind 0 gives 0.08 overcast, 1 gives 0.65, and anything else (rain) gives 0.95.
-            targetOver = kind == 1 ? 0.65f : (kind == 0 ? 0.08f : 0.95f);
-            targetRain = kind == 2 ? 1f : 0f;
+            targetOver = kind == 1 ? 0.65f : (kind == WeatherState.Clear ? 0.08f : 0.95f);
+            targetRain = kind == WeatherState.Raining ? 1f : 0f;
         }
 
         private void EnsureRig()
