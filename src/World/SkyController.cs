@@ -38,8 +38,7 @@ namespace ValviRo.World
             // one is created here.
             if (FindAnyObjectByType<SkyController>() != null) return;
 
-            var go = new GameObject("SkyController");
-            go.AddComponent<SkyController>();
+            new GameObject("SkyController").AddComponent<SkyController>();
         }
 
         private void Start()
