@@ -388,7 +388,7 @@ namespace ValviRo.Avatar
                         // Four stars go up the cone. Each is 0.055 higher and 0.012 further back
                         // to follow the cone's slope.
                         PartBuilder.Ell(root, "Star", AvatarMaterials.Emissive(starColor, 0.8f),
-                            new Vector3(0, hh, 0.075f - i * 0.012f - 0f), 0.012f, 0.012f, 0.004f, new Vector3(-20, 0, 0));
+                            new Vector3(0, hh, 0.075f - i * 0.012f), 0.012f, 0.012f, 0.004f, new Vector3(-20, 0, 0));
                     }
                     break;
 

@@ -142,8 +142,8 @@ namespace ValviRo.Avatar
                     float n = Noise(u, v, 4, 11);
                     float n2 = Noise(u, v, 6, 23);
                     float n3 = Noise(u, v, 8, 41);
-                    Color dark = Color.Lerp(a, b, 0f) * 0.55f;
-                    Color mid = Color.Lerp(a, b, 1f);
+                    Color dark = a * 0.55f;
+                    Color mid = b;
                     // Later noise layers only apply where earlier ones fell below their
                     // thresholds, so dark blotches take priority over mid ones, then over
                     // brightened spots.

@@ -100,7 +100,7 @@ namespace ValviRo.Avatar
             }
 
             // Flame at the top of the lighter.
-            float flameY = torch ? 0.11f : (petrol ? 0.085f : 0.085f);
+            float flameY = torch ? 0.11f : 0.085f;
             // On petrol lighters the flame is shifted to x = -0.004 to sit on the wick. The light
             // below stays at x = 0.
             flame = PartBuilder.Ell(root, "Flame", AvatarMaterials.Emissive(flameCol, 2.4f), new Vector3(petrol ? -0.004f : 0, flameY, 0), 0.009f, torch ? 0.03f : 0.017f, 0.009f);
