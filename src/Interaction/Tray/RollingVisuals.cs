@@ -500,7 +500,7 @@ namespace ValviRo.Interaction.Tray {
             float e2 = lidT * lidT * (3 - 2 * lidT);
             // This is the top of the grinder body in prop space. The lid eases from its
             // upside-down rest spot to here while following the body's tilt and its own spin.
-            Vector3 hinge = transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0, BodyH + 0.000f, 0)));
+            Vector3 hinge = transform.InverseTransformPoint(grinder.TransformPoint(new Vector3(0, BodyH, 0)));
             Quaternion seated = Quaternion.Inverse(transform.rotation) * grinder.rotation * Quaternion.Euler(0, lidSpin, 0);
             Vector3 rest = LidRest + new Vector3(0, LidH, 0);
             Quaternion flipped = Quaternion.Euler(180, 0, 0);
