@@ -166,7 +166,7 @@ namespace ValviRo.Dev
             // Weather is forced for the rain check and released afterwards so later shots are
             // taken in clear weather.
             WeatherSystem.Forced = (0.95f, 1f);
-            SleepClock.Instance?.ServerSetWeather((int)ValviRo.World.WeatherState.Raining);
+            SleepClock.Instance?.ServerSetWeather(WeatherState.Raining);
             yield return new WaitForSeconds(6f);
             var rain = WeatherSystem.Instance != null ? WeatherSystem.Instance.GetComponentInChildren<ParticleSystem>() : null;
             // Over 100 live particles after six seconds counts as rain actually falling, not
@@ -174,7 +174,7 @@ namespace ValviRo.Dev
             Check(rain != null && rain.particleCount > 100, "rain falls: " + (rain != null ? rain.particleCount : 0));
             yield return Shot("04_rain");
             WeatherSystem.Forced = null;
-            SleepClock.Instance?.ServerSetWeather((int)ValviRo.World.WeatherState.Clear);
+            SleepClock.Instance?.ServerSetWeather(WeatherState.Clear);
 
             inv.RequestBuyGear("tray_marble", false);
             inv.RequestBuyGear("lighter_zippo", false);
